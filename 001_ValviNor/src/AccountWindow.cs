@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Windows.Forms.Integration;
 using System.Windows.Media.Imaging;

@@ -25,8 +25,6 @@ using ValviNor.UI;
 using Efx;
 using D3D = Vortice.Direct3D11;
 using DXGI = Vortice.DXGI;
-using D2D = Vortice.Direct2D1;
-using DC = Vortice.DirectComposition;
 using Mathematics = Vortice.Mathematics;
 using NativePoint = ValviNor.Interop.Point; using Canvas = System.Windows.Controls.Canvas;
 

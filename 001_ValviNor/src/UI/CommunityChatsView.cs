@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Path = System.Windows.Shapes.Path;
 using System.Windows; using System.Windows.Automation; using System.Windows.Controls; using System.Windows.Controls.Primitives; using System.Windows.Media; using System.Windows.Documents; using System.Windows.Input; using System.Windows.Shapes; using System.Windows.Threading; using NAudio.Wave; using Forms = System.Windows.Forms; using NativeInput = System.Windows.Forms.Keys;
 
 namespace ValviNor.UI;
