@@ -12,7 +12,7 @@ namespace ValviNor.UI;
 
 internal sealed partial class CommunityChatsView : Grid
 {
-    private sealed record Room(string Id, string Name, string Description, bool Allowed, int Unread, string LastReadId, int Mentions)
+    private sealed partial record Room
     {
         public string ChannelLabel => "#  " + Name;
         public string Badge => Mentions > 0 ? "@ " + Mentions : Unread > 0 ? "+" + Unread : "";
