@@ -10,7 +10,10 @@ namespace ValviNor;
 internal sealed class CefBridgeRuntime {
     public static readonly CefBridgeRuntime Shared = new();
     public sealed record RelogRequest(string Id, string Point, long Expires, string Server, string Nickname);
-    public string Status { get; private set; } = "Ожидание CEF";
+    public string Status { get => status; private set { if (status == value) return; status = value; Changed?.Invoke(this, EventArgs.Empty); } }
+    string status = "Ожидание CEF";
+    /// <summary>Raised when Status changes.</summary>
+    public event EventHandler? Changed;
     public string RelogStatus = "Назначьте горячие клавиши для нужных точек.";
     public string AdminEscStatus = "Ожидание CEF-моста · ESC";
     public string AdminEscModule = "";
@@ -146,7 +149,7 @@ internal sealed class CefBridgeRuntime {
     public Task<bool> SelectInventoryTab()=>SendCommand("inventory-tab","");
     public Task<bool> SendFishingFinish()=>SendCommand("fishing-finish","");
     private async Task<bool> SendCommand(string kind,string text){Poll();string? path=session;if(path==null)return false;string id=Guid.NewGuid().ToString("N");string file=Path.Combine(path,"command.json");if(File.Exists(file))throw new InvalidOperationException("Предыдущее действие ещё выполняется");string staging=file+".tmp";File.WriteAllText(staging,JsonSerializer.Serialize(new{id,kind,text,created=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()/1000.0}));File.Move(staging,file,true);var watch=Stopwatch.StartNew();while(watch.Elapsed<TimeSpan.FromSeconds(10)){await Task.Delay(100);if(session!=path)throw new InvalidOperationException("Подключение CEF изменилось");try{using var file2=new FileStream(Path.Combine(path,"status.json"),FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);using var document=JsonDocument.Parse(file2);if(document.RootElement.TryGetProperty("command",out var command)&&command.ValueKind==JsonValueKind.Object&&command.GetProperty("id").GetString()==id){string state=command.GetProperty("state").GetString()??"";if(state=="sent")return true;if(state=="unavailable"||state=="no-response")return false;}}catch(IOException){}catch(JsonException){}}throw new InvalidOperationException("Нет подтверждения от CEF");}
-    public void Changed(){WriteOptions();if(!PinEnabled&&!ReactionEnabled&&!AutoSpawnEnabled&&!AutoPasswordEnabled&&!AutoReconnectEnabled&&!AdminEscEnabled&&Relog==null)Stop();}
+    public void OptionsChanged(){WriteOptions();if(!PinEnabled&&!ReactionEnabled&&!AutoSpawnEnabled&&!AutoPasswordEnabled&&!AutoReconnectEnabled&&!AdminEscEnabled&&Relog==null)Stop();}
     private void Stop(){if(session!=null)try{File.WriteAllText(Path.Combine(session,"STOP"),"");}catch(IOException){}heartbeat=0;PinSession="";}
     private static string? Python(){string embedded=Path.Combine(AppContext.BaseDirectory,"Runtime","python","python.exe");if(File.Exists(embedded))return embedded;for(var directory=new DirectoryInfo(AppContext.BaseDirectory);directory!=null;directory=directory.Parent){string candidate=Path.Combine(directory.FullName,".tools","halloween-assets","blender-3.6.23-windows-x64","3.6","python","bin","python.exe");if(File.Exists(candidate))return candidate;}return null;}
 }

@@ -6,7 +6,7 @@ namespace ValviNor;
 /// <summary>
 /// Faces hold three vertex indices and a material index. UV and Colors run parallel to Vertices.
 /// </summary>
-internal sealed record CrateMesh(Vector3[] Vertices, (int, int, int, int)[] Faces, Vector2[] UV, Vector4[] Colors, CrateMaterial[] Materials){
+internal sealed record CrateMesh(Vector3[] Vertices, (int Vertex0, int Vertex1, int Vertex2, int Material)[] Faces, Vector2[] UV, Vector4[] Colors, CrateMaterial[] Materials){
 readonly record struct Chunk(uint Type,int Start,int End,uint Version);
 internal IReadOnlyDictionary<string,CrateTexture>Textures{get;init;}=new Dictionary<string,CrateTexture>();
 /// <summary>

@@ -26,6 +26,12 @@ internal sealed class PlayerProgress
         public List<Earned> Rewards { get; set; } = [];
         public long Goal { get; set; }
         public long GoalUpdatedAt { get; set; }
+        public bool GoalIsNative { get; set; }
+        public long? GoalBalanceBase { get; set; }
+        public long? Balance { get; set; }
+        public long? BankBaselineBalance { get; set; }
+        public DateTime? BankBaselineTime { get; set; }
+        public Dictionary<string, long> GoalLaunchProgress { get; set; } = [];
     }
 
     internal static readonly PlayerProgress Shared = new();
@@ -59,6 +65,12 @@ internal sealed class PlayerProgress
     internal long BalanceStamp => Math.Max(Value.BalanceAt, Value.Candy == null
         ? RunStatistics.Shared.History.Select(r => r.Finished?.ToUnixTimeMilliseconds() ?? 0).DefaultIfEmpty().Max()
         : Value.Rewards.Select(r => r.At).DefaultIfEmpty().Max());
+
+    internal static void ModifyAndSave(Action<State> change)
+    {
+        change(Shared.Value);
+        Shared.Save();
+    }
 
     internal void SetGoal(long target)
     {

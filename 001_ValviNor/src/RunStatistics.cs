@@ -15,7 +15,25 @@ internal sealed class RunStatistics
         public int Pid{get;set;}
         public System.DateTimeOffset LastInside{get;set;}
         public System.DateTimeOffset? Confirmed{get;set;}
+        /// <summary>The character that finished the run (RunStatistics.User at that time).</summary>
+        public string OwnerName{get;set;}="";
+        public string EventId{get;set;}=TrackedGame.ActiveEventId;
+        public string EventName{get;set;}=TrackedGame.ActiveEventName;
+        internal double Seconds=>RunStatistics.Seconds(this);
+        internal int Duration=>(int)Seconds;
+        internal System.DateTime LocalFinished=>(Finished??Started).LocalDateTime;
     }
+    internal static class ProgressFormat
+    {
+        /// <summary>
+        /// count labels from maximum down to minimum, as m:ss. 0..300 in 6 labels gives 5:00, 4:00 … 0:00.
+        /// </summary>
+        internal static string[] DurationAxisLabels(int minimum,int maximum,int count)=>System.Linq.Enumerable.Range(0,count)
+            .Select(i=>(int)System.Math.Round(minimum+(maximum-minimum)*(count-1-i)/(double)System.Math.Max(1,count-1)))
+            .Select(seconds=>$"{seconds/60}:{seconds%60:00}").ToArray();
+    }
+    /// <summary>The character whose runs the statistics show: the one PlayerProgress is bound to.</summary>
+    internal string User=>PlayerProgress.Shared.Value.Nickname;
     internal sealed class Data
     {
         public Run? Active{get;set;}
@@ -94,7 +112,7 @@ internal sealed class RunStatistics
     {
         // Finishing twice never adds a duplicate, because the check goes by Id.
         if(data.History.Any(r=>r.Id==run.Id))return;
-        run.Finished=run.Confirmed??now;data.History.Add(run);Save();
+        run.Finished=run.Confirmed??now;run.OwnerName=User;data.History.Add(run);Save();
     }
     internal void Reward(string id,string text,System.DateTimeOffset at)
     {
@@ -230,4 +248,10 @@ internal sealed class RunStatistics
     /// An unfinished run gives 0, and a Finished earlier than Started is clamped to 0.
     /// </summary>
     internal static double Seconds(Run run)=>System.Math.Max(0,((run.Finished??run.Started)-run.Started).TotalSeconds);
+}
+/// <summary>The event whose mini-games the runs belong to; each new run is stamped with it.</summary>
+internal static class TrackedGame
+{
+    internal const string ActiveEventId="halloween-2026";
+    internal const string ActiveEventName="Хэллоуин 2026";
 }
