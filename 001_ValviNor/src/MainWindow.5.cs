@@ -22,11 +22,10 @@ using Label = System.Windows.Controls.Label;
 using Panel = System.Windows.Controls.Panel;
 using ValviNor.Interop;
 using ValviNor.UI;
-using Efx;
 using D3D = Vortice.Direct3D11;
 using DXGI = Vortice.DXGI;
 using Mathematics = Vortice.Mathematics;
-using NativePoint = ValviNor.Interop.Point; using Canvas = System.Windows.Controls.Canvas;
+using NativePoint = ValviNor.Interop.Native.Point; using Canvas = System.Windows.Controls.Canvas;
 
 namespace ValviNor;
 
