@@ -100,3 +100,6 @@ public static class PriceTimeline
         return slots;
     }
 }
+
+/// <summary>One timeline slot; Price is the median, Low and High the extremes, all null when Count is 0.</summary>
+public sealed record TimelineSlot(DateTimeOffset Start, DateTimeOffset End, decimal? Price, decimal? Low, decimal? High, int Count);
