@@ -23,7 +23,7 @@ internal static class GameAccounts
     /// </summary>
     internal static Profile? Current =>
         DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - seen < 5000 ? current : null;
-    internal static string LastKnownServer => current?.Server ?? PhoneBook.Shared.CurrentServer;
+    internal static string? LastKnownServer => current?.Server ?? PhoneBook.Shared.GameServer;
 
     internal static void Rename(string server, string oldName, string newName)
     {

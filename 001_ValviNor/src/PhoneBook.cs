@@ -52,6 +52,8 @@ internal sealed class PhoneBook
     internal event Action? SyncRequested;
     internal void RequestSync() => SyncRequested?.Invoke();
     internal string? CurrentServer => ManualServer ?? server;
+    /// <summary>The server the game reported through CEF; the manual choice only filters the list.</summary>
+    internal string? GameServer => server;
 
     internal void ObserveServer(string? value, int pid)
     {

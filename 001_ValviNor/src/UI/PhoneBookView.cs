@@ -54,9 +54,11 @@ sealed class PhoneBookView:StackPanel
   refresh=new(){Interval=TimeSpan.FromSeconds(2)};
   refresh.Tick+=(_,_)=>Render();
   // The timer runs only while the panel is loaded.
-  Loaded+=(_,_)=>{refresh.Start();Render();};
-  Unloaded+=(_,_)=>refresh.Stop();
+  Loaded+=(_,_)=>{refresh.Start();Render();SmsDialogs.Shared.OpenRequested+=ShowDialogs;};
+  Unloaded+=(_,_)=>{refresh.Stop();SmsDialogs.Shared.OpenRequested-=ShowDialogs;};
  }
+ // "Написать" opens the dialogs page (12) of the shell this book is shown in.
+ void ShowDialogs(){for(DependencyObject? node=this;node!=null;node=VisualTreeHelper.GetParent(node)??LogicalTreeHelper.GetParent(node))if(node is HarvestShell shell){shell.SelectPage(12);return;}}
  Border ContactCard(PhoneBook.Contact contact)
  {
   var row=new Grid{Margin=new(16,12,16,12)};

@@ -92,7 +92,7 @@ internal sealed class SmsDialogsView : Grid {
 		// Uses the same action as sending an SMS, with null in place of the text. The selection
 		// may change during the await, so the button is re-enabled from the contact selected at
 		// that moment.
-		call.Click+=async(_,_)=>{if(selected is null)return;call.IsEnabled=false;try{status.Text=await PhoneBookActions.Send(selected,null);}finally{call.IsEnabled=selected is not null&&selected.Server==PhoneBook.Shared.CurrentServer;}};
+		call.Click+=async(_,_)=>{if(selected is null)return;call.IsEnabled=false;try{status.Text=await PhoneBookActions.Send(selected,null);}finally{call.IsEnabled=selected is not null&&selected.Server==ViewedServer;}};
 		history.Content=bubbles;Grid.SetRow(history,1);right.Children.Add(history);
 		Grid compose=new() { Margin=new(0,12,0,0) };compose.ColumnDefinitions.Add(new());compose.ColumnDefinitions.Add(new() { Width=GridLength.Auto });compose.Children.Add(WithPlaceholder(input,"Написать SMS…"));send=new(){Content="Отправить",Margin=new(10,0,0,0),Padding=new(14,8,14,8)};Grid.SetColumn(send,1);compose.Children.Add(send);Grid.SetRow(compose,2);right.Children.Add(compose);
 		Grid.SetRow(status,3);right.Children.Add(status);
@@ -105,7 +105,7 @@ internal sealed class SmsDialogsView : Grid {
 		RowDefinitions.Add(new() { Height=GridLength.Auto });RowDefinitions.Add(new());RowDefinitions.Add(new() { Height=new(0) });SizeChanged+=(_,_)=>AdaptLayout();history.SizeChanged+=(_,_)=>AdaptLayout();search.TextChanged+=(_,_)=>{revision=-1;Refresh();};timer.Tick+=(_,_)=>Refresh();
 		// The shared event is attached only while loaded, so an unloaded view is neither refreshed
 		// nor kept referenced by PhoneBook.Shared.
-		Loaded+=(_,_)=>{PhoneBook.Shared.Changed+=OnDataChanged;timer.Start();Refresh();};Unloaded+=(_,_)=>{PhoneBook.Shared.Changed-=OnDataChanged;timer.Stop();};
+		Loaded+=(_,_)=>{PhoneBook.Shared.Changed+=OnDataChanged;timer.Start();Refresh();if(SmsDialogs.Shared.Opening is { } opening){SmsDialogs.Shared.Opening=null;SelectContact(opening);}};Unloaded+=(_,_)=>{PhoneBook.Shared.Changed-=OnDataChanged;timer.Stop();};
 	}
 	internal void SelectContact(PhoneBook.Contact contact) {
 		// Contacts from a server other than the current account's are ignored.
@@ -143,7 +143,7 @@ internal sealed class SmsDialogsView : Grid {
 		// content. Within 30 px of the bottom, or on a different contact, the view jumps to the
 		// end. Otherwise the old offset is restored.
 		MarkVisibleRead();bool pinned=history.ScrollableHeight-history.VerticalOffset<30||drawnContact!=selected?.Server+":"+selected?.Phone;double offset=history.VerticalOffset;drawnContact=selected?.Server+":"+selected?.Phone;
-		call.IsEnabled=selected is not null&&selected.Server==PhoneBook.Shared.CurrentServer;
+		call.IsEnabled=selected is not null&&selected.Server==ViewedServer;
 		bubbles.Children.Clear();string selectedIdentity=selected is null?"Выберите диалог":SmsDialogs.Shared.ContactIdentity(selected.Server,selected.Phone,selected.Nickname);heading.Text=SmsDialogs.IdentityName(selectedIdentity)+(selected is null?"":" — "+selected.Phone);string selectedMask=SmsDialogs.IdentityMask(selectedIdentity);maskText.Text=selectedMask;maskBadge.Visibility=selectedMask.Length>0?Visibility.Visible:Visibility.Collapsed;contactDetails.Text=selected?.Server??"";contactDetails.Visibility=selected is null?Visibility.Collapsed:Visibility.Visible;
 		// With no contact selected there is nothing to scroll, so the scroll restore is skipped.
 		if(selected is null){bubbles.Children.Add(new TextBlock { Text="Выберите переписку слева или нажмите «Написать» в телефонной книге.",TextWrapping=TextWrapping.Wrap,Foreground=AppTheme.Token("Muted"),Margin=new(16,60,16,0)});return;}
