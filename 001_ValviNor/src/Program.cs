@@ -333,6 +333,8 @@ public sealed partial class MainWindow : Form
         {
             phoneBookSync = new PhoneBookSync(license);
             FormClosed += (_, _) => phoneBookSync.Dispose();
+            var notifications = new PersonalNotifications(license);
+            FormClosed += (_, _) => notifications.Dispose();
         }
         if (!demoMode && license.HasModuleAccess && statisticsSync is null)
         {
