@@ -197,5 +197,123 @@ internal sealed class HarvestData
         }
         Save();
     }
+    private int syncGeneration;
+    /// <summary>
+    /// Loads the per-licence store (profiles, entries, uploaded ids), like GameSkillsData. Non-positive ids and
+    /// rebinding the same account are ignored; a missing or unreadable file leaves a fresh default profile.
+    /// </summary>
+    internal void BindAccount(long id)
+    {
+        if (id <= 0 || account == id) return;
+        account = id;
+        profiles = [new Profile()]; active = ""; currentScope = ""; entries = []; uploaded = [];
+        try
+        {
+            if (JsonSerializer.Deserialize<Store>(File.ReadAllText(PathName)) is { } store)
+            {
+                if (store.Profiles is { Count: > 0 }) profiles = store.Profiles;
+                active = store.Active ?? ""; entries = store.Entries ?? []; uploaded = [.. store.Uploaded ?? []];
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+        Revision++;
+    }
+    private static DateTimeOffset Time(JsonElement e, string key) => e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.GetDouble() is > 0 and < 253402300799999 and var ms ? DateTimeOffset.FromUnixTimeMilliseconds((long)ms) : DateTimeOffset.UtcNow;
+    private static string? Text(JsonElement e, string key) => e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+    private static decimal? Number(JsonElement e, string key) => e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetDecimal(out var d) ? d : null;
+    private static IEnumerable<JsonElement> Rows(JsonElement e, string key) => e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Array ? v.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Object) : [];
+    /// <summary>The crop id of a game name ("Помидоры") or of an id; null for anything that is not a crop.</summary>
+    private static string? CropId(string? crop) => crop is null ? null : Ids.Contains(crop) ? crop : Crop(crop);
+    /// <summary>
+    /// Takes the bridge's "harvest" object (times are Unix milliseconds): "status"; "farmerLevel" with "farmerLevelAt";
+    /// "prices" [{crop, price, reduced, remaining, farmerLevel, at}]; "sales" [{id, crop, quantity, price, at}];
+    /// "inventory" {crops: {crop: quantity}, slots, pages, menuOpen, active, ready, signature, at}. Crops are game names
+    /// or ids; rows of anything else are dropped. Entries belong to the current account; without one only the status
+    /// is taken. Saves once when something was added.
+    /// </summary>
+    internal void Observe(JsonElement harvest)
+    {
+        if (harvest.ValueKind != JsonValueKind.Object) return;
+        if (Text(harvest, "status") is { Length: > 0 } status) Status = status;
+        if (GameAccounts.Current is not { } game) return;
+        var p = Current;
+        var count = entries.Count;
+        if (Level(harvest) is { } level) RestoreFarmerSkill(game.Server, game.Nickname, level, Time(harvest, "farmerLevelAt"));
+        foreach (var row in Rows(harvest, "prices"))
+        {
+            if (CropId(Text(row, "crop")) is not { } id || Number(row, "price") is not { } price || price <= 0) continue;
+            var at = Time(row, "at"); var reduced = ban(row, "reduced");
+            // Each price keeps the farmer level it was seen at: the row's, else the current one.
+            Add("price", game.Server, game.Nickname, at, new { crop = id, price, reduced, remaining = (long?)Number(row, "remaining"), farmerLevel = Level(row) ?? p.FarmerLevel }, $"{id}:{at.ToUnixTimeMilliseconds()}:{price}:{reduced}");
+        }
+        foreach (var row in Rows(harvest, "sales"))
+        {
+            if (CropId(Text(row, "crop")) is not { } id || Number(row, "price") is not { } price || price <= 0 || Number(row, "quantity") is not { } quantity || quantity is <= 0 or > int.MaxValue || quantity != decimal.Truncate(quantity)) continue;
+            var at = Time(row, "at");
+            // The buy price set for the crop at the moment of sale; none (0) leaves the profit unknown.
+            decimal? cost = p.Rules.GetValueOrDefault(id)?.Cost is { } c && c > 0 ? c : null;
+            Add("sale", game.Server, game.Nickname, at, new { crop = id, quantity = (int)quantity, price, cost }, Text(row, "id") ?? $"{id}:{at.ToUnixTimeMilliseconds()}:{quantity}:{price}");
+        }
+        if (harvest.TryGetProperty("inventory", out var inventory) && inventory.ValueKind == JsonValueKind.Object)
+        {
+            var at = Time(inventory, "at");
+            var ready = ban(inventory, "ready");
+            InventoryView = new(p.Id, at, ban(inventory, "menuOpen"), ban(inventory, "active"), ready, Text(inventory, "signature") ?? "");
+            if (ready && inventory.TryGetProperty("crops", out var crops) && crops.ValueKind == JsonValueKind.Object)
+            {
+                if (LastInventoryObservedAt < at) LastInventoryObservedAt = at;
+                InventorySlots = (int)(Number(inventory, "slots") ?? InventorySlots);
+                InventoryPages = (int)(Number(inventory, "pages") ?? InventoryPages);
+                var stock = new SortedDictionary<string, long>(StringComparer.Ordinal);
+                foreach (var crop in crops.EnumerateObject())
+                    if (CropId(crop.Name) is { } id && crop.Value.ValueKind == JsonValueKind.Number && crop.Value.TryGetInt64(out var quantity) && quantity >= 0)
+                        stock[id] = stock.GetValueOrDefault(id) + quantity;
+                // A new entry only when the stock differs from this character's latest one; the time of an unchanged
+                // stock moves on through LastInventoryObservedAt.
+                var latest = History.FirstOrDefault(x => x.Kind == "inventory" && x.Server == game.Server && x.Owner.Equals(game.Nickname, StringComparison.OrdinalIgnoreCase));
+                var data = JsonSerializer.SerializeToElement(new { crops = stock });
+                if (latest is null || latest.Data.GetRawText() != data.GetRawText())
+                    Add("inventory", game.Server, game.Nickname, at, new { crops = stock }, $"{at.ToUnixTimeMilliseconds()}:{data.GetRawText()}");
+            }
+        }
+        if (entries.Count != count) Save();
+    }
+    /// <summary>
+    /// Exchanges entries with the licence server through its harvest route every 30 s while this is the latest bound
+    /// licence. Each round first takes Allowed from the licence's harvest access; without it only prices are sent.
+    /// The sent batch counts as uploaded once the server answered, and its "rows" are merged.
+    /// </summary>
+    internal async Task Sync(LicenseClient license)
+    {
+        var generation = ++syncGeneration;
+        while (generation == syncGeneration)
+        {
+            Allowed = license.HasHarvestAccess;
+            if (license.IsValid)
+            {
+                BindAccount(license.StatisticsLicenseId);
+                var bound = account;
+                var batch = Pending(pricesOnly: !Allowed);
+                try
+                {
+                    using var reply = await license.HarvestRequest(new { device_hash = license.DeviceHash, rows = batch }, CancellationToken.None);
+                    if (generation == syncGeneration && bound == account) Apply(reply.RootElement, batch);
+                }
+                catch (Exception e) when (e is LicenseException or System.Net.Http.HttpRequestException or OperationCanceledException or IOException or JsonException or InvalidOperationException or KeyNotFoundException)
+                {
+                    Status = "Урожай не синхронизирован: " + e.Message;
+                }
+            }
+            await Task.Delay(30_000);
+        }
+    }
+    private static readonly JsonSerializerOptions WireOptions = new() { PropertyNameCaseInsensitive = true };
+    /// <summary>Marks the sent batch uploaded and merges the server's "rows" (an empty list changes nothing).</summary>
+    internal void Apply(JsonElement reply, Entry[] sent)
+    {
+        if (sent.Length > 0) Uploaded(sent);
+        var rows = reply.GetProperty("rows").Deserialize<Entry[]>(WireOptions) ?? [];
+        if (rows.Length > 0) Merge(rows);
+    }
     internal static bool ban(JsonElement e, string key) => e.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.True;
 }

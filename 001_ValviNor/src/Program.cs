@@ -328,6 +328,8 @@ public sealed partial class MainWindow : Form
         {
             SmsDialogs.Shared.BindAccount(license.StatisticsLicenseId);
             GameHistory.Shared.BindAccount(license.StatisticsLicenseId);
+            HarvestData.Shared.BindAccount(license.StatisticsLicenseId);
+            _ = HarvestData.Shared.Sync(license);
         }
         if (!demoMode && phoneBookSync is null)
         {
