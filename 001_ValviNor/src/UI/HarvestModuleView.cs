@@ -53,7 +53,7 @@ sealed class HarvestModuleView : Grid
             crops.SyncSaleThreshold(id,value);
             analytics.ShowApplyResult("Минимальная цена сохранена для персонажа на этом сервере.");
         };
-        timer.Tick+=(_,_)=>{UpdateIdentity();status.Text=data.Status;
+        timer.Tick+=(_,_)=>{UpdateIdentity();status.Text=data.Status;inventory.SetPassiveEnabled(HarvestData.Allowed);
             // A profile switch always forces a full reload. A plain revision change waits while
             // keyboard focus is inside the view, so edits are not replaced mid-typing; the stale
             // revision retries on a later tick.
@@ -62,7 +62,7 @@ sealed class HarvestModuleView : Grid
         };
         // The timer runs only while the view is loaded, and each load refreshes immediately
         // instead of waiting up to two seconds.
-        Loaded+=(_,_)=>{timer.Start();Refresh(true);};Unloaded+=(_,_)=>timer.Stop();Refresh(true);
+        Loaded+=(_,_)=>{timer.Start();inventory.SetPassiveEnabled(HarvestData.Allowed);Refresh(true);};Unloaded+=(_,_)=>{timer.Stop();inventory.SetPassiveEnabled(false);};Refresh(true);
     }
     void UpdateIdentity()
     {

@@ -68,9 +68,9 @@ public partial class HomeWorkspace : UserControl
     }
     private void HomeNavigate_Click(object sender, RoutedEventArgs e)
     {
-        // Button tags 1, 2 and 6 map to page indices 0, 1 and 2. Any other number passes through
-        // unchanged.
+        // Button tags 1, 2 and 6 map to page indices 0 (crops), 2 (inventory) and 1 (functions). Any
+        // other number passes through unchanged.
         if (sender is Button { Tag: string tag } && int.TryParse(tag, out int page))
-            Navigate?.Invoke(page switch { 1 => 0, 2 => 1, 6 => 2, _ => page });
+            Navigate?.Invoke(page switch { 1 => 0, 2 => 2, 6 => 1, _ => page });
     }
 }
