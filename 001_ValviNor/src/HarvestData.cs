@@ -266,7 +266,7 @@ internal sealed class HarvestData
                 InventoryPages = (int)(Number(inventory, "pages") ?? InventoryPages);
                 var stock = new SortedDictionary<string, long>(StringComparer.Ordinal);
                 foreach (var crop in crops.EnumerateObject())
-                    if (CropId(crop.Name) is { } id && crop.Value.ValueKind == JsonValueKind.Number && crop.Value.TryGetInt64(out var quantity) && quantity >= 0)
+                    if (CropId(crop.Name) is { } id && crop.Value.ValueKind == JsonValueKind.Number && crop.Value.TryGetInt64(out var quantity) && quantity > 0)
                         stock[id] = stock.GetValueOrDefault(id) + quantity;
                 // A new entry only when the stock differs from this character's latest one; the time of an unchanged
                 // stock moves on through LastInventoryObservedAt.
