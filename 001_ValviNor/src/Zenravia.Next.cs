@@ -76,11 +76,11 @@ public sealed partial class MainWindow : Form
     logos.SelectionChanged+=(_,_)=>{settings.StreamerServerLogo=Convert.ToString(logos.SelectedItem)??"ZENRAVIA";settings.Save();};
     streamerContent.Children.Add(logos);
     streamerContent.Children.Add(new TextBlock{Text="Фейковый баланс",Margin=new Thickness(0,20,0,8)});
-    var balance=new TextBox{Text=settings.BalanceInput,Width=220,HorizontalAlignment=System.Windows.HorizontalAlignment.Left};
+    var balance=new TextBox{Text=settings.StreamerBalanceInput,Width=220,HorizontalAlignment=System.Windows.HorizontalAlignment.Left};
     var error=new TextBlock{Text="Введите целое число от 0. В HUD отображается максимум 999 999 999.",Visibility=Visibility.Collapsed,Margin=new Thickness(0,8,0,0)};
     // Invalid text only shows the error and keeps the last valid value in settings. Blank text is
     // saved as "0".
-    balance.TextChanged+= (_,_)=>{var ok=StreamerBalanceValidation.IsValid(balance.Text);error.Visibility=ok?Visibility.Collapsed:Visibility.Visible;if(ok){settings.BalanceInput=string.IsNullOrWhiteSpace(balance.Text)?"0":balance.Text;settings.Save();}};
+    balance.TextChanged+= (_,_)=>{var ok=StreamerBalanceValidation.IsValid(balance.Text);error.Visibility=ok?Visibility.Collapsed:Visibility.Visible;if(ok){settings.StreamerBalanceInput=string.IsNullOrWhiteSpace(balance.Text)?"0":balance.Text;settings.Save();}};
     streamerContent.Children.Add(balance); streamerContent.Children.Add(error);
     streamerContent.Children.Add(new TextBlock{Text="TAB · Статистика",FontWeight=System.Windows.FontWeights.SemiBold,Margin=new Thickness(0,24,0,4)});
     // MaxLength 0 means no length limit on a WPF TextBox.
