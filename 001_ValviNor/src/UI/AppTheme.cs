@@ -52,13 +52,13 @@ namespace ValviNor.UI
         /// </summary>
         public Color this[string key] => colors.GetValueOrDefault(key, colors["Text"]);
         private static string Normalize(string? name) => name is "light" or "amazing" ? name : "dark";
-        public bool Set(string name, bool persist = true)
+        public bool Set(string name, bool save = true)
         {
             Name = Normalize(name); SetColors();
             // "Item[]" makes every indexer binding re-read its colour. The in-memory theme has
             // already changed even if saving below fails.
             PropertyChanged?.Invoke(this, new("Item[]")); PropertyChanged?.Invoke(this, new(nameof(Name))); Changed?.Invoke();
-            if (!persist) return true;
+            if (!save) return true;
             string? temporary = null;
             try
             {

@@ -2,7 +2,6 @@ namespace ValviNor.UI;
 
 using System;
 using System.Linq;
-using ValviNor.Game;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -30,7 +30,7 @@ sealed partial class PlayerNeedsView : StackPanel
                 foreach (var empty in new[] { false, true })
                 {
                     AppTheme.Current.Set(theme, false);
-                    var host = new BasicMinimumView();
+                    var host = new BasicMinimumView([]);
                     host.OpenPage(20);
                     var view = host.SettingsContent.Children.OfType<PlayerNeedsView>().Single();
                     var now = DateTimeOffset.UtcNow;
