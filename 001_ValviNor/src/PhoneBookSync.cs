@@ -4,7 +4,8 @@ namespace ValviNor;
 
 /// <summary>
 /// Exchanges the lease-only account data with the licence server: the phone book (on
-/// <see cref="PhoneBook.SyncRequested"/> and on the timer), SMS dialogs, game history, game skills and
+/// <see cref="PhoneBook.SyncRequested"/>, which asks for the snapshot of the chosen server and search, and on
+/// the timer), SMS dialogs, game history, game skills and
 /// fishing. Each route uploads its store's Pending batch, marks it Uploaded once the server answered, and
 /// merges the rows the server sends back. A failing route does not stop the others.
 /// </summary>
@@ -14,18 +15,19 @@ internal sealed class PhoneBookSync : IDisposable
     private readonly LicenseClient license;
     private readonly System.Windows.Forms.Timer timer = new() { Interval = 30_000 };
     private readonly CancellationTokenSource stop = new();
-    private bool busy;
+    private bool busy, snapshot;
 
     internal PhoneBookSync(LicenseClient license)
     {
         this.license = license;
-        PhoneBook.Shared.SyncRequested += Request;
+        PhoneBook.Shared.SyncRequested += RequestSnapshot;
         timer.Tick += (_, _) => Request();
         timer.Start();
         Request();
     }
 
     private void Request() => _ = Tick();
+    private void RequestSnapshot() { snapshot = true; Request(); }
 
     private async Task Tick()
     {
@@ -42,9 +44,10 @@ internal sealed class PhoneBookSync : IDisposable
             FishingStatistics.Shared.BindAccount(account);
             var book = PhoneBook.Shared;
             // Server and query are taken before the request, so the snapshot is merged for what was asked.
-            var (server, query, contacts, requestedAt) = (book.CurrentServer, book.SearchQuery, book.Pending(), DateTimeOffset.UtcNow);
+            var (server, query, contacts, requestedAt, asked) = (book.CurrentServer, book.SearchQuery, book.Pending(), DateTimeOffset.UtcNow, snapshot);
+            snapshot = false;
             var error = await Run(account, license.PhoneBookRequest, new { device_hash = license.DeviceHash, server, query, contacts },
-                reply => ApplyPhoneBook(reply, server, query, contacts, requestedAt));
+                reply => ApplyPhoneBook(reply, server, asked ? query : null, contacts, requestedAt));
             book.Status = error is null ? "Телефонная книга синхронизирована" : $"Телефонная книга не синхронизирована: {error}";
             await Exchange(account, license.DialogsRequest, SmsDialogs.Shared.Pending(), SmsDialogs.Shared.Uploaded, SmsDialogs.Shared.Merge);
             error = await Exchange(account, license.GameHistoryRequest, GameHistory.Shared.Pending(), GameHistory.Shared.Uploaded, GameHistory.Shared.Merge);
@@ -84,22 +87,22 @@ internal sealed class PhoneBookSync : IDisposable
     }
 
     /// <summary>
-    /// Renames and masks are applied first, so the contacts merge sees them. With a server chosen, the
-    /// reply is the snapshot for that server and query; without one, its contacts are merged.
+    /// Renames and masks are applied first, so the contacts merge sees them. For an asked snapshot (a query)
+    /// of a known server the reply replaces what the search lists; otherwise its contacts are merged.
     /// </summary>
-    internal static void ApplyPhoneBook(JsonElement reply, string? server, string query, PhoneBook.Contact[] sent, DateTimeOffset requestedAt)
+    internal static void ApplyPhoneBook(JsonElement reply, string? server, string? query, PhoneBook.Contact[] sent, DateTimeOffset requestedAt)
     {
         var book = PhoneBook.Shared;
         if (sent.Length > 0) book.Uploaded(sent);
         GameIdentities.Merge(reply, server ?? "");
         var contacts = reply.GetProperty("contacts").Deserialize<PhoneBook.Contact[]>(Options) ?? [];
-        if (server is null) book.Merge(contacts);
+        if (server is null || query is null) book.Merge(contacts);
         else book.MergeSnapshot(server, query, contacts, requestedAt);
     }
 
     public void Dispose()
     {
         timer.Stop(); timer.Dispose(); stop.Cancel();
-        PhoneBook.Shared.SyncRequested -= Request;
+        PhoneBook.Shared.SyncRequested -= RequestSnapshot;
     }
 }
