@@ -23,12 +23,7 @@ internal sealed class InterfaceZoom
         this.viewport = viewport;
         this.path = path;
         content.LayoutTransform = transform;
-        if (path is not null)
-        {
-            // A missing or malformed file leaves the zoom at 1.
-            try { Value = Normalize(JsonSerializer.Deserialize<double>(File.ReadAllText(path))); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
-        }
+        if (path is not null) Value = Load(path);
         viewport.SizeChanged += (_, _) => Apply();
         // With handledEventsToo, Ctrl+wheel zooms even when a child already handled the wheel.
         viewport.AddHandler(UIElement.PreviewMouseWheelEvent, new MouseWheelEventHandler((_, e) =>
@@ -65,14 +60,25 @@ internal sealed class InterfaceZoom
         if (normalized == Value) return;
         Value = normalized;
         Apply();
-        if (path is null) return;
+        if (path is not null) Save(path, Value);
+    }
+
+    internal static double Load(string path)
+    {
+        // A missing or malformed file leaves the zoom at 1.
+        try { return Normalize(JsonSerializer.Deserialize<double>(File.ReadAllText(path))); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return 1; }
+    }
+
+    internal static void Save(string path, double value)
+    {
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             // Writing a temp file and then replacing keeps a half-written file from overwriting
             // the saved zoom.
             string temp = path + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(Value));
+            File.WriteAllText(temp, JsonSerializer.Serialize(value));
             File.Move(temp, path, true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }

@@ -35,23 +35,14 @@ namespace ValviNor.UI
         private readonly Dictionary<string, Color> colors = new();
         private AppTheme()
         {
-            // A missing, locked or malformed file keeps "dark". Any unknown stored name also
-            // becomes "dark" through Normalize.
-            try { Name = Normalize(JsonSerializer.Deserialize<string>(File.ReadAllText(FilePath))); }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { }
-            // A JSON null gives "violet". The stored accent is not checked here, and an unknown
-            // value is drawn as violet by AccentColor's default branch.
-            try { Accent = JsonSerializer.Deserialize<string>(File.ReadAllText(FilePath + ".accent")) ?? "violet"; }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { }
-            // "amazing" always loads with a red accent, whatever was saved.
-            if (Name == "amazing") Accent = "red";
+            (Name, Accent) = ThemeFile.Read(FilePath);
             SetColors();
         }
         /// <summary>
         /// Unknown keys fall back to the Text colour instead of throwing.
         /// </summary>
         public Color this[string key] => colors.GetValueOrDefault(key, colors["Text"]);
-        private static string Normalize(string? name) => name is "light" or "amazing" ? name : "dark";
+        private static string Normalize(string? name) => ThemeFile.Normalize(name);
         public bool Set(string name, bool save = true)
         {
             Name = Normalize(name); SetColors();
@@ -59,23 +50,7 @@ namespace ValviNor.UI
             // already changed even if saving below fails.
             PropertyChanged?.Invoke(this, new("Item[]")); PropertyChanged?.Invoke(this, new(nameof(Name))); Changed?.Invoke();
             if (!save) return true;
-            string? temporary = null;
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                // Each file is written to a uniquely named temporary file and then moved over the
-                // target, so a reader sees either the old file or the complete new one. The name
-                // and the accent are replaced separately, so a failure between the two moves
-                // leaves the new name with the old accent.
-                temporary = FilePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
-                File.WriteAllText(temporary, JsonSerializer.Serialize(Name));
-                File.Move(temporary, FilePath, true);
-                temporary = FilePath + ".accent." + Guid.NewGuid().ToString("N") + ".tmp";
-                File.WriteAllText(temporary, JsonSerializer.Serialize(Accent));
-                File.Move(temporary, FilePath + ".accent", true); return true;
-            }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return false; }
-            finally { try { if (temporary != null) File.Delete(temporary); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { } }
+            return ThemeFile.Write(FilePath, Name, Accent);
         }
         public bool SetAccent(string accent, bool persist = true)
         {
@@ -266,6 +241,50 @@ namespace ValviNor.UI
             // This walks the logical tree, so parts created by templates are not visited.
             foreach (object? child in LogicalTreeHelper.GetChildren(root))
                 if (child is DependencyObject item) foreach (var found in Walk(item)) yield return found;
+        }
+    }
+    /// <summary>
+    /// The saved theme: the name as JSON in the file, the accent beside it with an ".accent" suffix.
+    /// </summary>
+    internal static class ThemeFile
+    {
+        internal static string Normalize(string? name) => name is "light" or "amazing" ? name : "dark";
+
+        internal static (string Name, string Accent) Read(string path)
+        {
+            string name = "dark", accent = "violet";
+            // A missing, locked or malformed file keeps "dark". Any unknown stored name also
+            // becomes "dark" through Normalize.
+            try { name = Normalize(JsonSerializer.Deserialize<string>(File.ReadAllText(path))); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { }
+            // A JSON null gives "violet". The stored accent is not checked here, and an unknown
+            // value is drawn as violet by AccentColor's default branch.
+            try { accent = JsonSerializer.Deserialize<string>(File.ReadAllText(path + ".accent")) ?? "violet"; }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { }
+            // "amazing" always loads with a red accent, whatever was saved.
+            if (name == "amazing") accent = "red";
+            return (name, accent);
+        }
+
+        internal static bool Write(string path, string name, string accent)
+        {
+            string? temporary = null;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                // Each file is written to a uniquely named temporary file and then moved over the
+                // target, so a reader sees either the old file or the complete new one. The name
+                // and the accent are replaced separately, so a failure between the two moves
+                // leaves the new name with the old accent.
+                temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                File.WriteAllText(temporary, JsonSerializer.Serialize(name));
+                File.Move(temporary, path, true);
+                temporary = path + ".accent." + Guid.NewGuid().ToString("N") + ".tmp";
+                File.WriteAllText(temporary, JsonSerializer.Serialize(accent));
+                File.Move(temporary, path + ".accent", true); return true;
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return false; }
+            finally { try { if (temporary != null) File.Delete(temporary); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { } }
         }
     }
 }
