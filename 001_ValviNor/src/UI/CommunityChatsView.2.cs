@@ -54,6 +54,11 @@ internal sealed partial class CommunityChatsView : Grid
 		StackPanel stack = new();
 		extraBar.Margin = new Thickness(20, 8, 20, 0); extraBar.Visibility = Visibility.Collapsed;
 		stack.Children.Add(extraBar); stack.Children.Add(composer); footer.Child = stack;
+		// A sticker is a catalog emoji sent large: the picker sets the pending sticker, which the bar
+		// above the composer shows until it is sent or removed.
+		Button sticker = new() { Content = ChatEmoji.Image("😊", 20), ToolTip = "Стикер", Padding = new Thickness(8), Margin = new Thickness(6,0,0,0), VerticalAlignment = VerticalAlignment.Bottom, Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
+		sticker.Click += (_, _) => OpenEmojiPicker(sticker, emoji => { pendingSticker = ChatEmoji.Catalog.First(e => e.Emoji == emoji).Code; UpdateExtras(); });
+		composer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); Grid.SetColumn(sticker, 2); composer.Children.Add(sticker);
 		Button search = new() { Content = "⌕ Поиск", Background = (Brush)AppTheme.Token("ChatField"), BorderBrush = (Brush)AppTheme.Token("ChatLine"), HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(8,4,8,4), Margin = new Thickness(0,-22,0,0) };
 		search.Click += (_, _) => searchPanel.Visibility = searchPanel.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
 		header.Children.Add(search);
@@ -85,7 +90,7 @@ internal sealed partial class CommunityChatsView : Grid
 			{
 				var image = await ClipboardScreen.Read();
 				if (image is null) { status.Text = "В буфере обмена нет доступного изображения."; return; }
-				await UploadScreen(image, "Скриншот.png");
+				await AttachScreen(image, "Скриншот.png");
 			}
 			catch (LicenseException error) { status.Text = error.Message; }
 			catch (Exception) { status.Text = "Не удалось прочитать изображение из буфера обмена. Повторите вставку."; }
@@ -97,18 +102,13 @@ internal sealed partial class CommunityChatsView : Grid
 		// Both dates are checked before any state changes, so a bad date leaves the current search
 		// in place. An empty field means that side has no bound.
 		foreach (string value in new[] { searchFrom.Text, searchTo.Text })
-			if (value.Length > 0 && !DateTime.TryParseExact(value, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _)) { status.Text = "Дата должна быть в формате ГГГГ-ММ-ДД"; return; }
+			if (!ChatRules.ValidDate(value)) { status.Text = "Дата должна быть в формате ГГГГ-ММ-ДД"; return; }
 		ResetOriginal();
 		searchQuery = searchText.Text.Trim(); authorQuery = searchAuthor.Text.Trim(); fromQuery = searchFrom.Text.Trim(); toQuery = searchTo.Text.Trim();
 		generation++; messages.Clear(); renderedSignature = null; await Load(null);
 	}
 
-	/// <summary>
-	/// Every filter is always sent, even when empty. For example, the query "a b" gives
-	/// "&amp;search=a%20b&amp;author=&amp;from=&amp;to=". "around" is added only while jumpId is
-	/// set.
-	/// </summary>
-	private string SearchSuffix() => "&search=" + Uri.EscapeDataString(searchQuery) + "&author=" + Uri.EscapeDataString(authorQuery) + "&from=" + Uri.EscapeDataString(fromQuery) + "&to=" + Uri.EscapeDataString(toQuery) + (jumpId is null ? "" : "&around=" + jumpId);
+	private string SearchSuffix() => ChatRules.Filters(searchQuery, authorQuery, fromQuery, toQuery, jumpId);
 
 	private void ResetOriginal()
 	{
@@ -176,17 +176,7 @@ internal sealed partial class CommunityChatsView : Grid
 		// count shows the full array length.
 		latestMention = mentions.GetArrayLength() > 0 ? mentions[0].Clone() : null;
 		mentionNotice.Text = mentions.GetArrayLength() > 0 ? $"Вас упомянули · {mentions.GetArrayLength()}" : "";
-		var candidates = new Dictionary<string, (JsonElement message, bool personal)>();
-		// Mentions go in first with personal set to true. Activity below adds only keys that are
-		// not already present, so a message that is both a mention and activity keeps personal set
-		// to true. Keys look like "room:id".
-		foreach (JsonElement mention in mentions.EnumerateArray()) candidates[mention.GetProperty("room").GetString() + ":" + mention.GetProperty("id").GetString()] = (mention, true);
-		if (data.TryGetProperty("activity", out JsonElement activity))
-			foreach (JsonElement message in activity.EnumerateArray())
-			{
-				string key = message.GetProperty("room").GetString() + ":" + message.GetProperty("id").GetString();
-				if (!candidates.ContainsKey(key)) candidates[key] = (message, false);
-			}
+		var candidates = ChatRules.Candidates(mentions, data);
 		foreach (var candidate in candidates.Values)
 		{
 			JsonElement message = candidate.message;

@@ -316,8 +316,10 @@ sealed partial class CommunityChatsView : Grid
             catch (Exception ex) { list.Children.Add(Text(ex is LicenseException ? ex.Message : "Не удалось загрузить список.", "Muted", 12)); }
             finally { running = false; }
         }
-        next.Click += async (_, _) => await Show(lifetime.Token);
-        await Show(lifetime.Token);
+        // The list pages through the allowed "rooms?reactors=" route.
+        var reactors = new ReactorList(this, popup, list, loading, next, id, selected, emoji);
+        next.Click += reactors.OnNextClick;
+        await reactors.LoadAsync();
     }
     /// <summary>Проверяет, что активное окно принадлежит текущему процессу.</summary>
     private static bool LauncherActive()
@@ -380,8 +382,6 @@ sealed partial class CommunityChatsView : Grid
             markingRead = false;
         }
     }
-    private sealed partial record Room(string Id, string Name, string Description, bool Allowed, int Unread,
-        string LastReadId = "0", int Mentions = 0);
     /// <summary>
     /// Throws on a string ColorConverter cannot read. The cast is needed because the converter
     /// returns object.
@@ -389,3 +389,6 @@ sealed partial class CommunityChatsView : Grid
     internal static Brush BrushFromHex(string color) => new System.Windows.Media.SolidColorBrush(
         (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color));
 }
+
+sealed partial record Room(string Id, string Name, string Description, bool Allowed, int Unread,
+    string LastReadId = "0", int Mentions = 0);

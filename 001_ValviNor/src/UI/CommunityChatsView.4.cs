@@ -10,15 +10,15 @@ using System.Windows.Media;
 
 namespace ValviNor.UI;
 
+sealed partial record Room
+{
+    public string ChannelLabel => "#  " + Name;
+    public string Badge => Mentions > 0 ? "@ " + Mentions : Unread > 0 ? "+" + Unread : "";
+    public string Label => Name;
+}
+
 internal sealed partial class CommunityChatsView : Grid
 {
-    private sealed partial record Room
-    {
-        public string ChannelLabel => "#  " + Name;
-        public string Badge => Mentions > 0 ? "@ " + Mentions : Unread > 0 ? "+" + Unread : "";
-        public string Label => Name;
-    }
-
     private sealed record NoticeSetting(string Mode = "default", bool Desktop = true, bool Sound = false);
     private sealed record MentionChoice(string Name, string Role, ImageSource? Avatar)
     {
@@ -88,7 +88,7 @@ internal sealed partial class CommunityChatsView : Grid
         }
     }
 
-    private async void ToggleReaction(JsonElement message, string selected, string emoji)
+    private async Task ToggleReaction(JsonElement message, string selected, string emoji)
     {
         bool add = true;
         if (message.TryGetProperty("reactions", out JsonElement reactions))

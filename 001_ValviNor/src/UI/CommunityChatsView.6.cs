@@ -7,14 +7,13 @@ using System.Windows.Threading;
 using D=System.Windows.Media;using WF=System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using ValviNor.Runtime;
 using WpfClipboard=System.Windows.Clipboard;
 
 namespace ValviNor.UI;
 
 sealed partial class CommunityChatsView : Grid
 {
- async Task Load(string? before)
+ async Task Load(string? before = null)
  {
   // Without a lifetime the token is created already cancelled, so the request below stops at once
   // instead of running unowned.
@@ -32,18 +31,14 @@ sealed partial class CommunityChatsView : Grid
    // Measured before rendering, so the view only jumps to the end if the user was already within
    // 30 px of the bottom.
    bool nearBottom=scroll.ScrollableHeight-scroll.VerticalOffset<30;
-   foreach(JsonElement message in r.RootElement.GetProperty("messages").EnumerateArray())messages[message.GetProperty("id").GetString()!]=message.Clone();
-   foreach(JsonElement deleted in r.RootElement.GetProperty("deletedIds").EnumerateArray())messages.Remove(deleted.GetString()!);
+   ChatRules.Merge(messages,r.RootElement);
    await LoadMembers(selected,cancellation);if(room!=selected.Id||expected!=generation||cancellation.IsCancellationRequested)return;
-   // A refresh of the newest page cannot know about older pages already merged in, so once more
-   // than 100 messages are held the previous flag is kept.
-   olderAvailable=before is null&&messages.Count>100?olderAvailable:r.RootElement.GetProperty("hasMore").GetBoolean();
+   olderAvailable=ChatRules.OlderAvailable(before,messages.Count,olderAvailable,r.RootElement);
    // Redrawing happens only when something visible changes: room generation, theme, the older-page
    // flag, messages or members. Ids sort numerically so "10" comes after "9".
    string signature=generation+":"+AppTheme.Current.Name+":"+olderAvailable+":"+string.Join("|",messages.OrderBy(x=>ulong.Parse(x.Key)).Select(x=>x.Value.GetRawText()))+":"+string.Join("|",memberData.OrderBy(x=>x.Key).Select(x=>x.Value.GetRawText()));
    if(signature!=renderedSignature){renderedSignature=signature;RenderFeed(selected); }
-   // Oldest id is the cursor for the next older page; null when no messages are held.
-   oldest=messages.OrderBy(x=>ulong.Parse(x.Key)).Select(x=>x.Key).FirstOrDefault();
+   oldest=ChatRules.Oldest(messages.Keys);
    if(nearBottom&&before is null)scroll.ScrollToEnd();scroll.UpdateLayout();
    await MarkViewedRead();
   }catch(OperationCanceledException){}catch(Exception exception){if(room==selected.Id&&expected==generation){bool denied=exception is LicenseException { StatusCode:401 or 403 };

@@ -117,13 +117,8 @@ sealed partial class CommunityChatsView : Grid
                 try
                 {
                     this.rooms.Items.Clear();
-                    // Only allowed rooms are listed. A missing unread or mentions count becomes 0,
-                    // and a missing lastReadId becomes "0".
-                    foreach (var r in rooms.RootElement.GetProperty("rooms").EnumerateArray().Where(r => r.GetProperty("allowed").GetBoolean()))
-                        this.rooms.Items.Add(new Room(r.GetProperty("id").GetString()!, r.GetProperty("name").GetString()!, r.GetProperty("description").GetString()!, r.GetProperty("allowed").GetBoolean(), r.TryGetProperty("unread", out var unread) ? unread.GetInt32() : 0, r.TryGetProperty("lastReadId", out var lastRead) ? lastRead.GetString()! : "0", r.TryGetProperty("mentions", out var mentions) ? mentions.GetInt32() : 0));
-                    // Keep the same room by id after the rebuild. If it is gone, fall back to the
-                    // first listed room, or null when no room is allowed.
-                    this.rooms.SelectedItem = this.rooms.Items.Cast<Room>().FirstOrDefault(r => r.Id == selected) ?? this.rooms.Items.Cast<Room>().FirstOrDefault();
+                    foreach (var r in ChatRules.Rooms(rooms.RootElement)) this.rooms.Items.Add(r);
+                    this.rooms.SelectedItem = ChatRules.Keep(this.rooms.Items.Cast<Room>(), selected);
                     room = (this.rooms.SelectedItem as Room)?.Id;
                 }
                 finally { refreshing = false; }
