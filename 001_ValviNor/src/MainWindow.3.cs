@@ -304,7 +304,7 @@ public sealed partial class MainWindow : Forms.Form
             double left = 56, width = Math.Max(120, chart.ActualWidth - left - 18), bottom = 102, top = 12, plotHeight = bottom - top;
             // The metric index follows the combo box order: 0 candy, 1 experience, 2 runs (each
             // counts 1), 3 duration.
-            Func<RunStatistics.Run, int> value = metric == 1 ? r => r.Experience : metric == 2 ? _ => 1 : metric == 3 ? r => r.Duration : r => r.Candy;
+            Func<RunStatistics.Run, int> value = metric == 1 ? r => r.Experience ?? 0 : metric == 2 ? _ => 1 : metric == 3 ? r => r.Duration : r => r.Candy ?? 0;
             int[] plotted = daily.SelectMany(d => d.Item2.Select(value)).ToArray();
             // The maximum is at least 1 so later divisions by the span or by the maximum never
             // divide by zero. With no runs the axis is 0..1.
@@ -411,6 +411,9 @@ public sealed partial class MainWindow : Forms.Form
         // and calls refresh again.
         refreshStatistics();
         cards.SizeChanged += (_, _) => refreshStatistics();
+        // From here the period tables, game cards and daily chart of SetStatObject refresh these controls.
+        SetStatObject(chart, cards, identity, active, buttons, table);
+        refreshStatistics();
     }
 
     static BitmapSource LoadMarkerPreview(Stream stream, string? key = null)

@@ -10,9 +10,11 @@ namespace ValviNor;
 
 public sealed partial class MainWindow : System.Windows.Forms.Form
 {
-    private void RenderGoalTab()
+    sealed partial class hd
+    {
+    internal void RenderGoalTab()
             {
-                var history = StatisticsHistory();
+                var history = cgf.StatisticsHistory();
                 var target = progress.Value.Goal;
                 var balance = progress.Balance;
                 // Clamped so that a balance above the goal shows 0 remaining rather than a
@@ -22,7 +24,7 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
                 // Rendering is skipped when this key matches the last one, so every input that
                 // changes the output must be part of it. The time is cut to the minute, so the
                 // countdown refreshes at most once per minute.
-                var key = $"{target}:{balance}:{now:yyyyMMddHHmm}:{string.Join(';', history.Select(r => r.Id))}:{progress.Value.ObservedAt}:{statisticsSync?.Status}";
+                var key = $"{target}:{balance}:{now:yyyyMMddHHmm}:{string.Join(';', history.Select(r => r.Id))}:{progress.Value.ObservedAt}:{cgf.statisticsSync?.Status}";
                 if (key == this.key)
                     return;
                 this.key = key;
@@ -99,7 +101,7 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
                 var averagePerDay = remainingTime.TotalDays > 0 ? Math.Ceiling(missing / remainingTime.TotalDays) : 0;
                 // Both sides are converted to event time before comparing dates. Runs without a
                 // Finished value never count.
-                var todayCandy = history.Where(r => r.Finished is {} finished && CandyDailyPlan.EventTime(finished).Date == now.Date).Sum(r => r.Candy);
+                var todayCandy = history.Where(r => r.Finished is {} finished && CandyDailyPlan.EventTime(finished).Date == now.Date).Sum(RunStatistics.CandyValue);
                 // TotalDays is truncated. Hours and Minutes are the remainders inside the last
                 // day.
                 dailyPlan.Children.Add(new TextBlock { Text = remainingTime > TimeSpan.Zero ? $"Осталось {(int)remainingTime.TotalDays} д. {remainingTime.Hours} ч. {remainingTime.Minutes} мин.   ·   Финиш {CandyDailyPlan.EventEndsAt:dd.MM.yyyy} в 00:00 МСК" : "Ивент завершён", FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Brush("#C4A5FF"), Margin = new Thickness(0,0,0,12) });
@@ -174,4 +176,5 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
                     Grid.SetRow(block, r); Grid.SetColumn(block, c); grid.Children.Add(block);
                 }
             }
+    }
 }

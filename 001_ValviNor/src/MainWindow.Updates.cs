@@ -136,7 +136,7 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
                     Cell(grid, row, 0, new[] { "Сегодня", "За неделю", "За ивент" }[row - 1], false);
                     Cell(grid, row, 1, rows.Length.ToString(), false);
                     if (general) for (int n = 0; n < StatisticGames.Length; n++) Cell(grid, row, 2 + n, rows.Count(x => x.Game == StatisticGames[n]).ToString("N0"), false);
-                    Cell(grid, row, rewardColumn, rows.Sum(x => x.Experience).ToString("N0"), false);
+                    Cell(grid, row, rewardColumn, (rows.Sum(x => x.Experience) ?? 0).ToString("N0"), false);
                     Cell(grid, row, candyColumn, rows.Sum(RunStatistics.CandyValue).ToString("N0"), false);
                     Cell(grid, row, rewardColumn + 2, FarmEstimates.Duration(rows.Length == 0 ? 0 : rows.Average(RunStatistics.Seconds)), false);
                     double seconds = rows.Sum(RunStatistics.Seconds);
@@ -166,7 +166,7 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
             // always at least one entry. An earliest run three days back gives four entries.
             daily = Enumerable.Range(0, Math.Max(1, (now.Date - first).Days + 1)).Select(n => first.AddDays(n)).Select(date => (date, history.Where(r => r.Started.UtcDateTime.Date == date).ToArray())).ToArray();
             DrawChart();
-            table.ItemsSource = filtered.Select(r => new { Запуск = r.Started.ToLocalTime().ToString("g"), Игра = r.Game, Событие = r.EventName, Длительность = FarmEstimates.Duration(r.Seconds), Опыт = r.Experience.ToString("N0"), Конфеты = RunStatistics.CandyValue(r).ToString("N0") }).ToArray();
+            table.ItemsSource = filtered.Select(r => new { Finished = r.Started.ToLocalTime().ToString("g"), Game = r.Game, Duration = FarmEstimates.Duration(r.Seconds), Experience = (r.Experience ?? 0).ToString("N0"), Candy = RunStatistics.CandyValue(r).ToString("N0") }).ToArray();
         }
         foreach (var pair in buttons)
         {

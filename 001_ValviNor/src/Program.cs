@@ -372,19 +372,19 @@ public sealed partial class MainWindow : Form
         harvestMenu.UpdateOverlayHotkey(OverlayHotkeyText());
         harvestMenu.OverlayHotkeyRequested += () => BeginInvoke(() =>
         {
-            HotkeyCapture.Show(this, "Подлёт", settings.OverlayHotkey,
+            HotkeyCapture.Show(this, "Подлёт", (Keys)settings.OverlayHotkeyKey,
                 key => key == Keys.Menu || key == Keys.ControlKey || key == Keys.ShiftKey,
                 key =>
                 {
                     // Re-registration is attempted only when a hotkey id exists and the key has
                     // modifiers and is not a numpad key. Otherwise only the setting changes.
-                    if (shortcutHotkeyId != 0 && HotkeyModifiers(key) > 0 && key is not (>= Keys.NumPad0 and <= Keys.NumPad9 or Keys.Multiply or Keys.Add or Keys.Separator or Keys.Subtract or Keys.Decimal or Keys.Divide))
+                    if (OverlayHotkeyId != 0 && HotkeyModifiers(key) > 0 && (key & Keys.KeyCode) is not (>= Keys.NumPad0 and <= Keys.NumPad9 or Keys.Multiply or Keys.Add or Keys.Separator or Keys.Subtract or Keys.Decimal or Keys.Divide))
                     {
                         // The same id is reused, so the old binding must be released first.
-                        Native.UnregisterHotKey(Handle, shortcutHotkeyId);
+                        Native.UnregisterHotKey(Handle, OverlayHotkeyId);
                         // 0x4000 suppresses auto-repeat. On failure the overlay is switched off
                         // and the new key is not stored.
-                        if (!Native.RegisterHotKey(Handle, shortcutHotkeyId, HotkeyModifiers(key) | 0x4000, (int)key))
+                        if (!(overlayHotkeyRegistered = Native.RegisterHotKey(Handle, OverlayHotkeyId, HotkeyModifiers(key) | 0x4000, (int)(key & Keys.KeyCode))))
                         {
                             if (overlayMaster is not null) overlayMaster.Checked = settings.OverlayEnabled = false;
                             Save();
@@ -392,7 +392,7 @@ public sealed partial class MainWindow : Form
                             return;
                         }
                     }
-                    settings.OverlayHotkey = key;
+                    (settings.OverlayHotkeyKey, settings.OverlayHotkeyModifiers) = ((int)(key & Keys.KeyCode), HotkeyModifiers(key));
                     harvestMenu?.UpdateOverlayHotkey(OverlayHotkeyText());
                     overlayView?.Invalidate();
                     Save();
@@ -436,7 +436,8 @@ public sealed partial class MainWindow : Form
         {
             harvestMenu.PageContent.Children.Clear();
             FocusOverlayShortcut();
-            if (cachedPages?.TryGetValue(index, out var cachedNodes) == true) foreach (var node in cachedNodes) harvestMenu.PageContent.Children.Add(node);
+            if (cachedPages.TryGetValue(index, out var cachedNodes) && cachedNodes.All(node => node is FrameworkElement { Parent: null })) foreach (var node in cachedNodes) harvestMenu.PageContent.Children.Add(node);
+            else cachedPages[index] = BuildPage(index);
         };
         var sync = new Timer { Interval = 600 };
         sync.Tick += (_, _) =>
@@ -447,15 +448,15 @@ public sealed partial class MainWindow : Form
                 sync.Stop();
                 // On close the hotkey is released and input guarding dropped before the timer
                 // stops doing work.
-                if (shortcutHotkeyId != 0) Native.UnregisterHotKey(Handle, shortcutHotkeyId);
+                if (OverlayHotkeyId != 0) Native.UnregisterHotKey(Handle, OverlayHotkeyId);
                 hotkeysRegistered = false; InputGuard.Guarded = false;
                 return;
             }
             // Registration waits for a timer tick, when the window handle exists, and happens once
             // until closing clears it.
-            if (!hotkeysRegistered && shortcutHotkeyId != 0)
+            if (!hotkeysRegistered && OverlayHotkeyId != 0)
             {
-                Native.RegisterHotKey(Handle, shortcutHotkeyId, HotkeyModifiers(settings.OverlayHotkey) | 0x4000, (int)settings.OverlayHotkey);
+                ConfigureOverlayHotkey(settings.OverlayHotkeyKey, settings.OverlayHotkeyModifiers);
                 hotkeysRegistered = true;
             }
             var frame = latestFrame;
@@ -474,6 +475,7 @@ public sealed partial class MainWindow : Form
                 }
             }
             TickHarvestHotkeys(Environment.TickCount64);
+            TickFishingHotkey(Environment.TickCount64);
         };
         if (!demoMode) sync.Start();
         FormClosed += (_, _) => sync.Dispose();

@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace ValviNor
 {
-    internal sealed class StreamerAccessories : IDisposable
+    internal sealed partial class StreamerAccessories : IDisposable
     {
         private readonly Func<uint, int, byte[]?>? memoryRead;
         private readonly Func<uint, byte, bool>? memoryWrite;

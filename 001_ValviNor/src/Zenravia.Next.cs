@@ -565,6 +565,11 @@ public sealed partial class MainWindow : Form
         harvestMenu.PageContent.UpdateLayout();
       };
 
+    // The calendar refresh (run history estimates, daily plan) draws these controls.
+    var goalTab = new hd { cgf = this, summary = summary, track = track, fill = fill, milestoneLabels = milestones, input = input, hint = hint, progress = progress, balanceValue = balanceValue, targetValue = targetValue,
+      remainingValue = remainingValue, profile = profile, percentText = percentText, result = result, progressCaption = progressCaption, estimates = estimates, recommendation = recommendation, dailyPlan = dailyPlan };
+    track.SizeChanged += goalTab.cgi;
+    refreshGoal = goalTab.RenderGoalTab;
     // Fills the page once; later redraws come from saving the goal and the history toggle.
     refreshGoal();
   }
