@@ -29,6 +29,7 @@ internal sealed class PlayerProgress
         public bool GoalIsNative { get; set; }
         public long? GoalBalanceBase { get; set; }
         public long? Balance { get; set; }
+        public long? BankBalance { get; set; }
         public long? BankBaselineBalance { get; set; }
         public DateTime? BankBaselineTime { get; set; }
         public Dictionary<string, long> GoalLaunchProgress { get; set; } = [];
