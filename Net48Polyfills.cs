@@ -1,5 +1,9 @@
 // The .NET 5+ APIs that the update core and the starter call, for their net48 builds only
 // (the csproj files compile this file for net48 alone).
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 namespace System.Runtime.CompilerServices
@@ -28,6 +32,63 @@ internal static class Net48Polyfills
         }
     }
 
+    extension(Math)
+    {
+        public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
+    }
+
+    extension(Environment)
+    {
+        public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
+    }
+
+#if ZENRAVIA_STARTER
+    // Lets a window handle be compared with 0, as nint compares on .NET 7+. Only the starter defines it: the
+    // compiler also sees extension operators of a referenced assembly's internal copy and calls them ambiguous.
+    extension(IntPtr)
+    {
+        public static bool operator ==(IntPtr handle, int value) => handle.ToInt64() == value;
+        public static bool operator !=(IntPtr handle, int value) => handle.ToInt64() != value;
+    }
+#endif
+
+    extension(ProcessStartInfo start)
+    {
+        /// <summary>Each argument added is appended, quoted, to Arguments.</summary>
+        public Collection<string> ArgumentList => new ArgumentAppender(start);
+    }
+
+    sealed class ArgumentAppender(ProcessStartInfo start) : Collection<string>
+    {
+        protected override void InsertItem(int index, string item)
+        {
+            start.Arguments = (start.Arguments + " \"" + item + "\"").TrimStart();
+            base.InsertItem(index, item);
+        }
+    }
+
+    /// <summary>On Windows taskkill ends the whole tree; elsewhere (Mono) only the process itself ends.</summary>
+    public static void Kill(this Process process, bool entireProcessTree)
+    {
+        if (!entireProcessTree || Environment.OSVersion.Platform != PlatformID.Win32NT) { process.Kill(); return; }
+        using var taskkill = Process.Start(new ProcessStartInfo("taskkill", "/T /F /PID " + process.Id) { UseShellExecute = false, CreateNoWindow = true })!;
+        taskkill.WaitForExit();
+    }
+
+    public static async Task<string> GetStringAsync(this HttpClient http, string uri, CancellationToken cancellation)
+    {
+        using var response = await http.GetAsync(uri, cancellation);
+        return await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
+    }
+
+    public static bool Contains(this string text, string value, StringComparison comparison) => text.IndexOf(value, comparison) >= 0;
+
+    public static Task<int> ReadAsync(this Stream stream, Memory<byte> buffer) =>
+        MemoryMarshal.TryGetArray<byte>(buffer, out var array) ? stream.ReadAsync(array.Array!, array.Offset, array.Count) : throw new NotSupportedException();
+
+    public static Task WriteAsync(this Stream stream, ReadOnlyMemory<byte> buffer) =>
+        MemoryMarshal.TryGetArray(buffer, out var array) ? stream.WriteAsync(array.Array!, array.Offset, array.Count) : stream.WriteAsync(buffer.ToArray(), 0, buffer.Length);
+
     public static bool StartsWith(this string text, char value) => text.Length != 0 && text[0] == value;
     public static bool EndsWith(this string text, char value) => text.Length != 0 && text[text.Length - 1] == value;
 
@@ -47,7 +108,8 @@ internal static class Net48Polyfills
         if (pem.Contains("BEGIN PUBLIC KEY"))
         {
             Header(der, ref position, 0x30);
-            position += Header(der, ref position, 0x30);
+            int algorithm = Header(der, ref position, 0x30); // read first: "position +=" would add to the old position
+            position += algorithm;
             Header(der, ref position, 0x03);
             position++; // unused bits of the BIT STRING
         }

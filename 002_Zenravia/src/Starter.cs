@@ -6,7 +6,7 @@ using ValviNor.UpdateCore;
 
 namespace Zenravia;
 
-internal sealed class Starter : Form
+internal sealed partial class Starter : Form
 {
     Process? client;
     NotifyIcon? tray;
@@ -245,7 +245,7 @@ internal sealed class Starter : Form
             // This 25 s limit covers only the metadata request. The archive download is bounded by
             // the 15 minute client timeout.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(25));
-            string metadata = await http.GetStringAsync("https://downloads.example/api/desktop/v2/updates/latest", timeout.Token);
+            string metadata = await http.GetStringAsync(updateServer + "/api/desktop/v2/updates/latest", timeout.Token);
             // The length is checked after the whole string has been read. It limits what gets
             // parsed, not what gets received.
             if (metadata.Length > 65536) throw new IOException("Слишком большой ответ сервера.");
@@ -274,14 +274,14 @@ internal sealed class Starter : Form
             if (!upToDate)
             {
                 ShowProgress($"Скачиваем версию {manifest.Version}", 0);
-                using (HttpResponseMessage response = await http.GetAsync("https://downloads.example" + manifest.DownloadPath, HttpCompletionOption.ResponseHeadersRead))
+                using (HttpResponseMessage response = await http.GetAsync(updateServer + manifest.DownloadPath, HttpCompletionOption.ResponseHeadersRead))
                 {
                     response.EnsureSuccessStatusCode();
                     // Content-Length is compared only when the server sends it. The loop below
                     // enforces the size either way.
                     if (response.Content.Headers.ContentLength is { } expected && expected != manifest.Size) throw new IOException("Неверный размер загрузки.");
-                    await using Stream source = await response.Content.ReadAsStreamAsync();
-                    await using (FileStream target = File.Create(archive))
+                    using Stream source = await response.Content.ReadAsStreamAsync();
+                    using (FileStream target = File.Create(archive))
                     {
                         byte[] buffer = new byte[131072];
                         long total = 0;
