@@ -47,6 +47,8 @@ public sealed partial class MainWindow : Form
     StatisticsSync? statisticsSync;
     PhoneBookSync? phoneBookSync;
     PortalTransition? pendingPortalTransition;
+    /// <summary>The game overlay; shown and fed by the frame loop outside demo mode.</summary>
+    readonly OverlayWindow overlay = new();
     // The overlay's view and state writer, set up with the frame loop.
     System.Windows.Forms.Control? overlayView;
     IDisposable? overlayWriter;
@@ -78,7 +80,10 @@ public sealed partial class MainWindow : Form
         var deck = new SettingsDeck();
         Panel main = new(), cabin = new(), ship = new(), cassette = new(), trap = new(), cannibals = new(), common = new();
         var overlaySwitch = new System.Windows.Forms.CheckBox { Text = "Игровой оверлей", Checked = settings.OverlayEnabled };
-        overlaySwitch.CheckedChanged += (_, _) => { settings.OverlayEnabled = overlaySwitch.Checked; Save(); };
+        // The switch, the setting and the overlay's own display flag follow each other.
+        overlay.DisplayEnabled = settings.OverlayEnabled;
+        overlay.DisplayChanged += shown => overlaySwitch.Checked = shown;
+        overlaySwitch.CheckedChanged += (_, _) => { settings.OverlayEnabled = overlay.DisplayEnabled = overlaySwitch.Checked; Save(); };
         common.Controls.AddRange([overlaySwitch, new NumericUpDown { Maximum = 500, Value = Math.Clamp(settings.OverlayScalePercent, 0, 500) }]);
         deck.Controls.AddRange([main, cabin, ship, cassette, trap, cannibals, common]);
         BuildSettingsMenu(deck, main, cabin, ship, cassette, trap, cannibals, common);
@@ -87,7 +92,7 @@ public sealed partial class MainWindow : Form
         InitializeGameVolume();
         StartupStep("audio");
         FormClosing += (_, _) => closing = true;
-        FormClosed += (_, _) => { foreach (var unsubscribe in menuSubscriptions) unsubscribe(); adminEsc.Dispose(); backgroundQueueAfk.Dispose(); };
+        FormClosed += (_, _) => { foreach (var unsubscribe in menuSubscriptions) unsubscribe(); adminEsc.Dispose(); backgroundQueueAfk.Dispose(); overlay.Dispose(); };
         // The frame loop and the overlay (GameReader, bridge sync, trackers) start only in a real run.
         if (!demoMode) StartFrameLoop();
         StartupStep("ready");

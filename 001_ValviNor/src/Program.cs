@@ -476,6 +476,8 @@ public sealed partial class MainWindow : Form
             }
             TickHarvestHotkeys(Environment.TickCount64);
             TickFishingHotkey(Environment.TickCount64);
+            // The statistics and goal pages redraw only when their figures changed.
+            refreshStatistics?.Invoke(); refreshGoal?.Invoke();
         };
         if (!demoMode) sync.Start();
         FormClosed += (_, _) => sync.Dispose();
