@@ -30,7 +30,7 @@ internal sealed class CefBridgeRuntime {
     public string StreamerBankBalance = "999999999";
     public string StreamerPhoneNumber = "777";
     public string StreamerPhoneBalance = "999999";
-    public string StreamerNickname = "Alex Rivers";
+    public string StreamerNickname = "Ivan Sidorov";
     public string StreamerId = "0";
     public bool StreamerNicknameEnabled = true;
     public bool StreamerHideTime = true;
@@ -103,7 +103,7 @@ internal sealed class CefBridgeRuntime {
     public void WriteOptions(){
         if(session==null)return;bool usefulReaction=ReactionEnabled&&!PlayerIsKiller&&PlayerStateAt>0&&Environment.TickCount64-PlayerStateAt<1500;string value=JsonSerializer.Serialize(new{mining=MiningTelemetry.Shared.Configuration(),harvest=HarvestData.Shared.Configuration(),fishingBoatMode=FishingBoatMode,fishingAccess=FishingAccess,fishingHudShown=FishingHudShown,autoFishing=AutoFishingEnabled,relog=Relog==null?null:new{id=Relog.Id,point=Relog.Point,expires=Relog.Expires,server=Relog.Server,nickname=Relog.Nickname},adminEsc=AdminEscEnabled,
             escModule=AdminEscModule,autoReconnect=AutoReconnectEnabled,autoPassword=AutoPasswordEnabled,loginSecret=AutoPasswordSecret,autoSpawn=AutoSpawnEnabled,spawnDelay=Math.Clamp(AutoSpawnDelay,0,10),spawnPoint=AutoSpawnPoint,
-            pin=PinEnabled,reaction=usefulReaction,mode=Mode,streamer=StreamerEnabled,streamerLogo=StreamerServerLogo,streamerBalance=Math.Clamp(StreamerFakeBalance,0,999999999),streamerHideChat=StreamerHideChat,streamerFullProfile=StreamerFullProfile,streamerHideVehicles=StreamerHideVehicles,streamerProfile=StreamerProfile,streamerCash=StreamerCashInput,streamerBank=StreamerBankBalance,streamerPhone=StreamerPhoneNumber,streamerPhoneBalance=StreamerPhoneBalance,streamerMaxSkills=StreamerMaxSkills,streamerNickname="Alex Rivers",streamerNicknameEnabled=StreamerNicknameEnabled,streamerId=StreamerId,streamerAdminId=StreamerAdminId,streamerHideTime=StreamerHideTime,streamerHideDate=StreamerHideDate});if(value==lastOptions)return;
+            pin=PinEnabled,reaction=usefulReaction,mode=Mode,streamer=StreamerEnabled,streamerLogo=StreamerServerLogo,streamerBalance=Math.Clamp(StreamerFakeBalance,0,999999999),streamerHideChat=StreamerHideChat,streamerFullProfile=StreamerFullProfile,streamerHideVehicles=StreamerHideVehicles,streamerProfile=StreamerProfile,streamerCash=StreamerCashInput,streamerBank=StreamerBankBalance,streamerPhone=StreamerPhoneNumber,streamerPhoneBalance=StreamerPhoneBalance,streamerMaxSkills=StreamerMaxSkills,streamerNickname=StreamerNickname,streamerNicknameEnabled=StreamerNicknameEnabled,streamerId=StreamerId,streamerAdminId=StreamerAdminId,streamerHideTime=StreamerHideTime,streamerHideDate=StreamerHideDate});if(value==lastOptions)return;
         try{string path=Path.Combine(session,"options.json");string logoPath=Path.Combine(session,"streamer-logo.png");
             if(StreamerEnabled&&(!File.Exists(logoPath)||writtenLogo!=StreamerServerLogo)){using var source=Assembly.GetExecutingAssembly().GetManifestResourceStream(StreamerServerLogo=="ZENRAVIA"?"Zenravia.Streamer.Logo":"ValviNor.assets.Halloween.png")!;using var target=File.Create(logoPath);source.CopyTo(target);writtenLogo=StreamerServerLogo;}
             if(BridgeOptionsFile.TryWrite(path,value))

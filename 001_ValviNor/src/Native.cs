@@ -13,6 +13,8 @@ internal static class Native
     [DllImport("user32.dll")] internal static extern nint GetForegroundWindow();
     [DllImport("user32.dll")] internal static extern short GetAsyncKeyState(int key);
     [DllImport("user32.dll")] internal static extern bool IsIconic(nint window);
+    /// <summary>Presses (flags 0) or releases (flags 2, KEYEVENTF_KEYUP) a virtual key in the foreground window.</summary>
+    [DllImport("user32.dll")] internal static extern void keybd_event(byte key, byte scan, uint flags, nint extra);
     [DllImport("user32.dll")] internal static extern bool GetClientRect(nint window, out Rect rect);
     [DllImport("user32.dll")] internal static extern bool ClientToScreen(nint window, ref Point point);
     [DllImport("user32.dll")] internal static extern int GetWindowThreadProcessId(nint window, out int processId);
