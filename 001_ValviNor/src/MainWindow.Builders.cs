@@ -135,8 +135,9 @@ public sealed partial class MainWindow : Form
             foreach (var (key, name, icon) in markers)
             {
                 var row = new DockPanel { Margin = new(0, 4, 0, 4), LastChildFill = false };
-                using (var stream = typeof(MainWindow).Assembly.GetManifestResourceStream($"ValviNor.assets.{icon}"))
-                    if (stream is not null) row.Children.Add(CreateMarkerPreview(stream, icon));
+                // As in the menu's icon preload, an unreadable or empty picture leaves the row without one.
+                try { using var stream = typeof(MainWindow).Assembly.GetManifestResourceStream($"ValviNor.assets.{icon}"); if (stream is not null) row.Children.Add(CreateMarkerPreview(stream, icon)); }
+                catch (Exception failure) when (failure is ArgumentException or IOException or InvalidOperationException) { }
                 row.Children.Add(new TextBlock { Text = name, FontSize = 13, VerticalAlignment = VerticalAlignment.Center, Margin = new(12, 0, 12, 0) });
                 var side = (panel == roles.killer ? "trap:killer:" : "trap:survivor:") + key;
                 var switcher = MarkerModeSwitch(settings.QuestMarkerModes.TryGetValue(side, out var mode) ? Math.Clamp(mode, 0, 2) : 1, value => { settings.QuestMarkerModes[side] = value; Save(); });
