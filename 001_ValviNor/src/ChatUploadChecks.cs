@@ -49,6 +49,7 @@ internal static class ChatUploadChecks
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(image));
         encoder.Save(png);
+        png.Position = 0;
         var data = new DataObject();
         data.SetData("PNG", png, false);
         Clipboard.SetDataObject(data, true);
