@@ -8,24 +8,29 @@ internal static class BridgeSettings
 {
     /// <summary>
     /// Without a licence every licensed part is off: the code-lock and reaction helpers need the module,
-    /// the session automation the session module, fishing, mining and harvest their own modules. The
-    /// bridge then writes its options (OptionsChanged).
+    /// the session automation the session module, fishing, mining and harvest their own modules. Only
+    /// when a value changed does the bridge write its options (OptionsChanged, which also stops a worker
+    /// nothing needs any more).
     /// </summary>
     internal static void Apply(Settings settings, LicenseClient? license, CefBridgeRuntime bridge)
     {
         bool module = license?.HasModuleAccess == true, session = license?.HasSessionAccess == true, fishing = license?.HasFishingAccess == true;
-        bridge.PinEnabled = bridge.ReactionEnabled = module;
-        bridge.FishingAccess = fishing;
-        bridge.FishingBoatMode = FishingStatistics.BoatMode = settings.FishingBoatMode;
+        bool changed = false;
+        void Set<T>(ref T field, T value) { if (EqualityComparer<T>.Default.Equals(field, value)) return; field = value; changed = true; }
+        Set(ref bridge.PinEnabled, module);
+        Set(ref bridge.ReactionEnabled, module);
+        Set(ref bridge.FishingAccess, fishing);
+        Set(ref bridge.FishingBoatMode, settings.FishingBoatMode);
+        Set(ref bridge.AutoSpawnEnabled, session && settings.AutoSpawnEnabled);
+        Set(ref bridge.AutoSpawnDelay, settings.AutoSpawnDelay);
+        Set(ref bridge.AutoSpawnPoint, settings.AutoSpawnPoint);
+        Set(ref bridge.AutoPasswordEnabled, session && settings.AutoPasswordEnabled);
+        Set(ref bridge.AutoPasswordSecret, settings.AutoPasswordSecret);
+        Set(ref bridge.AutoReconnectEnabled, session && settings.AutoReconnectEnabled);
+        Set(ref HarvestData.Allowed, license?.HasHarvestAccess == true);
+        Set(ref MiningTelemetry.Shared.Enabled, license?.HasMiningAccess == true);
+        FishingStatistics.BoatMode = settings.FishingBoatMode;
         FishingStatistics.CollectionEnabled = fishing;
-        bridge.AutoSpawnEnabled = session && settings.AutoSpawnEnabled;
-        bridge.AutoSpawnDelay = settings.AutoSpawnDelay;
-        bridge.AutoSpawnPoint = settings.AutoSpawnPoint;
-        bridge.AutoPasswordEnabled = session && settings.AutoPasswordEnabled;
-        bridge.AutoPasswordSecret = settings.AutoPasswordSecret;
-        bridge.AutoReconnectEnabled = session && settings.AutoReconnectEnabled;
-        HarvestData.Allowed = license?.HasHarvestAccess == true;
-        MiningTelemetry.Shared.Enabled = license?.HasMiningAccess == true;
-        bridge.OptionsChanged();
+        if (changed) bridge.OptionsChanged();
     }
 }
