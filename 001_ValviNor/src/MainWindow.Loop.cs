@@ -74,7 +74,9 @@ public sealed partial class MainWindow
         adminEsc.Tick(settings.AdminEscEnabled);
         chatLog.Poll(frame.GameProcessId);
         DigitMarkers.SetGameProcess(frame.GameProcessId);
-        accessories.Tick(frame.GameProcessId, settings.StreamerMode && settings.StreamerHideAccessories);
+        // The game may be gone by the time the accessories open it.
+        try { accessories.Tick(frame.GameProcessId, settings.StreamerMode && settings.StreamerHideAccessories); }
+        catch (Exception error) when (error is ArgumentException or InvalidOperationException) { }
         ObserveFrame(frame, now);
         fishingOverlay!.Tick(frame, displayedLicense?.HasFishingAccess == true, boatMode: settings.FishingBoatMode, scalePercent: settings.OverlayScalePercent);
         miningOverlay!.Tick(frame, displayedLicense?.HasMiningAccess == true, settings.OverlayScalePercent);
@@ -171,8 +173,10 @@ public sealed partial class MainWindow
                 int x = 0;
                 foreach (var (icon, done) in new[] { ("marker_tv", tvDelivery.Completed), ("marker_well_open", drowning.Completed), ("marker_branch", settings.StickCount >= 4) })
                 { g.DrawImage(overlay.QuestBadges.Get(icon, done), x, 0, 64, 64); x += 72; }
+                // Unsmoothed text: a blended edge would take on the layer's key colour.
+                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.SingleBitPerPixelGridFit;
                 using var font = new Font("Segoe UI", 13, FontStyle.Bold, GraphicsUnit.Pixel);
-                System.Windows.Forms.TextRenderer.DrawText(g, $"{status} · веточки {settings.StickCount} из 4", font, new Point(0, 72), Color.White);
+                g.DrawString($"{status} · веточки {settings.StickCount} из 4", font, Brushes.White, 0, 72);
             };
         }
         else if (ShipZone.Contains(player))
