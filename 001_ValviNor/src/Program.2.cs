@@ -8,6 +8,10 @@ namespace ValviNor;
 
 static class Program
 {
+	/// <summary>The starter that launched this copy (Zenravia.Control.Lifetime), or null with the notice a start without it gets.</summary>
+	internal static string? StarterNotice(out Process? ownerLink) =>
+		(ownerLink = Zenravia.Control.Lifetime.Connect()) is null ? "Запустите программу через zenravia-next.exe." : null;
+
 	[STAThread]
 	static void Main(string[] args)
 	{
@@ -137,10 +141,10 @@ static class Program
 			// Without it, a notice is shown and the program quits.
 			if (!BuildProfile.IsDeveloper)
 			{
-				var ownerLink = Zenravia.Control.Lifetime.Connect();
+				var notice = StarterNotice(out var ownerLink);
 				if (ownerLink is null)
 				{
-					LicenseNotice.Show("Запустите программу через zenravia-next.exe.", "Нужен стартер zenravia");
+					LicenseNotice.Show(notice!, "Нужен стартер zenravia");
 					return;
 				}
 				Zenravia.Control.Lifetime.Watch(ownerLink, () =>
