@@ -36,7 +36,7 @@ internal sealed class ActivationForm : Form
         ClientSize = new(420, 520);
         BackColor = System.Drawing.Color.FromArgb(9, 12, 19);
         AppIcon.Apply(this);
-        Controls.Add(new ElementHost { Dock = DockStyle.Fill, Child = new System.Windows.Controls.Border { Background = AppTheme.Token("Canvas"), Child = view } });
+        Controls.Add(new ElementHost { Dock = DockStyle.Fill, Child = Themed(view) });
         view.LoginRequested += () => _ = SignIn(token => client.LoginAsync(view.Login, view.Password, token));
         view.TelegramRequested += Telegram;
         view.CloseRequested += Close;
@@ -167,6 +167,14 @@ internal sealed class ActivationForm : Form
         }
         if (filled) login.SetState(false, "Неверные данные входа или аккаунт заблокирован.");
         if (binding) _ = login.ConfirmBindingAsync("DESKTOP-PREVIEW");
-        UiCheck.Layout(new System.Windows.Controls.Border { Background = AppTheme.Token("Canvas"), Child = login }, 420, 520, png);
+        UiCheck.Layout(Themed(login), 420, 520, png);
+    }
+
+    /// <summary>The view on the theme's canvas, with the theme's plain controls.</summary>
+    private static System.Windows.Controls.Border Themed(NextLoginView view)
+    {
+        var stage = new System.Windows.Controls.Border { Background = AppTheme.Token("Canvas"), Child = view };
+        stage.Resources.MergedDictionaries.Add(new() { Source = new("/Zenravia.Next.Client;component/UI/Theme.xaml", UriKind.Relative) });
+        return stage;
     }
 }

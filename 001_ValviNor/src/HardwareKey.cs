@@ -17,7 +17,7 @@ internal interface IDeviceSigner : IDisposable
 /// <summary>
 /// A non-exportable key in the Windows key store (CNG), kept under one name per user. The TPM
 /// (Microsoft Platform Crypto Provider) is tried first; where it is missing or refuses, the software
-/// key store is the fallback. The store that worked is remembered, so later starts open it directly.
+/// key store is the fallback. The store that worked is remembered, so later starts try it first.
 /// </summary>
 internal sealed class HardwareKey : IDeviceSigner
 {
@@ -31,8 +31,9 @@ internal sealed class HardwareKey : IDeviceSigner
     {
         string? remembered = null;
         try { remembered = File.ReadAllText(ProviderFile).Trim(); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        CngProvider[] providers = remembered is { Length: > 0 } ? [new CngProvider(remembered)]
-            : [Platform, CngProvider.MicrosoftSoftwareKeyStorageProvider];
+        // The remembered store first; if it no longer opens, the usual order again.
+        CngProvider[] providers = [.. remembered is { Length: > 0 } ? [new CngProvider(remembered)] : Array.Empty<CngProvider>(),
+            Platform, CngProvider.MicrosoftSoftwareKeyStorageProvider];
         CryptographicException? failure = null;
         foreach (CngProvider provider in providers)
             try { key = Open(provider); signer = new ECDsaCng(key); return; }
