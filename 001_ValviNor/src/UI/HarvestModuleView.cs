@@ -99,8 +99,9 @@ sealed class HarvestModuleView : Grid
         else if(selected==2){inventory.LoadProfile(data.Current.Id,ValviNor.HarvestOriginal.Services.BridgeData.Inventory());host.Content=inventory;}
         else if(selected==3)
         {
-            analytics.LoadProfile(priceStore,data.Current.Id,store.Active.Settings);
+            // Shown first: LoadProfile looks up the harvest theme's brushes through its parents.
             host.Content=analytics;
+            analytics.LoadProfile(priceStore,data.Current.Id,store.Active.Settings);
         }
         else if(selected==4)
         {
