@@ -15,8 +15,12 @@ internal sealed class RunStatistics
         public int Pid{get;set;}
         public System.DateTimeOffset LastInside{get;set;}
         public System.DateTimeOffset? Confirmed{get;set;}
-        /// <summary>The character that finished the run (RunStatistics.User at that time).</summary>
-        public string OwnerName{get;set;}="";
+        /// <summary>
+        /// The character that finished the run (RunStatistics.User at that time). A run without one (finished
+        /// before a character was bound, restored from the server, added by hand) is the bound character's.
+        /// </summary>
+        public string OwnerName{get=>string.IsNullOrEmpty(ownerName)?RunStatistics.Shared.User:ownerName;set=>ownerName=value;}
+        private string? ownerName;
         public string EventId{get;set;}=TrackedGame.ActiveEventId;
         public string EventName{get;set;}=TrackedGame.ActiveEventName;
         internal double Seconds=>RunStatistics.Seconds(this);
