@@ -45,6 +45,8 @@ public sealed partial class MainWindow
         FormClosed += (_, _) =>
         {
             loop.Dispose();
+            // Access ended or changed: what the licence turned on in the bridge goes off with the loop.
+            BridgeSettings.Apply(settings, null, CefBridgeRuntime.Shared);
             portalKeys.Stop();
             gameReader.Dispose();
             accessories.Dispose();
