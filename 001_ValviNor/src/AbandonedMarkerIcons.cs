@@ -6,12 +6,13 @@ namespace ValviNor;
 
 /// <summary>
 /// The marker groups of the «Покинутые территории» page — zombies, people, weapons and the arena's
-/// objects, as the page describes itself — with the marker art each is drawn with.
+/// objects, as the page describes itself. The art of each is a placeholder: marker art the overlay
+/// already loads, standing in until the page has markers of its own.
 /// </summary>
 internal static class AbandonedMarkerIcons
 {
-    internal static readonly (string Key, string Name, string Asset)[] Catalog =
-        [("zombies", "Зомби", "marker_enemy.png"), ("people", "Люди", "marker_color_survivor.png"), ("weapons", "Оружие", "marker_crate_ammo.png"), ("objects", "Объекты арены", "marker_crate_chest.png")];
+    internal static readonly (string Name, string Asset)[] Catalog =
+        [("Зомби", "icon_monsters.png"), ("Люди", "marker_color_survivor.png"), ("Оружие", "marker_crate_ammo.png"), ("Объекты арены", "marker_crate_chest.png")];
 
     /// <summary>
     /// --abandoned-markers-preview: each group's marker at 96 px over its name, in one row, to the PNG at
@@ -20,7 +21,7 @@ internal static class AbandonedMarkerIcons
     internal static void RenderCatalog(string path)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Background = AppTheme.Token("Canvas") };
-        foreach (var (_, name, asset) in Catalog)
+        foreach (var (name, asset) in Catalog)
         {
             var art = AccountView.LoadImage("ValviNor.assets." + asset, 192);
             UiCheck.Require(art is not null, $"Marker art {asset} is not embedded");

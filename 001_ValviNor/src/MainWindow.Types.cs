@@ -5,7 +5,9 @@ namespace ValviNor;
 
 /// <summary>
 /// The markers a quest page lists. A mode is stored under "page:key" (0 hide, 1 auto, 2 always); a binary
-/// entry is only on or off.
+/// entry is only on or off. The cannibal entries are the models with a cannibal icon (OverlayMarks reads
+/// their modes). The cabin, ship and cassette entries are placeholders taken from the pages' own
+/// descriptions: their keys are read by nothing yet, and an entry without art the code loads has no icon.
 /// </summary>
 static class QuestMarkerOptions
 {
@@ -13,9 +15,9 @@ static class QuestMarkerOptions
 
     static readonly Dictionary<string, Entry[]> Pages = new()
     {
-        ["cabin"] = [new("digits", "Цифры кода", "marker_digits.png", true), new("code_lock", "Кодовый замок", "marker_code_lock.png"), new("cenobite", "Сенобит", "marker_cenobite.png")],
-        ["ship"] = [new("portals", "Порталы", "marker_portal.png", true), new("boards", "Доски", "marker_board.png"), new("enemies", "Противники", "marker_enemy.png")],
-        ["cassette"] = [new("tv", "Телевизор", "marker_tv.png", true), new("cassette", "Кассета", "marker_cassette.png"), new("onryo", "Онрё", "marker_onryo.png")],
+        ["cabin"] = [new("digits", "Цифры кода", "", true), new("code_lock", "Кодовый замок", "marker_code_lock.png"), new("cenobite", "Сенобит", "")],
+        ["ship"] = [new("portals", "Порталы", "marker_portal.png", true), new("boards", "Доски", "marker_planks_resource.png"), new("enemies", "Противники", "icon_monsters.png")],
+        ["cassette"] = [new("tv", "Телевизор", "marker_tv.png", true), new("cassette", "Кассета", ""), new("onryo", "Онрё", "")],
         ["cannibal"] = [.. new[] { (13158, "Кодовый замок"), (11667, "Аптечка"), (12296, "Тотем"), (12373, "Канистра"), (11746, "Ключ"), (12776, "Бронежилет"),
             (1500, "Двери"), (11661, "Генератор"), (5054, "Тела с добычей"), (12331, "Ящики") }.Select(item => new Entry(item.Item1.ToString(), item.Item2, CannibalMarkerIcons.Assets[item.Item1], item.Item1 == 1500))],
     };
