@@ -13,8 +13,11 @@ namespace ValviNor;
 
 public sealed partial class MainWindow : Form
 {
-    /// <summary>Relog and auto-spawn points: the key the bridge receives and the name shown.</summary>
-    static readonly (string Key, string Name)[] RelogPoints = [("last", "Последнее место"), ("station", "Вокзал"), ("house", "Дом"), ("family", "Семья"), ("organization", "Организация")];
+    /// <summary>
+    /// Relog and auto-spawn points: the key the bridge receives and the name shown. Only the two keys the
+    /// code names (the default "last" and "station") are listed; the game's other points are not known here.
+    /// </summary>
+    static readonly (string Key, string Name)[] RelogPoints = [("last", "Последнее место"), ("station", "Вокзал")];
 
     CompositionTarget Compositor => (PresentationSource.FromVisual(harvestMenu) ?? PresentationSource.CurrentSources.OfType<PresentationSource>().First()).CompositionTarget;
 
@@ -61,8 +64,8 @@ public sealed partial class MainWindow : Form
 
     static double CandyValue(IEnumerable<RunStatistics.Run> runs) => runs.Sum(RunStatistics.CandyValue);
 
-    /// <summary>A table cell: column 0 to the left, the rest to the right.</summary>
-    static void Cell(Grid grid, int row, int column, string text, bool header) => new ff { grid = grid, rewardColumn = 1, candyColumn = -1 }.RunHistory(row, column, text, header);
+    /// <summary>A statistics table cell, drawn by the ff closure: the tables end with experience, candy and two time columns.</summary>
+    static void Cell(Grid grid, int row, int column, string text, bool header) => new ff { grid = grid, rewardColumn = grid.ColumnDefinitions.Count - 4, candyColumn = grid.ColumnDefinitions.Count - 3 }.RunHistory(row, column, text, header);
 
     static string FormatFractionalDays(double days) => $"· день {days + 1:0.#}";
 

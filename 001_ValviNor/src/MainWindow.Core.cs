@@ -154,7 +154,6 @@ public sealed partial class MainWindow : Form
             case 8: BuildCandyGoalPage(); break;
             case 9: page.Children.Add(MarkerModeLegend()); break;
             case 10: BuildBasicMinimumPage(); break;
-            case 21: page.Children.Add(CreateRelogSettings()); break;
         }
         return [.. page.Children.Cast<UIElement>()];
     }
