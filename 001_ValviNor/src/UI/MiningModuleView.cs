@@ -1,13 +1,12 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 
 namespace ValviNor.UI;
 
 /// <summary>
-/// The mining page: tab 0 shows what the quarry telemetry reads, tab 1 the ore marker switch,
-/// stored like the quest markers under "mining:ore" in QuestMarkerModes (on unless switched off).
+/// The mining page: tab 0 shows what the quarry telemetry reads, tab 1 the overlay's ore marks, which
+/// follow the mining licence (no setting of their own, so settings and save have nothing to hold yet).
 /// </summary>
 internal sealed class MiningModuleView : Grid
 {
@@ -25,15 +24,8 @@ internal sealed class MiningModuleView : Grid
         Loaded += (_, _) => { Refresh(); timer.Start(); };
         Unloaded += (_, _) => timer.Stop();
         Refresh();
-        var toggle = new ToggleButton { IsChecked = !settings.QuestMarkerModes.TryGetValue("mining:ore", out var mode) || mode != 0, VerticalAlignment = VerticalAlignment.Center };
-        toggle.SetResourceReference(StyleProperty, "FunctionSwitch");
-        toggle.Checked += (_, _) => { settings.QuestMarkerModes["mining:ore"] = 1; save(); };
-        toggle.Unchecked += (_, _) => { settings.QuestMarkerModes["mining:ore"] = 0; save(); };
-        var row = new DockPanel();
-        DockPanel.SetDock(toggle, Dock.Right);
-        row.Children.Add(toggle);
-        row.Children.Add(new TextBlock { Text = "Метки руды в оверлее: расстояние, прочность и новые появления.", TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 16, 0) });
-        UIElement[] pages = [quarry, new Border { Style = (Style)FindResource("Panel"), Child = row }];
+        var marks = new TextBlock { Text = "Метки руды в оверлее: расстояние, прочность и новые появления. Работают с лицензией модуля «Шахта».", TextWrapping = TextWrapping.Wrap, Foreground = AppTheme.Token("Text") };
+        UIElement[] pages = [quarry, new Border { Style = (Style)FindResource("Panel"), Child = marks }];
         var host = new ContentControl { Margin = new(28, 0, 28, 20) };
         var header = new StackPanel { Margin = new(28, 28, 28, 12) };
         header.Children.Add(QuickMapIcons.Heading("mining", "Шахта"));
