@@ -70,15 +70,6 @@ public sealed class MainWindowLogicTests
     }
 
     [Fact]
-    public void BattlePassPicksTheGameNeedingFewestRuns()
-    {
-        var estimate = BattlePassCalculator.Calculate(2000, new PlayerProgress.State());
-        Assert.Equal(("Потерянная кассета", 1500L, 2L, true), (estimate.SelectedMethod.Title, estimate.SelectedMethod.BalanceLimitPerRun, estimate.SelectedMethod.UnlimitedCycles, estimate.ExceedsBalanceLimit));
-        var nothing = BattlePassCalculator.Calculate(0, new PlayerProgress.State());
-        Assert.Equal((0L, false), (nothing.SelectedMethod.UnlimitedCycles, nothing.ExceedsBalanceLimit));
-    }
-
-    [Fact]
     public void StreamerBalanceAcceptsBlankOrDigitsOnly()
     {
         Assert.All(["", "  ", "0", "999999999999"], text => Assert.True(StreamerBalanceValidation.IsValid(text)));

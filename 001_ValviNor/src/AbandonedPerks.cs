@@ -20,36 +20,24 @@ internal sealed class AbandonedPerks
         Revision++;
     }
 
-    internal sealed record Perk(string Name, int Level);
-
     /// <summary>
-    /// The perks of the last report. The bridge worker here is a stand-in that sends no game data, so
-    /// the shape is a plain reading of the callers: {"perks":[{"name":"…","level":2}]}. An entry
-    /// without a name is skipped, a missing level counts as 1, a report without a list holds none.
-    /// </summary>
-    internal IReadOnlyList<Perk> Perks => Current is { ValueKind: JsonValueKind.Object } report && report.TryGetProperty("perks", out var list) && list.ValueKind == JsonValueKind.Array
-        ? [.. list.EnumerateArray()
-            .Where(perk => perk.ValueKind == JsonValueKind.Object && perk.TryGetProperty("name", out var name) && name.ValueKind == JsonValueKind.String && name.GetString()!.Length > 0)
-            .Select(perk => new Perk(perk.GetProperty("name").GetString()!,
-                perk.TryGetProperty("level", out var level) && level.ValueKind == JsonValueKind.Number && level.TryGetInt32(out var value) ? value : 1))]
-        : [];
-
-    /// <summary>
-    /// --abandoned-perks-check: sample bridge reports go through Observe of a fresh store; throws on the
-    /// first broken rule, otherwise writes a report to <paramref name="path"/>.
+    /// --abandoned-perks-check: bridge reports go through Observe of a fresh store; throws on the first
+    /// broken rule, otherwise writes a report to <paramref name="path"/>. What the perks inside a report
+    /// look like is not known here (the bridge worker is a stand-in and nothing reads them yet), so the
+    /// check covers what the store does with a report.
     /// </summary>
     internal static void Check(string path)
     {
         // A local rule helper: this check touches no WPF type, so it also runs where WPF does not.
         static void Require(bool ok, string rule) { if (!ok) throw new InvalidOperationException(rule); }
         var store = new AbandonedPerks();
-        const string sample = """{"perks":[{"name":"Быстрый бег","level":2},{"name":"Крепкие нервы"},{"level":3},{"name":""},"Меткость"]}""";
+        const string sample = """{"perks":[{"name":"Быстрый бег","level":2}]}""";
         using (var report = JsonDocument.Parse(sample)) store.Observe(report.RootElement);
-        Require(store.Perks.SequenceEqual([new("Быстрый бег", 2), new("Крепкие нервы", 1)]), "Perks: named entries with their level (1 when missing), the rest skipped, kept after the status document is gone");
+        Require(store.Current?.GetRawText() == sample && store.Revision == 1, "Perks: the report must be kept after the status document is gone");
         using (var same = JsonDocument.Parse(sample)) store.Observe(same.RootElement);
         Require(store.Revision == 1, "Perks: an unchanged report must not count as a new one");
-        using (var left = JsonDocument.Parse("""{"perks":null}""")) store.Observe(left.RootElement);
-        Require(store.Revision == 2 && store.Perks.Count == 0, "Perks: a report without a perk list holds none");
-        File.WriteAllText(path, "PASS: perks read from the bridge's \"abandoned\" report (name and level, unnamed entries skipped), unchanged reports not recounted, an empty report clears them");
+        using (var other = JsonDocument.Parse("""{"perks":[]}""")) store.Observe(other.RootElement);
+        Require(store.Revision == 2 && store.Current?.GetRawText() == """{"perks":[]}""", "Perks: a changed report must replace the last one");
+        File.WriteAllText(path, "PASS: the bridge's \"abandoned\" report is kept beyond its status document, unchanged reports are not recounted, a changed one replaces it");
     }
 }

@@ -38,13 +38,14 @@ static class HalloweenBalance
 }
 
 /// <summary>
-/// The event pass: 51 quests, one daily quest of <see cref="DailyQuestTotal"/> candies per event day.
-/// The game's own quest state is not readable by this program, so Today always reports it as not
-/// supported and the progress is counted from the balance alone.
+/// The quest view of the candy goal page (the refreshGoal that BuildCandyGoalPage writes first). The game's
+/// quest state is not readable by this program and the page draws its figures with RenderGoalTab, so these
+/// only keep that view's lines with placeholder values: the quest is never supported and has no calendar.
 /// </summary>
 static class HalloweenQuestGoal
 {
     internal const int Quests = 51;
+    /// <summary>Placeholder: the daily quest's candies are not known here.</summary>
     internal const int DailyQuestTotal = 1500;
     internal enum Status { Unsupported, Supported }
     internal sealed record Header(Status Status, long Candies, int Completed, string Reason, double EngineProgressPercent);
@@ -58,33 +59,17 @@ static class HalloweenQuestGoal
     /// <summary>The balance at the start of today's quest: the recorded baseline, else 0.</summary>
     internal static long DailyQuestStart(State entry) => entry.GoalBalanceBase ?? entry.BankBaselineBalance ?? 0;
 
-    /// <summary>Skip counters are kept in GoalLaunchProgress under "skip:" keys.</summary>
-    internal static void ResetSkipCounters(State entry)
-    {
-        foreach (var key in entry.GoalLaunchProgress.Keys.Where(k => k.StartsWith("skip:")).ToArray()) entry.GoalLaunchProgress.Remove(key);
-    }
+    /// <summary>No skip counters are kept apart: saving the goal clears GoalLaunchProgress whole right after.</summary>
+    internal static void ResetSkipCounters(State entry) { }
 
-    internal static bool IsFirstQuestComplete(State entry) => HalloweenBalance.CandiesFromOssueBank(entry.Balance) >= DailyQuestTotal;
+    internal static bool IsFirstQuestComplete(State entry) => false;
 
-    internal static string JointStatus(State entry, long balance) => balance >= DailyQuestTotal ? "Дневной квест выполнен" : $"До дневного квеста {DailyQuestTotal - Math.Max(0, balance):N0} конфет";
+    internal static string JointStatus(State entry, long balance) => "Укажите цель, чтобы рассчитать прохождения";
 
-    internal static int ActiveIndex(IReadOnlyList<QuestDay> days) => Math.Max(0, days.ToList().FindIndex(d => d.IsToday));
+    internal static int ActiveIndex(IReadOnlyList<QuestDay> days) => 0;
 
-    /// <summary>
-    /// One quest day per event day; every quest needs <see cref="DailyQuestTotal"/>, a full quest is
-    /// counted for every DailyQuestTotal in the balance (at most 51), and today holds the rest.
-    /// </summary>
-    internal static QuestProgress BuildDaily(State entry, long balance, bool dailySummary)
-    {
-        var today = CandyDailyPlan.EventTime(DateTimeOffset.Now).Date;
-        var start = CandyDailyPlan.EventStart.Date;
-        var count = (CandyDailyPlan.EventEndsAt.Date - start).Days;
-        int completed = (int)Math.Min(Quests, Math.Max(0, balance) / DailyQuestTotal), todayCandies = (int)(Math.Max(0, balance) % DailyQuestTotal);
-        var days = Enumerable.Range(0, count).Select(i => new QuestDay(i + 1, start.AddDays(i) == today, DailyQuestTotal,
-            start.AddDays(i) == today ? todayCandies : start.AddDays(i) < today ? DailyQuestTotal : 0, i, i == 0 ? 0 : 1,
-            DailyQuestTotal, 1, new(0), 0)).ToList();
-        return new(days, entry.Goal - balance, completed, ActiveIndex(days), balance);
-    }
+    /// <summary>No quest days: only the goal and the balance.</summary>
+    internal static QuestProgress BuildDaily(State entry, long balance, bool dailySummary) => new([], entry.Goal - balance, 0, 0, balance);
 }
 
 /// <summary>One way of reaching the goal: a mini-game with a fixed reward per run.</summary>
@@ -94,8 +79,8 @@ internal sealed record BattlePassEstimates(BattlePassMethod SelectedMethod, bool
 static class BattlePassCalculator
 {
     /// <summary>
-    /// The fixed-reward mini-games (cabin 450, ship 750, cassette 1500 per run); the one needing the
-    /// fewest runs is chosen. 2000 missing: cassette, 2 runs, more than one run's reward.
+    /// For the quest view only: of the fixed-reward mini-games (cabin 450, ship 750, cassette 1500 per
+    /// run) the one needing the fewest runs. 2000 missing: cassette, 2 runs, more than one run's reward.
     /// </summary>
     internal static BattlePassEstimates Calculate(long remaining, State entry)
     {
