@@ -280,7 +280,7 @@ internal sealed class HarvestData
     }
     /// <summary>
     /// Exchanges entries with the licence server through its harvest route every 30 s while this is the latest bound
-    /// licence. Each round first takes Allowed from the licence's harvest access; without it only prices are sent.
+    /// licence. Without the licence's harvest access only prices are sent.
     /// The sent batch counts as uploaded once the server answered, and its "rows" are merged.
     /// </summary>
     internal async Task Sync(LicenseClient license)
@@ -288,12 +288,11 @@ internal sealed class HarvestData
         var generation = ++syncGeneration;
         while (generation == syncGeneration)
         {
-            Allowed = license.HasHarvestAccess;
             if (license.IsValid)
             {
                 BindAccount(license.StatisticsLicenseId);
                 var bound = account;
-                var batch = Pending(pricesOnly: !Allowed);
+                var batch = Pending(pricesOnly: !license.HasHarvestAccess);
                 try
                 {
                     using var reply = await license.HarvestRequest(new { device_hash = license.DeviceHash, rows = batch }, CancellationToken.None);
