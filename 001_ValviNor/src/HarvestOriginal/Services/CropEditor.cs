@@ -32,7 +32,6 @@ public sealed class CropEditor : INotifyPropertyChanged
 
     public CropDefinition Definition { get; }
     public string Name => Definition.Name;
-    public string ImagePath => Definition.ImagePath;
 
     public bool Enabled
     {
@@ -69,14 +68,12 @@ public sealed class CropEditor : INotifyPropertyChanged
     public string? Error => errors.Count == 0 ? null : $"{Name}: " + string.Join(" ", errors.Select(x => $"{x.Key} — {x.Value}"));
 
     public bool HasStock => stock > 0;
-    public long? Stock => stock;
-    public string StockText => stock is { } value ? $"В инвентаре: {value:N0} шт." : "";
 
     public void SetStock(long? quantity)
     {
         if (stock == quantity) return;
         stock = quantity;
-        Notify(nameof(Stock)); Notify(nameof(HasStock)); Notify(nameof(StockText));
+        Notify(nameof(HasStock));
     }
 
     public CropRule ToRule() => new() { Enabled = enabled, BuyPrice = buy, SalePrice = sale };
