@@ -51,7 +51,7 @@ internal sealed class PhoneBookSync : IDisposable
             book.Status = error is null ? "Телефонная книга синхронизирована" : $"Телефонная книга не синхронизирована: {error}";
             await Exchange(account, license.DialogsRequest, SmsDialogs.Shared.Pending(), SmsDialogs.Shared.Uploaded, SmsDialogs.Shared.Merge);
             error = await Exchange(account, license.GameHistoryRequest, GameHistory.Shared.Pending(), GameHistory.Shared.Uploaded, GameHistory.Shared.Merge);
-            if (error is not null) GameHistory.Shared.Status = $"История не синхронизирована: {error}";
+            GameHistory.Shared.Status = error is null ? "Новые события сохраняются автоматически, пока запущен лаунчер." : $"История не синхронизирована: {error}";
             await Exchange(account, license.GameSkillsRequest, GameSkillsData.Shared.Pending(), GameSkillsData.Shared.Uploaded, GameSkillsData.Shared.Merge);
             error = await Exchange(account, license.FishingRequest, FishingStatistics.Shared.Pending(), FishingStatistics.Shared.Uploaded, FishingStatistics.Shared.Merge);
             FishingStatistics.Shared.Status = error is null ? "Синхронизировано с БД" : $"Нет синхронизации с БД: {error}";
