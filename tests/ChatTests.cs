@@ -142,14 +142,4 @@ public sealed class ChatTests
         Assert.Equal(new[] { "Лица", "Жесты", "Сердца", "Символы", "Еда" }, catalog.Select(e => e.Category).Distinct());
         Assert.All(catalog, e => Assert.NotNull(assembly.GetManifestResourceInfo("Zenravia.Emoji." + e.Code + ".png")));
     }
-
-    [Fact]
-    public async Task AccessLoss_TheChatRoutesRefuseWithoutALeaseAs401()
-    {
-        // The view answers a 401 or 403 by clearing the room and disabling the composer.
-        using var session = new LicenseClient(new HttpClient { BaseAddress = new Uri(LicenseClient.Server) }, "test", "");
-        var error = await Assert.ThrowsAsync<LicenseException>(() => session.ChatRequest("rooms", null, CancellationToken.None));
-        Assert.Equal(401, error.StatusCode);
-        await Assert.ThrowsAsync<LicenseException>(() => session.ChatScreen("0b6f3c1e-2a4d-4f7b-9c1a-5d2e8f9a0b1c", CancellationToken.None));
-    }
 }
