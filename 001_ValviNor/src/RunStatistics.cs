@@ -22,7 +22,6 @@ internal sealed class RunStatistics
         public string OwnerName{get=>string.IsNullOrEmpty(ownerName)?RunStatistics.Shared.User:ownerName;set=>ownerName=value;}
         private string? ownerName;
         public string EventId{get;set;}=TrackedGame.ActiveEventId;
-        public string EventName{get;set;}=TrackedGame.ActiveEventName;
         internal double Seconds=>RunStatistics.Seconds(this);
         internal int Duration=>(int)Seconds;
         internal System.DateTime LocalFinished=>(Finished??Started).LocalDateTime;
@@ -257,5 +256,4 @@ internal sealed class RunStatistics
 internal static class TrackedGame
 {
     internal const string ActiveEventId="halloween-2026";
-    internal const string ActiveEventName="Хэллоуин 2026";
 }
