@@ -89,7 +89,9 @@ public sealed class BridgeAndTrackerTests : IDisposable
         var chat = Path.Combine(game, "chatlog.txt");
         // A line already in the log when it is first seen is not read.
         File.WriteAllText(chat, "[11:59:00] Вы хотите пить!\n", new UTF8Encoding(false));
-        GameInstallation.Configure(game);
+        // The folder chosen on the general page is used after a restart: loading the settings hands it on.
+        new Settings { GameDirectoryOverride = game }.Save();
+        Settings.Load();
         var reader = new GameChatLogReader();
         var needs = PlayerNeeds.Shared;
         void Read() { SignIn("ROSE", "Chat_Reader"); reader.Poll(0); Thread.Sleep(1050); }
@@ -179,15 +181,15 @@ public sealed class BridgeAndTrackerTests : IDisposable
     {
         var settings = new Settings();
         var arena = CannibalZone.Center;
-        GameObject crate = new(2041, arena + new Vector3(200, 0, 0), 200), medkit = new(11667, arena, 5), totem = new(12296, arena, 6), site = new(-300051, arena, 10);
+        GameObject crate = new(2041, arena + new Vector3(200, 0, 0), 200), medkit = new(11667, arena, 5), totem = new(12296, arena, 6), site = new(-300051, arena, 10), digit = new(18063, arena, 7);
         settings.QuestMarkerModes["cannibal:12296"] = 0;
-        List<OverlayMark> Arena() => OverlayMarks.Select([crate, medkit, totem, site], arena, settings, _ => false, o => o.Id == 11667);
+        List<OverlayMark> Arena() => OverlayMarks.Select([crate, medkit, totem, site, digit], arena, settings, _ => false, o => o.Id == 11667);
         var marks = Arena();
-        Assert.Equal([11667, -300051], marks.Select(m => m.Badge));
-        Assert.Equal([true, false], marks.Select(m => m.Faded));
+        Assert.Equal([11667, -300051, 18063], marks.Select(m => m.Badge));
+        Assert.Equal([true, false, false], marks.Select(m => m.Faded));
         // A crate past the crate distance shows only when crates are set to "always".
         settings.QuestMarkerModes["cannibal:12331"] = 2;
-        Assert.Equal([2041, 11667, -300051], Arena().Select(m => m.Badge));
+        Assert.Equal([2041, 11667, -300051, 18063], Arena().Select(m => m.Badge));
         settings.CannibalShowMarkers = false;
         Assert.Empty(Arena());
 
@@ -199,6 +201,18 @@ public sealed class BridgeAndTrackerTests : IDisposable
         Assert.Empty(OverlayMarks.Select([pumpkin], player, settings, o => o.Id == 3227, _ => false));
         settings.ShowPumpkinAnomalies = false;
         Assert.Empty(OverlayMarks.Select([pumpkin], player, settings, _ => false, _ => false));
+        GameObject monster = new(2893, player + new Vector3(50, 0, 0), 50);
+        Assert.Equal([2893], OverlayMarks.Select([monster], player, settings, _ => false, _ => false).Select(m => m.Badge));
+
+        // A side world's page mode: 0 hides what the rules show, 2 shows what they leave out; the trap by the player's side.
+        GameObject boards = new(12423, ShipZone.Center, 5), enemy = monster with { Position = ShipZone.Center }, generator = new(2290, TrapZone.Center, 5);
+        settings.QuestMarkerModes["ship:enemies"] = 0;
+        Assert.Empty(OverlayMarks.Select([boards, enemy], ShipZone.Center, settings, _ => false, _ => false));
+        settings.QuestMarkerModes["ship:boards"] = 2;
+        Assert.Equal([12423], OverlayMarks.Select([boards, enemy], ShipZone.Center, settings, _ => false, _ => false).Select(m => m.Badge));
+        settings.QuestMarkerModes["trap:killer:generator"] = 0;
+        Assert.Empty(OverlayMarks.Select([generator], TrapZone.Center, settings, _ => false, _ => false, killer: true));
+        Assert.Single(OverlayMarks.Select([generator], TrapZone.Center, settings, _ => false, _ => false));
 
         // x/z and y/z from 0 to 1 span the area; behind the camera or off the area there is no point.
         float[] camera = [1, 0, 0, 0, 0, 1, 0, 0, .5f, .5f, 1, 0, 0, 0, 0, 1];

@@ -58,7 +58,7 @@ public sealed class HarvestTests : IDisposable
         tomato.LimitText = "2,5";
         Assert.True(tomato.HasError);
         Assert.Contains("Помидоры", tomato.Error);
-        Assert.Contains("Лимит", tomato.Error);
+        Assert.Contains("не число. Лимит — целое число штук.", tomato.Error);
         Assert.Equal(15000.5m, tomato.ToRule().SalePrice);
         tomato.SaleText = "16000"; tomato.LimitText = "";
         Assert.False(tomato.HasError);

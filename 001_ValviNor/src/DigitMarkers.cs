@@ -145,7 +145,7 @@ internal sealed class DigitMarkers:IDisposable {
         || id is 3227 or -300030
         || TrapZone.Objects.ContainsKey(id) && id is not 18576 and not 18583 and not 18588
         || id is -300020 or -300002 or -300062 or -300001
-        || BossModels.IsTrackedPed(id)
+        || BossModels.IsTrackedPed(id) || MonsterModels.Contains(id)
         || id is >=18060 and <=18069 or 13158 or 13157 or 13161
             or 10281 or 10282 or 10283 or 10284 or 10285 or 3148 or 3149
             or 10287 or 10288 or 10289 or 10290 or 2321 or 11670 or 3042

@@ -412,7 +412,7 @@ public sealed partial class MainWindow : Forms.Form
         refreshStatistics();
         cards.SizeChanged += (_, _) => refreshStatistics();
         // From here the period tables, game cards and daily chart of SetStatObject refresh these controls.
-        SetStatObject(chart, cards, identity, active, buttons, table);
+        SetStatObject(chart, cards, identity, active, buttons, table, () => metric);
         refreshStatistics();
     }
 

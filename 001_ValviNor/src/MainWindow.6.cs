@@ -114,7 +114,7 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
                 foreach (var (label, view) in new[] { ("Сегодня и план", false), ("Прошлые дни", true) })
                 {
                     var button = new WButton { Content=label, Padding=new Thickness(16,9,16,9), Margin=new Thickness(0,0,8,0), Background=Brush(showPastDays==view?"#15964A":"#1B2030") };
-                    button.Click += (_,_) => { showPastDays=view; RenderGoalTab(); };
+                    button.Click += (_,_) => { showPastDays=view; this.key=""; RenderGoalTab(); };
                     modeBar.Children.Add(button);
                 }
                 dailyPlan.Children.Add(modeBar);

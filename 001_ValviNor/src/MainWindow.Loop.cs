@@ -160,7 +160,7 @@ public sealed partial class MainWindow
         IEnumerable<GameObject> objects = arena ? [.. codeDigits.WithRememberedDigits(frame), .. CannibalFuelSite.Markers(player)] : frame.Objects;
         var marks = OverlayMarks.Select(objects, player, settings,
             o => deadMonsters.Contains(o.EntityAddress) && MonsterModels.Contains(o.Id) || o.Id == RotatingPumpkins.Model && !spinningPumpkins.Contains(o.EntityAddress),
-            corpses.Searched);
+            corpses.Searched, CefBridgeRuntime.Shared.PlayerIsKiller);
         // Posed peds, and in the arena the crates within the crate distance, are drawn as models.
         var models = frame.Objects.Where(o => o.PedPose is not null || arena && settings.CannibalShowMarkers && CannibalZone.IsCrate(o.Id) &&
             o.ModelTransform is not null && o.Distance <= settings.CannibalCrateDistance).ToArray();

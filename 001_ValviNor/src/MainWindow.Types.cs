@@ -5,9 +5,9 @@ namespace ValviNor;
 
 /// <summary>
 /// The markers a quest page lists. A mode is stored under "page:key" (0 hide, 1 auto, 2 always); a binary
-/// entry is only on or off. The cannibal entries are the models with a cannibal icon (OverlayMarks reads
-/// their modes). The cabin, ship and cassette entries are placeholders taken from the pages' own
-/// descriptions: their keys are read by nothing yet, and an entry without art the code loads has no icon.
+/// entry is only on or off. The cannibal entries are the models with a cannibal icon; OverlayMarks reads
+/// every page's modes in its zone. The cabin, ship and cassette entries are placeholders taken from the pages'
+/// own descriptions; an entry without a model (OverlayMarks.EntryKey) or art the code loads has neither.
 /// </summary>
 static class QuestMarkerOptions
 {

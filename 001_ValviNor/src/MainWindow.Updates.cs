@@ -12,10 +12,12 @@ namespace ValviNor;
 
 public sealed partial class MainWindow : System.Windows.Forms.Form
 {
-    void SetStatObject(Canvas chart, Grid cards, TextBlock identity, TextBlock active, Dictionary<string, Button> buttons, DataGrid table)
+    void SetStatObject(Canvas chart, Grid cards, TextBlock identity, TextBlock active, Dictionary<string, Button> buttons, DataGrid table, Func<int> metric)
     {
         string selected = "Все"; string lastKey = "";
-        int metric = 0; int layoutColumns = -1;
+        int layoutColumns = -1;
+        // The page's selector: 0 candy, 1 experience, 2 runs, 3 time in seconds.
+        double Value(IEnumerable<RunStatistics.Run> runs) => metric() switch { 1 => runs.Sum(r => r.Experience ?? 0), 2 => runs.Count(), 3 => runs.Sum(RunStatistics.Seconds), _ => CandyValue(runs) };
         (DateTime, RunStatistics.Run[])[] daily = Array.Empty<(DateTime, RunStatistics.Run[])>();
         void DrawChart()
         {
@@ -25,12 +27,12 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
             // A single day is centred. Otherwise days are spread evenly: with 5 days and plotWidth
             // 400, day 2 sits at left + 200.
             double Left(int n) => left + (daily.Length == 1 ? plotWidth / 2 : plotWidth * n / (daily.Length - 1));
-            double max = Math.Max(1, daily.Max(d => StatisticGames.Where(g => selected == "Все" || selected == g).Max(g => CandyValue(d.Item2.Where(r => r.Game == g)))));
+            double max = Math.Max(1, daily.Max(d => StatisticGames.Where(g => selected == "Все" || selected == g).Max(g => Value(d.Item2.Where(r => r.Game == g)))));
             for (int n = 0; n <= 4; n++)
             {
                 double y = top + height - n * height / 4;
                 chart.Children.Add(new System.Windows.Shapes.Line { X1 = left, X2 = width - 10, Y1 = y, Y2 = y, Stroke = Brush("#29313D"), StrokeThickness = 1 });
-                var label = new TextBlock { Text = FormatMetric(max * n / 4), FontSize = 10, Foreground = Brush("#9299AD") };
+                var label = new TextBlock { Text = metric() == 3 ? FarmEstimates.Duration(max * n / 4) : FormatMetric(max * n / 4), FontSize = 10, Foreground = Brush("#9299AD") };
                 Canvas.SetTop(label, y - 7); chart.Children.Add(label);
             }
             for (int g = 0; g < StatisticGames.Length; g++) if (selected is "Все" || selected == StatisticGames[g])
@@ -38,7 +40,7 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
                 var line = new Polyline { Stroke = Brush(StatisticColors[g]), StrokeThickness = 2, StrokeLineJoin = PenLineJoin.Round };
                 for (int d = 0; d < daily.Length; d++)
                 {
-                    double value = CandyValue(daily[d].Item2.Where(r => r.Game == StatisticGames[g]));
+                    double value = Value(daily[d].Item2.Where(r => r.Game == StatisticGames[g]));
                     double x = Left(d), y = top + height - height * value / max; line.Points.Add(new Point(x, y));
                     var dot = new System.Windows.Shapes.Ellipse { Width = 6, Height = 6, Fill = Brush(StatisticColors[g]) };
                     Canvas.SetLeft(dot, x - 3); Canvas.SetTop(dot, y - 3); chart.Children.Add(dot);
@@ -92,7 +94,7 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
             // The cache key covers the filter, the metric, the local date and every run id, so a
             // new or removed run, a new day or another filter forces a rebuild. The progress and
             // active-run texts above are updated before this check, so they refresh on every call.
-            var key = selected + metric + now.Date.ToString("O") + string.Join(';', history.Select(r => r.Id));
+            var key = selected + metric() + now.Date.ToString("O") + string.Join(';', history.Select(r => r.Id));
             if (key == lastKey) return; lastKey = key;
             foreach (var pair in buttons) pair.Value.Background = Brush(pair.Key == selected ? "#15964A" : "#1B2030");
             // Resetting to -1 makes ApplyStatisticsLayout re-place the new cards even when the

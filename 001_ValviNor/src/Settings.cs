@@ -71,13 +71,17 @@ public sealed class Settings
     public RelogHotkey FishingFinishHotkey { get; set; } = new();
     public bool FishingBoatMode { get; set; }
 
-    /// <summary>A missing or unreadable file gives the defaults. Objects added in this version join the stored list.</summary>
+    /// <summary>
+    /// A missing or unreadable file gives the defaults. Objects added in this version join the stored list, and the
+    /// game folder chosen on the general page is handed to GameInstallation.
+    /// </summary>
     internal static Settings Load()
     {
         Settings settings;
         try { settings = JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath), JsonOptions) ?? new(); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { settings = new(); }
         AddNewObjects(settings.Objects);
+        GameInstallation.Configure(settings.GameDirectoryOverride);
         return settings;
     }
 

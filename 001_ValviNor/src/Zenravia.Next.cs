@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Form
     idColor.Items.Add("Обычный · жёлтый"); idColor.Items.Add("Админский · красный");
     // Index 1 means the admin color, so the item order above must stay as it is.
     idColor.SelectedIndex=settings.StreamerAdminId?1:0;
-    idColor.SelectionChanged+=(_,_)=>{settings.StreamerAdminId=idColor.SelectedIndex==1;Save();};
+    idColor.SelectionChanged+=(_,_)=>{settings.StreamerAdminId=idColor.SelectedIndex==1;ApplyStreamerNow();Save();};
     streamerContent.Children.Add(idColor);
     StreamerEffectCheck("Скрыть аксессуары и их эффекты",settings.StreamerHideAccessories,v=>settings.StreamerHideAccessories=v);
     var accessoryState=new TextBlock{Foreground=System.Windows.Media.Brushes.White,Text="Модели из каталога аксессуаров игры. Действует на видимых персонажей.",TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,8,0,0)};
@@ -73,14 +73,14 @@ public sealed partial class MainWindow : Form
     // SelectedIndex is set above before this handler is attached, so falling back to the first
     // entry is not written to settings until the user picks a logo. The stored name stays
     // unchanged until then.
-    logos.SelectionChanged+=(_,_)=>{settings.StreamerServerLogo=Convert.ToString(logos.SelectedItem)??"ZENRAVIA";Save();};
+    logos.SelectionChanged+=(_,_)=>{settings.StreamerServerLogo=Convert.ToString(logos.SelectedItem)??"ZENRAVIA";ApplyStreamerNow();Save();};
     streamerContent.Children.Add(logos);
     streamerContent.Children.Add(new TextBlock{Text="Фейковый баланс",Margin=new Thickness(0,20,0,8)});
     var balance=new TextBox{Text=settings.StreamerBalanceInput,Width=220,HorizontalAlignment=System.Windows.HorizontalAlignment.Left};
     var error=new TextBlock{Text="Введите целое число от 0. В HUD отображается максимум 999 999 999.",Visibility=Visibility.Collapsed,Margin=new Thickness(0,8,0,0)};
     // Invalid text only shows the error and keeps the last valid value in settings. Blank text is
     // saved as "0".
-    balance.TextChanged+= (_,_)=>{var ok=StreamerBalanceValidation.IsValid(balance.Text);error.Visibility=ok?Visibility.Collapsed:Visibility.Visible;if(ok){settings.StreamerBalanceInput=string.IsNullOrWhiteSpace(balance.Text)?"0":balance.Text;Save();}};
+    balance.TextChanged+= (_,_)=>{var ok=StreamerBalanceValidation.IsValid(balance.Text);error.Visibility=ok?Visibility.Collapsed:Visibility.Visible;if(ok){settings.StreamerBalanceInput=string.IsNullOrWhiteSpace(balance.Text)?"0":balance.Text;ApplyStreamerNow();Save();}};
     streamerContent.Children.Add(balance); streamerContent.Children.Add(error);
     streamerContent.Children.Add(new TextBlock{Text="TAB · Статистика",FontWeight=System.Windows.FontWeights.SemiBold,Margin=new Thickness(0,24,0,4)});
     // MaxLength 0 means no length limit on a WPF TextBox.
@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Form
     StreamerEffectCheck("Скрывать машины и номера в TAB",settings.StreamerHideVehicles,v=>settings.StreamerHideVehicles=v);
     // Each box writes back only under its own key. Known keys get a Russian caption and any other
     // key is shown as is. Values are limited to 64 characters.
-    var profile=new StackPanel(); foreach(var item in settings.StreamerProfile.ToArray()){var key=item.Key;profile.Children.Add(new TextBlock{Foreground=System.Windows.Media.Brushes.White,Text=key switch{"level"=>"Уровень","experience"=>"Опыт","family"=>"Семья","familyId"=>"ID семьи",_=>key},Margin=new Thickness(0,12,0,6)});var box=new TextBox{Text=item.Value,MaxLength=64,Width=260,HorizontalAlignment=System.Windows.HorizontalAlignment.Left};box.TextChanged+=(_,_)=>{settings.StreamerProfile[key]=box.Text;Save();};profile.Children.Add(box);}
+    var profile=new StackPanel(); foreach(var item in settings.StreamerProfile.ToArray()){var key=item.Key;profile.Children.Add(new TextBlock{Foreground=System.Windows.Media.Brushes.White,Text=key switch{"level"=>"Уровень","experience"=>"Опыт","family"=>"Семья","familyId"=>"ID семьи",_=>key},Margin=new Thickness(0,12,0,6)});var box=new TextBox{Text=item.Value,MaxLength=64,Width=260,HorizontalAlignment=System.Windows.HorizontalAlignment.Left};box.TextChanged+=(_,_)=>{settings.StreamerProfile[key]=box.Text;ApplyStreamerNow();Save();};profile.Children.Add(box);}
     streamerContent.Children.Add(new Expander{Foreground=System.Windows.Media.Brushes.White,Header="Фейковая информация профиля",Content=profile,Margin=new Thickness(0,20,0,0)});
     AddCard("Режим стримера","Настройте ник, ID, дату и время. Логотип сервера и баланс заменяются выбранными значениями только на вашем экране. Игровые таймеры продолжают работать.",streamerContent,FunctionSwitch(streamerBox));
     var focusBox=new CheckBox{IsChecked=settings.BackgroundFocusEnabled};
@@ -119,15 +119,15 @@ public sealed partial class MainWindow : Form
       // Only typed text is filtered; one character that is not an ASCII digit rejects the whole
       // chunk.
       if(digitsOnly)textBox.PreviewTextInput+=(_,e)=>e.Handled=e.Text.Any(c=>!char.IsAsciiDigit(c));
-      // Every keystroke stores the value and saves all settings.
-      textBox.TextChanged+=(_,_)=>{save(textBox.Text);Save();};
+      // Every keystroke stores the value, applies it and saves all settings.
+      textBox.TextChanged+=(_,_)=>{save(textBox.Text);ApplyStreamerNow();Save();};
       streamerContent.Children.Add(textBox);
     }
     void StreamerEffectCheck(string caption,bool value,Action<bool> save)
     {
       var check=new CheckBox{Content=caption,IsChecked=value,Margin=new Thickness(0,8,0,0)};
-      check.Checked+=(_,_)=>{save(true);Save();};
-      check.Unchecked+=(_,_)=>{save(false);Save();};
+      check.Checked+=(_,_)=>{save(true);ApplyStreamerNow();Save();};
+      check.Unchecked+=(_,_)=>{save(false);ApplyStreamerNow();Save();};
       streamerContent.Children.Add(check);
     }
   }

@@ -1,4 +1,4 @@
-# Stand-in for the CEF bridge worker (PLAN.md "The CEF bridge worker"): the embedded resource
+# Stand-in for the CEF bridge worker (README, "Stand-ins in `stubs/`"): the embedded resource
 # ValviNor.Bridge.worker.py that CefBridgeRuntime extracts and starts as
 #   python -B worker.py <session> <game pid> <mode> <game start ticks>   (env ZENRAVIA_OWNER_PID)
 # It keeps the file protocol of the session folder and reads nothing from a game: status.json carries a

@@ -1,4 +1,4 @@
-// Stand-in for the game host (PLAN.md "The game"): the game's hash of effect names, which
+// Stand-in for the game host (README, "Stand-ins in `stubs/`"): the game's hash of effect names, which
 // StreamerAccessories compares with the keys it reads. This plain FNV-1a of the lower-case name is not
 // the game's hash, so no key read from a game matches it.
 namespace ValviNor;

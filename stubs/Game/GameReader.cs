@@ -1,4 +1,4 @@
-// Stand-in for the game host (PLAN.md "The game"): the client's window on the memory of amazing.exe.
+// Stand-in for the game host (README, "Stand-ins in `stubs/`"): the client's window on the memory of amazing.exe.
 // It only finds the `amazing` process and its main window and returns a frame with no objects and a
 // status line; it reads nothing of the game's memory and knows nothing of its layout.
 using System.Diagnostics;

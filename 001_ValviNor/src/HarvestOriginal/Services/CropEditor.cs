@@ -55,7 +55,7 @@ public sealed class CropEditor : INotifyPropertyChanged
                 try
                 {
                     var limit = PriceMath.Currency(PriceMath.Parse(text));
-                    if (limit != decimal.Truncate(limit)) throw new ArgumentException("Лимит — целое число штук.");
+                    if (limit != decimal.Truncate(limit)) throw new ArgumentException("целое число штук.");
                     text = PriceMath.FormatCurrency(limit);
                 }
                 catch (ArgumentException ex) { error = ex.Message; }
