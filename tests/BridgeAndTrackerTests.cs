@@ -214,6 +214,11 @@ public sealed class BridgeAndTrackerTests : IDisposable
         Assert.Empty(OverlayMarks.Select([generator], TrapZone.Center, settings, _ => false, _ => false, killer: true));
         Assert.Single(OverlayMarks.Select([generator], TrapZone.Center, settings, _ => false, _ => false));
 
+        // The TV search's target is marked near the well while the TV is carried, and not otherwise.
+        GameObject tvTarget = new(TvSignalSearch.MarkerId, WellBoundary.Center, 10);
+        Assert.Equal([TvSignalSearch.MarkerId], OverlayMarks.Select([tvTarget], WellBoundary.Center, settings, _ => false, _ => false, heldTool: 10281).Select(m => m.Badge));
+        Assert.Empty(OverlayMarks.Select([tvTarget], WellBoundary.Center, settings, _ => false, _ => false));
+
         // x/z and y/z from 0 to 1 span the area; behind the camera or off the area there is no point.
         float[] camera = [1, 0, 0, 0, 0, 1, 0, 0, .5f, .5f, 1, 0, 0, 0, 0, 1];
         Assert.Equal(new System.Drawing.PointF(960, 540), OverlayMarks.Project(new(0, 0, 10), camera, 1920, 1080));

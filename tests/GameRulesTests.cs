@@ -121,6 +121,25 @@ public sealed class GameRulesTests : IDisposable
     }
 
     [Fact]
+    public void TvSignalSearch_StagesNarrowTheCandidatesToTheSignalsSpot()
+    {
+        var spot = WellBoundary.Center + new Vector3(70, 0, 0);
+        var search = new TvSignalSearch(false);
+        // Stage 1 keeps 58+ from where it was read, stage 4 within 12: one area around the spot is left.
+        search.Observe(1, WellBoundary.Center, "test", 1000);
+        search.Observe(4, spot, "test", 1100);
+        var target = Assert.IsType<Vector3>(search.Target);
+        Assert.True(Vector2.Distance(new(target.X, target.Y), new(spot.X, spot.Y)) <= 12);
+        Assert.Equal("ТВ: возможных областей 1", search.Status);
+        // A stage outside 1–4 changes nothing; a reading no candidate fits is skipped.
+        search.Observe(5, WellBoundary.Center, "test", 1200);
+        search.Observe(0, WellBoundary.Center, "test", 1300);
+        Assert.Equal((target, "ТВ: возможных областей 1"), (search.Target!.Value, search.Status));
+        search.Observe(4, WellBoundary.Center, "test", 1400);
+        Assert.Equal((target, "ТВ: противоречивый замер пропущен"), (search.Target!.Value, search.Status));
+    }
+
+    [Fact]
     public void MiningTelemetry_SamplesSpawnsWhileStillAndKeepsDurabilityOfLiveOres()
     {
         SignIn("RED", "Ore_Miner");

@@ -8,7 +8,8 @@ namespace ValviNor;
 /// Camera is the row-major view matrix the overlay projects with (EdgeMarker, TexturedCrateRenderer);
 /// Inscription/InscriptionSequence, Clock and GroundHeight feed the well quest (DrowningQuest);
 /// Area is the arena number for CannibalZone.ObserveArea (null when unknown); TvPosition is where a
-/// TV stands on the ground; Distance is the metres the sidebar shows.
+/// TV stands on the ground; Distance is the metres the sidebar shows; CleanGroundStage is the signal stage (1–4)
+/// the clean-ground screen shows, null when unread (TvSignalSearch, TvDeliveryTracker.ObserveCleanGround).
 /// </summary>
 internal sealed record GameFrame(
     nint Window,
@@ -37,7 +38,8 @@ internal sealed record GameFrame(
     bool OnryoChasing = false,
     bool BranchSnapshotComplete = false,
     float Distance = 0,
-    int GamepadOffset = 0)
+    int GamepadOffset = 0,
+    int? CleanGroundStage = null)
 {
     /// <summary>Asks for a render that belongs to no game frame.</summary>
     internal const int NoFrameId = 0;

@@ -22,6 +22,8 @@ public sealed partial class MainWindow
     readonly MonsterLifeTracker monsters = new();
     readonly DrowningQuest drowning = new();
     readonly TvDeliveryTracker tvDelivery = new();
+    readonly TvSignalSearch tvSearch = new();
+    readonly QuestSoundListener questSounds = new();
     readonly HashSet<uint> spinningPumpkins = [], deadMonsters = [];
     int frameId;
     long? inscriptionSequence;
@@ -106,7 +108,7 @@ public sealed partial class MainWindow
         if (zone != previousZone)
         {
             // Each entry into a side world starts its quests over.
-            if (OverlayRange.NearWell(player)) { tvDelivery.Reset(); drowning.Reset(); inscriptionSequence = null; }
+            if (OverlayRange.NearWell(player)) { tvDelivery.Reset(); tvSearch.Reset(); drowning.Reset(); inscriptionSequence = null; }
             codeDigits.Reset(); pumpkins.Clear(); monsters.Clear();
             previousZone = zone;
         }
@@ -118,6 +120,21 @@ public sealed partial class MainWindow
         }
         if (frame.InWell) drowning.WellEntered(player, frame.Clock, now);
         tvDelivery.Observe(frame, now);
+        if (frame.CleanGroundStage is { } stage)
+        {
+            tvDelivery.ObserveCleanGround(frame, stage, now);
+            if (player is { } at) tvSearch.Observe(stage, at, "clean-ground", now);
+        }
+        // The quest sounds heard since the last frame go to the quest each one ends, or to the code-lock counts.
+        if (OverlayRange.TrackQuestAudio(player))
+            foreach (var sound in questSounds.Drain())
+                switch (sound)
+                {
+                    case QuestSound.TvRune: tvDelivery.Rune(now); break;
+                    case QuestSound.WellBottom: drowning.Confirm(frame.Clock, frame.GroundHeight, true); break;
+                    case QuestSound.CodeLockSuccess: pinSounds.Successes++; break;
+                    case QuestSound.CodeLockError: pinSounds.Errors++; break;
+                }
         corpses.Observe(frame, now);
         if (sticks.Observe(settings, frame, now)) Save();
         codeDigits.Observe(frame);
@@ -157,10 +174,14 @@ public sealed partial class MainWindow
         if (frameId == GameFrame.NoFrameId || frameId != this.frameId || latestFrame is not { } frame) { overlay.Clear(); return; }
         var player = frame.PlayerPosition;
         bool arena = CannibalZone.Contains(player);
-        IEnumerable<GameObject> objects = arena ? [.. codeDigits.WithRememberedDigits(frame), .. CannibalFuelSite.Markers(player)] : frame.Objects;
+        List<GameObject> objects = arena ? [.. codeDigits.WithRememberedDigits(frame), .. CannibalFuelSite.Markers(player)] : [.. frame.Objects];
+        // Outside the arena the TV search's two areas stand as objects with its marker ids.
+        if (!arena)
+            foreach (var (id, spot) in new[] { (TvSignalSearch.MarkerId, tvSearch.Target), (TvSignalSearch.AlternateMarkerId, tvSearch.AlternateTarget) })
+                if (spot is { } at) objects.Add(new(id, at, player is { } p ? Vector3.Distance(p, at) : 0));
         var marks = OverlayMarks.Select(objects, player, settings,
             o => deadMonsters.Contains(o.EntityAddress) && MonsterModels.Contains(o.Id) || o.Id == RotatingPumpkins.Model && !spinningPumpkins.Contains(o.EntityAddress),
-            corpses.Searched, CefBridgeRuntime.Shared.PlayerIsKiller);
+            corpses.Searched, CefBridgeRuntime.Shared.PlayerIsKiller, frame.HeldToolId);
         // Posed peds, and in the arena the crates within the crate distance, are drawn as models.
         var models = frame.Objects.Where(o => o.PedPose is not null || arena && settings.CannibalShowMarkers && CannibalZone.IsCrate(o.Id) &&
             o.ModelTransform is not null && o.Distance <= settings.CannibalCrateDistance).ToArray();

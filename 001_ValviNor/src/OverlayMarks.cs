@@ -16,9 +16,10 @@ internal static class OverlayMarks
     /// an object its quest page lists follows its mode there ("cabin:", "ship:", "cassette:", "trap:killer:" or
     /// "trap:survivor:" by the player's side): 0 hides it, 1 keeps the rule above, 2 always shows it. hidden
     /// drops an object (a dead monster, a pumpkin that stands still); faded draws it pale (a corpse already searched).
+    /// Outside the arena and the trap, what TvSignalSearch.MarkerVisible allows shows while the TV is carried (heldTool).
     /// </summary>
     internal static List<OverlayMark> Select(IEnumerable<GameObject> objects, Vector3? player, Settings settings,
-        Func<GameObject, bool> hidden, Func<GameObject, bool> faded, bool killer = false)
+        Func<GameObject, bool> hidden, Func<GameObject, bool> faded, bool killer = false, int? heldTool = null)
     {
         bool arena = CannibalZone.Contains(player), trap = TrapZone.Contains(player);
         string? page = arena ? "cannibal" : trap ? (killer ? "trap:killer" : "trap:survivor") : CabinQuest.Contains(player) ? "cabin"
@@ -35,7 +36,7 @@ internal static class OverlayMarks
                     && (!CannibalZone.IsCrate(o.Id) || mode == 2 || o.Distance <= settings.CannibalCrateDistance)
                 : mode == 2 || mode != 0 && (trap ? o.IsPed || TrapZone.Objects.ContainsKey(o.Id)
                 : settings.Objects.Any(rule => rule.Id == o.Id && rule.Enabled) && OverlayRange.Visible(o, player)
-                    || BossModels.IsTrackedPed(o.Id) || MonsterModels.Contains(o.Id));
+                    || BossModels.IsTrackedPed(o.Id) || MonsterModels.Contains(o.Id) || TvSignalSearch.MarkerVisible(heldTool, o.Id));
             if (shown && DigitMarkers.Supports(badge)) marks.Add(new(badge, o.Position, o.Distance, faded(o)));
         }
         return marks;
