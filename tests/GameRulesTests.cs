@@ -71,6 +71,10 @@ public sealed class GameRulesTests : IDisposable
         Assert.True(tracker.Searched(near with { Position = near.Position + new Vector3(0.4f, 0, 0) }));
         Assert.False(tracker.Searched(near with { Position = near.Position + new Vector3(0.6f, 0, 0) }));
         Assert.False(tracker.Searched(far));
+        // A searched corpse nearer than a fresh one gives way to it.
+        var fresh = new GameObject(12510, here + 2 * Vector3.UnitX, 2);
+        tracker.Observe(Frame(here, [near, fresh]), 2700);
+        Assert.True(tracker.Confirm(2700));
         // A sighting older than 1.5 s is not confirmed; leaving the corpses clears the candidate.
         tracker.Observe(Frame(here, far), 5000);
         Assert.False(tracker.Confirm(6501));
@@ -310,6 +314,26 @@ public sealed class GameRulesTests : IDisposable
         // Saved under the data folder, so a restarted client reads the same state.
         Assert.Equal((1000L, "Candy_Owner", 5000L), (Start().Balance, Start().Value.Nickname, Start().Value.Goal));
         Assert.False(File.Exists(Path.Combine(Settings.Folder, "player-progress.json.tmp")));
+        // A profile as UploadProfile sends it carries its flag as a boolean.
+        progress.MergeCloud(Json(new { balance_at = 4500, candy = 1100, candy_estimated = false }));
+        Assert.Equal((1100L, false), (progress.Balance, progress.IsEstimated));
+    }
+
+    [Fact]
+    public void RunStatisticsAndGameHistory_KeepAFileTheyCannotReadAside()
+    {
+        // A corrupt file is moved aside, not overwritten by the empty state the store then saves.
+        var runs = Path.Combine(Settings.Folder, "run-statistics.json");
+        File.WriteAllText(runs, "{ broken");
+        ((RunStatistics)Activator.CreateInstance(typeof(RunStatistics), nonPublic: true)!).AddManualCassette();
+        Assert.Equal("{ broken", File.ReadAllText(runs + ".unreadable"));
+        var games = Path.Combine(Directory.CreateDirectory(Settings.PhoneBookFolder).FullName, "game-history-5.json");
+        File.WriteAllText(games, "[ broken");
+        var history = new GameHistory();
+        history.BindAccount(5);
+        history.ObserveRestart(ServerRestarts.SampleEntry(new string('C', 64), DateTimeOffset.UtcNow, new("warning", 60, DateTimeOffset.UtcNow)));
+        Assert.Equal("[ broken", File.ReadAllText(games + ".unreadable"));
+        Assert.Single(JsonSerializer.Deserialize<GameHistory.Entry[]>(File.ReadAllText(games))!);
     }
 
     [Fact]

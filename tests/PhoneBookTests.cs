@@ -207,6 +207,12 @@ public sealed class PhoneBookTests
             stage = "restart", remainingSeconds = (int?)null, expectedAt = (string?)null } }));
         var incident = Assert.Single(ServerRestarts.Group(history.History("restarts", "ROSE", "")), x => x.Restart?.Id == id);
         Assert.True(incident.Planned);
+        // A chat log over 256 KiB is read from its tail, even where the tail begins inside a Cyrillic letter.
+        var log = Path.Combine(Root, "chatlog.txt");
+        var bytes = System.Text.Encoding.UTF8.GetBytes(new string('ж', 140_000) + $"\n[{posted:HH:mm:ss}] Внимание! Сервер будет автоматически перезагружен через 30 минут\n");
+        File.WriteAllBytes(log, bytes.Length % 2 == 1 ? bytes : [.. bytes, (byte)'\n']);
+        ServerRestarts.RecoverChat(log);
+        Assert.Contains(history.History("restarts", "ROSE", ""), x => ServerRestarts.Parse(x.Text) is { Stage: "warning", RemainingSeconds: 1800 });
     }
 
     [Fact]

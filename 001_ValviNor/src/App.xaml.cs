@@ -18,6 +18,7 @@ internal sealed class GameHistory
     private readonly List<Entry> rows = [];
     private readonly HashSet<string> uploaded = [];
     private long account;
+    private bool unreadable;
     internal event Action<Entry>? Added;
     internal string Status { get; set; } = "Новые события сохраняются автоматически, пока запущен лаунчер.";
     internal int Revision { get; private set; }
@@ -29,9 +30,14 @@ internal sealed class GameHistory
         // Non-positive ids and rebinding the current account are ignored. Any other id resets all
         // state and reloads it from that account's files.
         if (id <= 0 || account == id) return;
-        account = id; rows.Clear(); uploaded.Clear(); LastPlayer = null;
+        account = id; rows.Clear(); uploaded.Clear(); LastPlayer = null; unreadable = false;
+        // A history file that exists but cannot be read is moved aside to .unreadable, so saving does
+        // not overwrite it; one that cannot be moved (locked) is not saved over while this account is bound.
         try { rows.AddRange(System.Text.Json.JsonSerializer.Deserialize<Entry[]>(File.ReadAllText(FilePath)) ?? []); }
-        catch (Exception exception) when (exception is IOException or System.Text.Json.JsonException or UnauthorizedAccessException) { }
+        catch (Exception exception) when (exception is IOException or System.Text.Json.JsonException or UnauthorizedAccessException)
+        {
+            if (File.Exists(FilePath)) try { File.Move(FilePath, FilePath + ".unreadable", true); } catch (Exception moveError) when (moveError is IOException or UnauthorizedAccessException) { unreadable = true; }
+        }
         try { foreach (var entryId in System.Text.Json.JsonSerializer.Deserialize<string[]>(File.ReadAllText(AckPath)) ?? []) uploaded.Add(entryId); }
         catch (Exception exception) when (exception is IOException or System.Text.Json.JsonException or UnauthorizedAccessException) { }
         // Pavilion and robbery owners are resolved again at each row's time, so renames known
@@ -196,6 +202,7 @@ internal sealed class GameHistory
         // Keeps the newest 20,000 rows by dropping from the front of the list, which holds the
         // earliest added.
         if (rows.Count > 20_000) rows.RemoveRange(0, rows.Count - 20_000);
+        if (unreadable) return;
         try
         {
             Directory.CreateDirectory(Settings.PhoneBookFolder);

@@ -36,8 +36,9 @@ sealed class CorpseSearchTracker
             window = frame.Window;
             ResetAfterDeath();
         }
+        // A corpse already searched is never the candidate, so a fresh one behind it is offered.
         GameObject? candidate = frame.Objects
-            .Where(x => IsCorpse(x.Id) && !GloballyExcluded(x) && x.Distance <= 3.5f)
+            .Where(x => IsCorpse(x.Id) && !GloballyExcluded(x) && !Searched(x) && x.Distance <= 3.5f)
             .OrderBy(x => x.Distance)
             .FirstOrDefault();
         if (candidate is not null)

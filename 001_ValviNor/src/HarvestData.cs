@@ -138,7 +138,7 @@ internal sealed class HarvestData
     /// ё and е count as the same letter, and case is ignored. An unknown name gives null, while
     /// Name returns an unknown id unchanged.
     /// </summary>
-    internal static string? Crop(string name) { var i = Array.FindIndex(Names, x => x.Replace('ё', 'е').Equals(name.Trim().Replace('ё', 'е'), StringComparison.OrdinalIgnoreCase)); return i < 0 ? null : Ids[i]; }
+    internal static string? Crop(string name) { var i = Array.FindIndex(Names, x => x.Replace('ё', 'е').Equals(name.Trim().Replace('ё', 'е').Replace('Ё', 'Е'), StringComparison.OrdinalIgnoreCase)); return i < 0 ? null : Ids[i]; }
     internal void Save()
     {
         // Until an account is known, nothing is written and Revision does not change.

@@ -94,14 +94,19 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
         // After a swipe the state is flipped here and the event is marked handled, so the button's
         // own click handling does not toggle it a second time. A plain click toggles in the normal
         // way.
-        visibility.PreviewMouseLeftButtonUp+=(_,e)=>{ visibility.ReleaseMouseCapture(); if(dragStart is {} && dragged){ visibility.IsChecked=!visibility.IsChecked; e.Handled=true; } dragStart=null; };
+        // Capture is released last: its lost-capture handler clears the drag start this check reads.
+        visibility.PreviewMouseLeftButtonUp+=(_,e)=>{ if(dragStart is {} && dragged){ visibility.IsChecked=!visibility.IsChecked; e.Handled=true; } dragStart=null; visibility.ReleaseMouseCapture(); };
         visibility.LostMouseCapture+=(_,_)=>dragStart=null;
         // The switch, overlay.DisplayEnabled and the source checkbox are kept in sync in both
         // directions. Checked and Unchecked fire only when the value changes, so each round trip
         // stops after one pass.
         visibility.Checked+=(_,_)=>overlay.DisplayEnabled=true;
         visibility.Unchecked+=(_,_)=>overlay.DisplayEnabled=false;
-        overlay.DisplayChanged+=_=>visibility.IsChecked=overlay.DisplayEnabled;
+        // Attached only while the switch is loaded, so a rebuilt menu leaves no handler on the
+        // long-lived overlay.
+        Action<bool> shown=_=>visibility.IsChecked=overlay.DisplayEnabled;
+        visibility.Loaded+=(_,_)=>{ visibility.IsChecked=overlay.DisplayEnabled; overlay.DisplayChanged+=shown; };
+        visibility.Unloaded+=(_,_)=>overlay.DisplayChanged-=shown;
         overlay.DisplayEnabled=source.Checked;
         EventHandler update=(_,_)=>visibility.IsChecked=source.Checked;
         source.CheckedChanged+=update;
@@ -170,8 +175,9 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
             if(System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Alt))modifiers|=1;
             if(System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Shift))modifiers|=4;
             if(System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Windows))modifiers|=8;
-            // On failure the dialog stays open and shows the error so another key can be tried.
-            if(!ConfigureOverlayHotkey(virtualKey,modifiers)){ error.Text=overlayHotkeyError; return; }
+            // On failure the dialog stays open and shows the error so another key can be tried; the
+            // previous binding that ConfigureOverlayHotkey registered again is released while it does.
+            if(!ConfigureOverlayHotkey(virtualKey,modifiers)){ error.Text=overlayHotkeyError; if(overlayHotkeyRegistered)UnregisterHotKey(Handle,OverlayHotkeyId); overlayHotkeyRegistered=false; return; }
             changed();
             root.Children.Remove(overlay);
         };

@@ -244,7 +244,7 @@ public sealed partial class MainWindow : Forms.Form
         var table = RunHistoryTable();
         AddCard("История прохождений", "Награды без подтверждённого значения показаны как 0. Хижина — 450, кассета — 1 500, корабль — 750 конфет.", table);
         // -1 never equals a real column count, so the first refresh always builds the tiles.
-        int layoutColumns = -1;
+        int layoutColumns = -1; string layoutGame = "";
         refreshStatistics = () =>
         {
             var history = StatisticsHistory();
@@ -253,8 +253,8 @@ public sealed partial class MainWindow : Forms.Form
             int gameTiles = selected == "Все" ? Math.Max(StatisticGames.Length, history.Select(h => h.Game).Concat(Array.Empty<string>()).Distinct().Count()) : 1;
             // The layout uses three columns from 1220 px of width and two below that.
             int columns = cards.ActualWidth >= 1220 ? 3 : 2;
-            // Tiles are rebuilt only when the column count changes, not on every refresh.
-            if (columns != layoutColumns)
+            // Tiles are rebuilt only when the column count or the selected game changes, not on every refresh.
+            if (columns != layoutColumns || selected != layoutGame)
             {
                 cards.Children.Clear(); cards.RowDefinitions.Clear(); cards.ColumnDefinitions.Clear();
                 for (int i = 0; i < columns; i++) cards.ColumnDefinitions.Add(new ColumnDefinition());
@@ -264,13 +264,13 @@ public sealed partial class MainWindow : Forms.Form
                 for (int i = 0; i * columns < tiles; i++) cards.RowDefinitions.Add(new RowDefinition());
                 for (int i = 0; i < tiles; i++)
                 {
-                    var visual = i < gameTiles ? StatisticBackground(selected == "Все" ? StatisticGames[i] : selected) : Brushes.Transparent;
+                    var visual = i < gameTiles ? StatisticBackground(selected == "Все" ? StatisticGames.Concat(history.Select(h => h.Game)).Distinct().ElementAt(i) : selected) : Brushes.Transparent;
                     var tile = new System.Windows.Controls.Border { Height = 128, CornerRadius = new CornerRadius(18), Background = visual, Margin = new Thickness(6), ClipToBounds = true, Tag = "demo-decorative-tile" };
                     if (i >= gameTiles) tile.Opacity = 0;
                     Grid.SetRow(tile, i / columns); Grid.SetColumn(tile, i % columns); Panel.SetZIndex(tile, 3);
                     cards.Children.Add(tile);
                 }
-                layoutColumns = columns;
+                layoutColumns = columns; layoutGame = selected;
             }
             foreach (var item in buttons)
             {
@@ -290,7 +290,8 @@ public sealed partial class MainWindow : Forms.Form
             // becomes "02:05" and minutes above 99 take three digits.
             table.ItemsSource = history.Where(r => selected == "Все" || r.Game == selected).OrderByDescending(r => r.Finished).Take(10)
                 .Select(r => new { Finished = r.LocalFinished.ToString("dd MMM HH:mm"), Game = r.Game, Duration = $"{r.Duration / 60:00}:{r.Duration % 60:00}", Experience = r.Experience == 0 ? "0" : r.Experience.ToString(), Candy = r.Candy }).ToArray();
-            string key = selected + "|" + string.Join(",", history.Where(r => selected == "Все" || r.Game == selected).Select(r => r.Id));
+            // The metric and the chart's width are part of the key, so a metric switch or a resize redraws.
+            string key = selected + "|" + metric + "|" + chart.ActualWidth + "|" + string.Join(",", history.Where(r => selected == "Все" || r.Game == selected).Select(r => r.Id));
             if (key == lastKey && chart.ActualWidth > 24) return;
             lastKey = key;
             chart.Children.Clear();
@@ -305,7 +306,8 @@ public sealed partial class MainWindow : Forms.Form
             // The metric index follows the combo box order: 0 candy, 1 experience, 2 runs (each
             // counts 1), 3 duration.
             Func<RunStatistics.Run, int> value = metric == 1 ? r => r.Experience ?? 0 : metric == 2 ? _ => 1 : metric == 3 ? r => r.Duration : r => r.Candy ?? 0;
-            int[] plotted = daily.SelectMany(d => d.Item2.Select(value)).ToArray();
+            // The axis spans the hourly values each trace plots (24 per game), not single runs.
+            int[] plotted = daily.SelectMany(d => d.Item2).GroupBy(r => r.Game).SelectMany(g => Enumerable.Range(0, 24).Select(h => g.Where(r => r.LocalFinished.Hour == h).Sum(value))).ToArray();
             // The maximum is at least 1 so later divisions by the span or by the maximum never
             // divide by zero. With no runs the axis is 0..1.
             int maximum = plotted.Length > 0 ? Math.Max(1, plotted.Max()) : 1, minimum = plotted.Length > 0 ? plotted.Min() : 0;
@@ -329,9 +331,9 @@ public sealed partial class MainWindow : Forms.Form
                 // on its gridline.
                 System.Windows.Controls.Canvas.SetLeft(chart.Children[^1], 0); System.Windows.Controls.Canvas.SetTop(chart.Children[^1], y - 7);
             }
-            // One trace per game. The x axis is the hour of day from 0 to 23, with values summed
-            // into local-hour buckets across all days, not one point per day.
-            foreach (var item in daily.SelectMany(d => d.Item2.Select(r => (r.Game, Value: value(r), Day: d.Key, Run: r))).GroupBy(i => i.Game))
+            // One trace per known game (the legend's). The x axis is the hour of day from 0 to 23, with
+            // values summed into local-hour buckets across all days, not one point per day.
+            foreach (var item in daily.SelectMany(d => d.Item2.Select(r => (r.Game, Value: value(r), Day: d.Key, Run: r))).GroupBy(i => i.Game).Where(g => StatisticGames.Contains(g.Key)))
             {
                 double[] sums = Enumerable.Repeat(0, 24).Select(_ => 0d).ToArray();
                 int[] counts = new int[24];

@@ -38,7 +38,7 @@ static class CannibalLifeTracker{
  /// <summary>
  /// A new positive process id clears all state. A process id of 0 keeps the current game.
  /// </summary>
- internal static void ObservePosition(Vector3? position,int processId=0){if(!position.HasValue)return;if(processId>0&&processId!=gamePid){Reset();arena=0;outsideAt=0;gamePid=processId;}
+ internal static void ObservePosition(Vector3? position,int processId=0){if(!position.HasValue)return;if(processId>0&&processId!=gamePid){Reset();arena=0;outsideAt=0;pendingGhost=null;gamePid=processId;}
   // Clears only after more than 1500 ms spent continuously outside any arena.
   int now=CannibalZone.Map(position);long tick=Environment.TickCount64;if(now==0){if(outsideAt==0)outsideAt=tick;if(tick-outsideAt>1500){Reset();arena=0;}return;}
   // A queued ghost counts only if an in-arena position arrives within 120 s.

@@ -160,9 +160,9 @@ internal sealed class PlayerProgress
         {
             Value.Candy = candy;
             Value.BalanceAt = balanceAt;
-            // Only an explicit candy_estimated of 0 marks the balance as authoritative. If the
-            // field is missing, the balance is treated as estimated.
-            Value.Estimated = Long(data, "candy_estimated") is not { } est || est != 0;
+            // Only an explicit candy_estimated of 0 or false (as UploadProfile sends it) marks the
+            // balance as authoritative. If the field is missing, the balance is treated as estimated.
+            Value.Estimated = data.TryGetProperty("candy_estimated", out var flag) && flag.ValueKind == JsonValueKind.False ? false : Long(data, "candy_estimated") is not { } est || est != 0;
             Value.Rewards.RemoveAll(r => r.At <= balanceAt);
         }
         if (observedAt > Value.ObservedAt)

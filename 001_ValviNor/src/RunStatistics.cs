@@ -47,17 +47,20 @@ internal sealed class RunStatistics
     internal static readonly RunStatistics Shared=new();
     private static string FilePath=>System.IO.Path.Combine(Settings.Folder,"run-statistics.json");
     private Data data=new();
-    private bool testing;
+    private bool testing,unreadable;
     private RunStatistics()
     {
-        // A missing or unreadable file leaves empty data.
-        try{data=JsonSerializer.Deserialize<Data>(System.IO.File.ReadAllText(FilePath))??new();}catch{}
+        // A missing or unreadable file leaves empty data. An unreadable one is first moved aside to
+        // .unreadable, so saving does not overwrite its history; one that cannot be moved (locked) is
+        // not saved over while this client runs.
+        try{data=JsonSerializer.Deserialize<Data>(System.IO.File.ReadAllText(FilePath))??new();}
+        catch{if(System.IO.File.Exists(FilePath))try{System.IO.File.Move(FilePath,FilePath+".unreadable",true);}catch{unreadable=true;}}
     }
     private void Save(bool required=false)
     {
         // Writing to a temporary file and then replacing the real one keeps a partial write out of
         // the real file. Only required saves let IO and access errors escape.
-        if(testing) return; System.IO.Directory.CreateDirectory(Settings.Folder); string temp=FilePath+".tmp";
+        if(testing||unreadable) return; System.IO.Directory.CreateDirectory(Settings.Folder); string temp=FilePath+".tmp";
         try{System.IO.File.WriteAllText(temp,JsonSerializer.Serialize(data,Settings.JsonOptions));System.IO.File.Move(temp,FilePath,true);}
         catch(System.IO.IOException) when(!required){}catch(System.UnauthorizedAccessException) when(!required){}
     }
@@ -89,6 +92,8 @@ internal sealed class RunStatistics
             data.Active=null;data.WasOutside=false;Save();
         }
         // A process id of 0 or less is treated as unknown and does not end the run.
+        // A run started while the id was unknown takes the first known one.
+        if(data.Active is {Pid:<=0} adopting&&frame.GameProcessId>0)adopting.Pid=frame.GameProcessId;
         if(data.Active is not null&&((data.Active.Pid!=frame.GameProcessId&&frame.GameProcessId>0)||
             now-data.Active.LastInside>System.TimeSpan.FromMinutes(2)||(zone is not null&&zone!=data.Active.Game)))
         {

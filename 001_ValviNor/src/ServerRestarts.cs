@@ -134,6 +134,9 @@ internal static class ServerRestarts
             file.Position = Math.Max(0, file.Length - 256 * 1024);
             var bytes = new byte[file.Length - file.Position];
             file.ReadExactly(bytes);
+            // A read from the middle of the log starts after its first line break, so a character cut
+            // by the 256 KiB boundary does not fail the strict decoding below.
+            if (bytes.Length < file.Length) bytes = bytes[(Array.IndexOf(bytes, (byte)'\n') + 1)..];
             string text;
             // Strict UTF-8 throws on invalid bytes; the text is then decoded as code page 1251.
             try { text = new UTF8Encoding(false, true).GetString(bytes); }

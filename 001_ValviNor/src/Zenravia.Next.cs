@@ -358,9 +358,15 @@ public sealed partial class MainWindow : Form
           HalloweenQuestGoal.DailyQuestTotal,
           balance-HalloweenQuestGoal.DailyQuestStart(entry)));
         balanceValue.Text = $"{balance:N0}";
-        targetValue.Text = dailySummary ? $"{quest:N0}" : "—";
+        targetValue.Text = goal > 0 ? $"{goal:N0}" : dailySummary ? $"{quest:N0}" : "—";
         HalloweenQuestGoal.QuestProgress build=HalloweenQuestGoal.BuildDaily(
           entry, balance, dailySummary);
+        // The bar shows the quest's progress without a goal and the balance's share of a goal with one.
+        animatedPercent = goal <= 0 ? Math.Max(0, Math.Min(100, header.EngineProgressPercent)) : Math.Max(0, Math.Min(100, 100.0 * balance / goal));
+        double u=animatedPercent/100, w=track.ActualWidth * u;
+        fill.Width=animatedPercent>0?Math.Max(4, w):0;
+        // Same geometry as the SizeChanged handler; keep both formulas in step.
+        percentText.Margin=new Thickness(Math.Min(Math.Max(0, track.ActualWidth-56), Math.Max(0,w-28)),0,0,0);percentText.Text=$"{animatedPercent:F1}%";
         // Without a goal, only the daily quest is shown, and the return below skips the estimates
         // and the calendar.
         if(goal <= 0)
@@ -370,17 +376,12 @@ public sealed partial class MainWindow : Form
             ? $"{header.Completed}/51 · сегодня {quest:N0}/{HalloweenQuestGoal.DailyQuestTotal} конфет"
             : $"Невозможно проверить квест · {header.Reason}";
           result.Text=HalloweenQuestGoal.JointStatus(entry, balance);
-          animatedPercent = Math.Max(0, Math.Min(100, header.EngineProgressPercent));
           if (dailySummary&&HalloweenQuestGoal.IsFirstQuestComplete(entry)) PlaceMilestoneLabels(track.ActualWidth);
-          double u=animatedPercent/100, w=track.ActualWidth * u;
-          fill.Width=animatedPercent>0?Math.Max(4, w):0;
-          // Same geometry as the SizeChanged handler; keep both formulas in step.
-          percentText.Margin=new Thickness(Math.Min(Math.Max(0, track.ActualWidth-56), Math.Max(0,w-28)),0,0,0);percentText.Text=$"{animatedPercent:F1}%";
           progressCaption.Text = header.Status==HalloweenQuestGoal.Status.Supported
             ? $"Сегодня: {quest:N0} / {HalloweenQuestGoal.DailyQuestTotal} конфет · {header.Completed}/51 квеста"
             : "Квест нельзя проверить по сохранённому состоянию текущей игры";
           recommendation.Visibility = Visibility.Collapsed;
-          estimates.Children.Clear();
+          estimates.Children.Clear(); dailyPlan.Children.Clear();
           var node=dailySummary ? build.Days.FirstOrDefault(x => x.IsToday) : null;
           if (node!=null)
           {
@@ -409,7 +410,7 @@ public sealed partial class MainWindow : Form
         if (balance>=goal)
         {
           result.Text="Цель выполнена";
-          estimates.Children.Clear();
+          estimates.Children.Clear(); dailyPlan.Children.Clear();
           estimates.Children.Add(new TextBlock{Foreground=Brush("#BFC8DC"),Text="Дополнительный баланс не требуется"});
           recommendation.Visibility=Visibility.Visible;
           recommendation.Child=new TextBlock{Foreground=Brush("#B7F7CD"),FontWeight=FontWeights.SemiBold,TextWrapping=TextWrapping.Wrap,Text="Цель выполнена · расчётный день завершён"};
@@ -492,7 +493,7 @@ public sealed partial class MainWindow : Form
           {
             Padding = new Thickness(10, 3, 10, 3), CornerRadius = new CornerRadius(12),
             Background = Brush(dayFill),
-            Child = new TextBlock { Text = i == build.ActiveQuest ? "Сегодня" : (i < build.ActiveQuest?"Пройден": $"Квест {Math.Round((double)build.Candies/ HalloweenQuestGoal.DailyQuestTotal+1)}"), Foreground = Brush("#FFFFFF"), FontSize = 12, FontWeight = FontWeights.SemiBold }
+            Child = new TextBlock { Text = i == build.ActiveQuest ? "Сегодня" : (i < build.ActiveQuest?"Пройден": $"Квест {day.Day}"), Foreground = Brush("#FFFFFF"), FontSize = 12, FontWeight = FontWeights.SemiBold }
           });
           dayPanel.Children.Add(headerRow);
 
@@ -511,7 +512,7 @@ public sealed partial class MainWindow : Form
             Math.Min(day.Status.BonusPercent * 0.90 / Math.Max(day.RequiredCandies, 1.0), 1), daySegments);
           ProgressSegment("За качество бестов","+"+$"{bests:F2}", "#FBBF24",
             Math.Min(bests/Math.Max(day.RequiredCandies,1.0),1), daySegments);
-          ProgressSegment("Максимум сегодня","от "+$"{max:F2}","#C4A5FF", Math.Min(day.BaseCandies/Math.Max(day.RequiredCandies,1.0),1), daySegments);
+          ProgressSegment("Максимум сегодня","от "+$"{max:F2}","#C4A5FF", Math.Min(max/Math.Max(day.RequiredCandies,1.0),1), daySegments);
           dayPanel.Children.Add(daySegments);
 
           var barBuilder = new Grid { Height = 9 };

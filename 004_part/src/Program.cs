@@ -72,7 +72,8 @@ static class Bootstrap {
                 if (!(path.TrimEnd('\\').Equals(root.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))) continue;
                 // Asks the window to close first and kills the process only after 3 s.
                 old.CloseMainWindow(); if (!old.WaitForExit(3000)) { old.Kill(); old.WaitForExit(5000); }
-            } catch (InvalidOperationException) {}
+            // A process that cannot be queried or killed (elevated, or gone meanwhile) is skipped.
+            } catch (Exception e) when (e is InvalidOperationException || e is System.ComponentModel.Win32Exception) {}
         }
     }
     internal static string FileHash(string path){using(var sha=SHA256.Create())using(var stream=File.OpenRead(path))return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant();}

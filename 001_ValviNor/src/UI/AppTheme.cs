@@ -208,8 +208,9 @@ namespace ValviNor.UI
         private static void BindBrush(DependencyObject obj, DependencyProperty property)
         {
             // Only local solid brushes that are not already bound are rebound. Styled or inherited
-            // values are left alone, and running this again changes nothing.
-            if (obj.ReadLocalValue(property) == DependencyProperty.UnsetValue ||
+            // values, data bindings and resource references are left alone, and running this again
+            // changes nothing.
+            if (obj.ReadLocalValue(property) is var local && (local == DependencyProperty.UnsetValue || local is System.Windows.Expression) ||
                 obj.GetValue(property) is not SolidColorBrush brush || BindingOperations.IsDataBound(brush, SolidColorBrush.ColorProperty)) return;
             string? key = Key(brush.Color);
             if (key != null)

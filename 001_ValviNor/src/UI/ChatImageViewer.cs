@@ -29,15 +29,16 @@ internal static class ChatImageViewer
 
         // Cover the owning WinForms form when there is one, otherwise the work area.
         var hwnd = System.Windows.PresentationSource.FromVisual(host) is System.Windows.Interop.HwndSource hs ? hs.Handle : IntPtr.Zero;
-        // Yields a form only when the host's window handle belongs to a WinForms control;
-        // otherwise the work-area layout is used.
-        var form = hwnd != IntPtr.Zero ? System.Windows.Forms.Control.FromHandle(hwnd)?.FindForm() : null;
+        // Yields a form when the host's window handle sits inside a WinForms control (an element
+        // host's child window); otherwise the work-area layout is used.
+        var form = hwnd != IntPtr.Zero ? System.Windows.Forms.Control.FromChildHandle(hwnd)?.FindForm() : null;
         var desk = SystemParameters.WorkArea;
         var pos = host.PointToScreen(new Point(0, 0));
         var dpi = VisualTreeHelper.GetDpi(host);
 
         // Form and PointToScreen values are device pixels, so dividing by the DPI scale gives WPF
-        // units: at 150%, a form Left of 300 px becomes 200.
+        // units: at 150%, a form Left of 300 px becomes 200. Without a form the window runs from
+        // beside the host to the work area's right edge.
         var window = new Window
         {
             Title = title, WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize,
@@ -45,7 +46,7 @@ internal static class ChatImageViewer
             AllowsTransparency = true, ShowInTaskbar = false,
             Left = form != null ? form.Left / dpi.DpiScaleX : Math.Max(desk.Left, pos.X / dpi.DpiScaleX - 220),
             Top = form != null ? form.Top / dpi.DpiScaleY : desk.Top,
-            Width = form != null ? form.Width / dpi.DpiScaleX : desk.Width, Height = form != null ? form.Height / dpi.DpiScaleY : desk.Height, Foreground = AppTheme.Token("Text")
+            Width = form != null ? form.Width / dpi.DpiScaleX : desk.Right - Math.Max(desk.Left, pos.X / dpi.DpiScaleX - 220), Height = form != null ? form.Height / dpi.DpiScaleY : desk.Height, Foreground = AppTheme.Token("Text")
         };
         // Owner keeps the viewer above the host window, and ShowDialog disables the host until it
         // closes.

@@ -246,7 +246,7 @@ internal sealed partial class CommunityChatsView : Grid
 		}
 		var time = new TextBlock
 		{
-			Text = TimeSpan.FromHours(3 - TimeZoneInfo.Local.BaseUtcOffset.TotalHours)
+			Text = TimeSpan.FromHours(3)
 				.Add(DateTimeOffset.Parse(message.GetProperty("createdAtUtc").GetString()!).TimeOfDay)
 				.ToString(@"hh\:mm") + " МСК" + (message.GetProperty("editedAtUtc").ValueKind == JsonValueKind.Null ? "" : " · изменено"),
 			Foreground = AppTheme.Brush(AppTheme.MutedText),
@@ -497,7 +497,7 @@ internal sealed partial class CommunityChatsView : Grid
 			Placement = System.Windows.Controls.Primitives.PlacementMode.Top
 		};
 		var copy = new MenuItem { Header = "Копировать" };
-		copy.Click += (_, _) => System.Windows.Clipboard.SetText(message.GetProperty("text").GetString()!);
+		copy.Click += (_, _) => System.Windows.Clipboard.SetText(message.GetProperty("text").GetString() ?? "");
 		commands.Items.Add(copy);
 		if (right)
 		{
@@ -537,7 +537,7 @@ internal sealed partial class CommunityChatsView : Grid
 		ToolTipService.SetShowDuration(toolbar, 30000);
 		void hover(bool active)
 		{
-			bubble.Background = IsPersonalMention(message) ? AppTheme.Token(active ? "MentionHover" : "MentionSurface") : active ? AppTheme.Token("ChatHover") : Brushes.Transparent;
+			bubble.Background = IsPersonalMention(message) ? AppTheme.Token(active ? "MentionHover" : "MentionSurface") : active ? AppTheme.Token("ChatHover") : AppTheme.Token("ChatBubble");
 			toolbar.Opacity = active ? 1 : 0;
 			toolbar.IsHitTestVisible = active;
 		}

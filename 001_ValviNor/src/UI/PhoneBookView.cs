@@ -106,12 +106,12 @@ sealed class PhoneBookView:StackPanel
   // The fingerprint includes the contact identity as well as the phone, so a changed mask or name
   // redraws the list even when the numbers stay the same.
   var fingerprint=string.Join("|",results.Select(x=>x.Server+":"+SmsDialogs.Shared.ContactIdentity(x.Server,x.Phone,x.Nickname)+":"+x.Phone));
-  count.Text=$"КОНТАКТЫ  ·  {results.Length}";
   // Skipping an unchanged list keeps the 2-second ticks from replacing ItemsSource, which would
-  // rebuild every card. The ItemsSource check forces the first render through even when nothing
-  // matches.
+  // rebuild every card, and keeps its count text. The ItemsSource check forces the first render
+  // through even when nothing matches.
   if(fingerprint==rendered&&contacts.ItemsSource!=null)return;
   rendered=fingerprint;contacts.ItemsSource=results;
+  count.Text=$"КОНТАКТЫ  ·  {results.Length}";
   if(results.Length==0)count.Text="Контакты не найдены. Попробуйте другой ник, номер или маску.";
  }
  readonly DispatcherTimer refresh;string rendered="";

@@ -14,6 +14,8 @@ public partial class FunctionsWorkspace : UserControl
     private bool updating = true;
     private string boundScope = "";
     private readonly HarvestData data = HarvestData.Shared;
+    /// <summary>Ends the hotkey capture in progress, so a second click does not leave a first one listening.</summary>
+    private Action? endCapture;
     public FunctionsWorkspace()
     {
         InitializeComponent();
@@ -87,6 +89,7 @@ public partial class FunctionsWorkspace : UserControl
         // The profile is taken when the click happens, so the new key lands on that profile.
         HarvestData.Profile profile = data.Current;
         bool sale = button == SaleHotkeyButton;
+        endCapture?.Invoke();
         button.Content = "Нажмите клавишу · Del убрать · Esc отмена";
         button.Focus();
         // Declared first so Finish can detach both handlers and end this capture session.
@@ -94,6 +97,7 @@ public partial class FunctionsWorkspace : UserControl
         RoutedEventHandler? lost = null;
         void Finish()
         {
+            endCapture = null;
             button.PreviewKeyDown -= capture;
             button.LostFocus -= lost;
             Refresh();
@@ -121,6 +125,6 @@ public partial class FunctionsWorkspace : UserControl
         };
         // Losing focus cancels without saving.
         lost = (_, _) => Finish();
-        button.PreviewKeyDown += capture; button.LostFocus += lost;
+        button.PreviewKeyDown += capture; button.LostFocus += lost; endCapture = Finish;
     }
 }

@@ -101,7 +101,7 @@ public partial class InventoryWorkspace : UserControl, IDisposable
             // A failure never blanks shown data. It keeps the previous snapshot and marks it, or
             // says the count is unknown rather than zero.
             if (Items.Items.Count > 0)
-                Summary.Text += " · предыдущий снимок";
+                Summary.Text = Summary.Text.EndsWith(" · предыдущий снимок") ? Summary.Text : Summary.Text + " · предыдущий снимок";
             else
             {
                 Summary.Text = "Нет подтверждённых данных";
