@@ -11,7 +11,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 work=${WORK:-$(mktemp -d /tmp/zenravia-next.XXXXXX)}
 port=${PORT:-5080}
-dotnet build 004_part/zenravia-next.csproj -f net48 -o "$work/app" -v q -nologo
+dotnet build Zenravia/zenravia-next.csproj -f net48 -o "$work/app" -v q -nologo
 dotnet build stubs/StandInClient/StandInClient.csproj -o "$work/release" -v q -nologo
 dotnet build stubs/UpdateServer/UpdateServer.csproj -o "$work/server" -v q -nologo
 dotnet "$work/server/UpdateServer.dll" "$work/release" "${VERSION:-1.0.0}" --port "$port" ${FAULT:+--fault "$FAULT"} &

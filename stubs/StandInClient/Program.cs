@@ -1,4 +1,4 @@
-// Stands in for the client Zenravia.Next.Client.exe (001_ValviNor), which cannot run on Linux: started by
+// Stands in for the client Zenravia.Next.Client.exe (ValviNor), which cannot run on Linux: started by
 // zenravia-next.exe, it connects to its owner through Zenravia.Control.Lifetime, shows a small window and exits
 // when the owner is gone. Runs under Mono.
 using System;
