@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Zenravia;
 
 static class Bootstrap {
     internal const string PublicKey = "<RSAKeyValue><Modulus>rJjwMOFsOChvthmBaJk4gGxF1ZNMYTCJajnFuIDG9RB42ONijBzFhnOVwI8p+B9xLRCUeLw6UkAUucp6hxor1EUbBOlq9o7xVq2dHbkZJzFi7TJNt/iKH0I3uFh6lMge7JNPpLasUpOjGV4/vha07zBcCIlKA5O7kBar2V8ykJukVSPNyrnsxOJjp8fPr5HJEFK5yJj+OtU4DL4fagl9k5gVNhwljY5y7dN8W6B1i06m1y7JMeR4KLWhK9DIPwVTQpGn/ynNUpUJTo/OkQIZIVFIeCAN41oC6pXON108pUONnC1jiirUHixT2WH2RJ+j1ibIJbqNeqmrvIeqhZisJx6TCbLAlM4qAFudPzt4OGuHpxUmTN4BN7DWbckFzFWN8kEJNIUO0hcAoPPtyXfalFOUgRkcOJ0j2Wz/8EYOHKKRT3GQKBiywYeuUum1+seesBR5/qzRXuIXpK3VX1JLpz480EpC2hhIkfQOd8V98giwpnItjUrACsLpye5CM1TV</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
@@ -37,11 +38,10 @@ static class Bootstrap {
                 if (!owns) { MessageBox.Show("Не удалось завершить предыдущий zenravia. Проверьте права доступа.", "zenravia"); return; }
             }
             try {
-                RegisteredWaitHandle registration = null;
-                var form = new Startup(root, args.Length==1 && (args[0]=="--preview" || args[0]=="--test-components" || args[0]=="--test-dotnet-offline") || (args.Length==2 && args[0]=="--render"));
+                var form = new Starter(root, args.Length==1 && (args[0]=="--preview" || args[0]=="--test-components" || args[0]=="--test-dotnet-offline") || (args.Length==2 && args[0]=="--render"));
                 // Reading Handle creates the window handle, so the restart callback can
                 // BeginInvoke before Run starts.
-                IntPtr forceHandle = form.Handle;
+                _ = form.Handle;
                 if (args.Length==2 && args[0]=="--render")
                     form.Shown += (sender,e)=>form.BeginInvoke((Action)delegate{
                         var bitmap=new Bitmap(form.ClientSize.Width,form.ClientSize.Height);
@@ -54,7 +54,7 @@ static class Bootstrap {
                 using (var signal = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\Zenravia.Next.Restart."+instance)) {
                     // executeOnlyOnce is true, so only the first restart signal is handled. The
                     // exception covers the handle being destroyed after the check.
-                    registration = ThreadPool.RegisterWaitForSingleObject(signal, (state,timedOut)=>{ if (!form.IsDisposed && form.IsHandleCreated) { try { form.BeginInvoke((Action)form.RequestRestart); } catch (InvalidOperationException) {} } }, null, -1, true);
+                    RegisteredWaitHandle registration = ThreadPool.RegisterWaitForSingleObject(signal, (state,timedOut)=>{ if (!form.IsDisposed && form.IsHandleCreated) { try { form.BeginInvoke((Action)form.RequestRestart); } catch (InvalidOperationException) {} } }, null, Timeout.Infinite, true);
                     try { Application.Run(form); }
                     finally { registration.Unregister(null); }
                 }

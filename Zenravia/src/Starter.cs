@@ -269,7 +269,7 @@ internal sealed partial class Starter : Form
             string[] installed = PortableFiles.Managed(root);
             // All conditions must hold to skip the download. An empty managed list, a missing
             // client exe or the install-incomplete marker forces a reinstall.
-            bool upToDate = installed.Length != 0 && installed.All(file => File.Exists(ValviNor.UpdateCore.UpdateArchive.Within(root, file))) &&
+            bool upToDate = installed.Length != 0 && installed.All(file => File.Exists(UpdateArchive.Within(root, file))) &&
                 File.Exists(Path.Combine(root, "Zenravia.Next.Client.exe")) && !File.Exists(Path.Combine(root, "data-next", "install-incomplete.json")) && !manifest.IsNewerThan(current);
             if (!upToDate)
             {

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Zenravia.Control;
+using ValviNor.UpdateCore;
 
 namespace Zenravia;
 
@@ -51,7 +52,7 @@ internal sealed partial class Starter
             if (hashes.Count == 0) missing.Add("список установленных файлов");
             foreach (var file in hashes)
             {
-                string path = ValviNor.UpdateCore.UpdateArchive.Within(home, file.Key);
+                string path = UpdateArchive.Within(home, file.Key);
                 if (!File.Exists(path) || Bootstrap.FileHash(path) != file.Value) missing.Add(file.Key);
             }
             if (!File.Exists(Path.Combine(home, "Zenravia.Next.Client.exe"))) missing.Add("Zenravia.Next.Client.exe");
