@@ -96,12 +96,11 @@ internal sealed class PersonalNotifications : IDisposable
             }
             if (value.At is null || DateTimeOffset.UtcNow - value.At.Value >
                 TimeSpan.FromMinutes(2) || !Enabled("needs") || !activeNeeds.Add(key)) continue;
-            double? raw = value.Raw;
             // The Guid makes each episode's id unique. Repeats are suppressed by activeNeeds, not
             // by queued.
             Enqueue(new(Hash($"{key}:{Guid.NewGuid()}"), "needs", profile.Server,
                 profile.Nickname, PlayerNeeds.Warnings[i] +
-                (raw is null ? "" : $" · {raw:0}{(i == 4 ? " HP" : "%")}"),
+                (value.Raw is null ? "" : $" · {value.Raw:0}{(i == 4 ? " HP" : "%")}"),
                 DateTimeOffset.UtcNow.ToString("o")));
         }
     }

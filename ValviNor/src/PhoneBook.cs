@@ -70,10 +70,9 @@ internal sealed class PhoneBook
         // The account's server wins over the server detected from CEF.
         var realm = GameAccounts.Current?.Server ?? server;
         if (realm is null || Parse(line) is not var (nick, phone)) return;
-        var contact = new Contact(realm, nick, phone, DateTimeOffset.UtcNow);
-        Upsert(contact, true); Save(); Changed?.Invoke();
+        Upsert(new Contact(realm, nick, phone, DateTimeOffset.UtcNow), true); Save(); Changed?.Invoke();
     }
-    internal static (string Item1, string Item2)? Parse(string line)
+    internal static (string Nickname, string Phone)? Parse(string line)
     {
         // Overlong lines are skipped before any regex work.
         if (line.Length > 8192) return null;

@@ -199,7 +199,7 @@ internal static class ChatEmoji
         });
         var searchHost = new Grid { Margin = new Thickness(0, 10, 0, 9) };
         var search = new TextBox { MaxLength = 100,
-            Background = (System.Windows.Media.Brush)AppTheme.Token("ChatField"),
+            Background = AppTheme.Token("ChatField"),
             Padding = new Thickness(10, 7, 10, 7) };
         var placeholder = new TextBlock
         {
@@ -231,7 +231,7 @@ internal static class ChatEmoji
         };
         hint.Inlines.Add(new Run("ПКМ — в избранное · "));
         var credits = new Hyperlink(new Run("Twemoji · CC BY 4.0"))
-            { Foreground = (System.Windows.Media.Brush)AppTheme.Token("Muted") };
+            { Foreground = AppTheme.Token("Muted") };
         // Shell execute hands the address to the default browser.
         credits.Click += (_, _) => Process.Start(new ProcessStartInfo(
             "https://github.com/jdecked/twemoji/blob/main/LICENSE-GRAPHICS")
@@ -280,7 +280,7 @@ internal static class ChatEmoji
                 // Every category button is cleared first, so only the chosen one stays
                 // highlighted.
                 foreach (Button b in categories.Children) b.Background = Brushes.Transparent;
-                button.Background = (System.Windows.Media.Brush)AppTheme.Token("ChatField");
+                button.Background = AppTheme.Token("ChatField");
                 Render();
                 scroller.ScrollToTop();
             };

@@ -10,7 +10,7 @@ internal static class ClipboardScreen
     internal static bool Available()
     {
         // A COMException means the clipboard is busy, so report true and let Read retry.
-        try { var data = System.Windows.Clipboard.GetDataObject(); return data?.GetDataPresent("PNG") == true || System.Windows.Clipboard.ContainsImage(); }
+        try { return System.Windows.Clipboard.GetDataObject()?.GetDataPresent("PNG") == true || System.Windows.Clipboard.ContainsImage(); }
         catch (System.Runtime.InteropServices.COMException) { return true; }
     }
 

@@ -59,7 +59,7 @@ internal sealed partial class CommunityChatsView : Grid
 		Button sticker = new() { Content = ChatEmoji.Image("😊", 20), ToolTip = "Стикер", Padding = new Thickness(8), Margin = new Thickness(6,0,0,0), VerticalAlignment = VerticalAlignment.Bottom, Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
 		sticker.Click += (_, _) => OpenEmojiPicker(sticker, emoji => { pendingSticker = ChatEmoji.Catalog.First(e => e.Emoji == emoji).Code; UpdateExtras(); });
 		composer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); Grid.SetColumn(sticker, 2); composer.Children.Add(sticker);
-		Button search = new() { Content = "⌕ Поиск", Background = (Brush)AppTheme.Token("ChatField"), BorderBrush = (Brush)AppTheme.Token("ChatLine"), HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(8,4,8,4), Margin = new Thickness(0,-22,0,0) };
+		Button search = new() { Content = "⌕ Поиск", Background = AppTheme.Token("ChatField"), BorderBrush = AppTheme.Token("ChatLine"), HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(8,4,8,4), Margin = new Thickness(0,-22,0,0) };
 		search.Click += (_, _) => searchPanel.Visibility = searchPanel.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
 		header.Children.Add(search);
 		WrapPanel fields = new();
@@ -220,7 +220,7 @@ internal sealed partial class CommunityChatsView : Grid
 		foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(text, @"@[\p{L}\p{N}_-]{2,32}"))
 		{
 			block.Inlines.Add(new System.Windows.Documents.Run(text[offset..match.Index]));
-			block.Inlines.Add(new System.Windows.Documents.Run(match.Value) { Foreground = (Brush)AppTheme.Token(IsPersonalMention(message) ? "MentionText" : "Accent"), Background = (Brush)AppTheme.Token(IsPersonalMention(message) ? "MentionHover" : "Active") });
+			block.Inlines.Add(new System.Windows.Documents.Run(match.Value) { Foreground = AppTheme.Token(IsPersonalMention(message) ? "MentionText" : "Accent"), Background = AppTheme.Token(IsPersonalMention(message) ? "MentionHover" : "Active") });
 			offset = match.Index + match.Length;
 		}
 		// This is the text after the last match, or the whole text when nothing matched.
@@ -234,15 +234,15 @@ internal sealed partial class CommunityChatsView : Grid
 		{
 			string id = reply.GetProperty("id").GetString()!;
 			StackPanel card = new();
-			card.Children.Add(new TextBlock { Text = reply.GetProperty("author").GetString(), FontWeight = FontWeights.SemiBold, FontSize = 11, Foreground = (Brush)AppTheme.Token("Accent") });
-			card.Children.Add(new TextBlock { Text = reply.GetProperty("text").GetString(), FontSize = 12, Foreground = (Brush)AppTheme.Token("Muted"), TextWrapping = TextWrapping.Wrap, MaxHeight = 38, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0,3,0,0) });
-			Border border = new() { Child = card, BorderBrush = (Brush)AppTheme.Token("Accent"), BorderThickness = new Thickness(3,0,0,0), Background = (Brush)AppTheme.Token("ChatField"), CornerRadius = new CornerRadius(4), Padding = new Thickness(10,7,10,7) };
+			card.Children.Add(new TextBlock { Text = reply.GetProperty("author").GetString(), FontWeight = FontWeights.SemiBold, FontSize = 11, Foreground = AppTheme.Token("Accent") });
+			card.Children.Add(new TextBlock { Text = reply.GetProperty("text").GetString(), FontSize = 12, Foreground = AppTheme.Token("Muted"), TextWrapping = TextWrapping.Wrap, MaxHeight = 38, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0,3,0,0) });
+			Border border = new() { Child = card, BorderBrush = AppTheme.Token("Accent"), BorderThickness = new Thickness(3,0,0,0), Background = AppTheme.Token("ChatField"), CornerRadius = new CornerRadius(4), Padding = new Thickness(10,7,10,7) };
 			Button jump = new() { Content = border, ToolTip = "Перейти к оригиналу", HorizontalContentAlignment = HorizontalAlignment.Stretch, HorizontalAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(0), Margin = new Thickness(0,0,0,9), Background = Brushes.Transparent, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
 			jump.Click += async (_, _) => await Jump(id);
 			// The quote is inserted at index 0 so it sits above the message body.
 			content.Children.Insert(0, jump);
 		}
-		ContextMenu menu = new() { Background = (Brush)AppTheme.Token("ChatRail"), BorderBrush = (Brush)AppTheme.Token("ChatLine"), Foreground = (Brush)AppTheme.Token("Text") };
+		ContextMenu menu = new() { Background = AppTheme.Token("ChatRail"), BorderBrush = AppTheme.Token("ChatLine"), Foreground = AppTheme.Token("Text") };
 		MenuItem replyItem = new() { Header = "Ответить" };
 		JsonElement source = message.Clone();
 		// The reply is ignored if the user has switched rooms since this row was built.
@@ -259,7 +259,7 @@ internal sealed partial class CommunityChatsView : Grid
 		}
 			// The menu gets its own copy of the theme dictionary so its items resolve theme
 			// resources.
-			menu.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/Zenravia.Next.Client;component/UI/Theme.xaml", UriKind.Relative) });
+			menu.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri(ThemeSource, UriKind.Relative) });
 		row.ContextMenu = menu;
 	}
 }

@@ -13,14 +13,14 @@ sealed partial class CommunityChatsView : Grid
     private void BuildLayout()
     {
         Margin = new(18, 16, 18, 16);
-        Background = (Brush)AppTheme.Token("ChatCanvas");
+        Background = AppTheme.Token("ChatCanvas");
         ColumnDefinitions.Add(new() { Width = new(220) });
         ColumnDefinitions.Add(new());
 
         var side = new DockPanel { };
         var top = new StackPanel { Margin = new(16, 16, 16, 12) };
         top.Children.Add(new TextBlock { Text = "Общение", FontSize = 17, FontWeight = FontWeights.SemiBold });
-        top.Children.Add(new TextBlock { Text = "СООБЩЕСТВО", FontSize = 10, Foreground = (Brush)AppTheme.Token("Muted"),
+        top.Children.Add(new TextBlock { Text = "СООБЩЕСТВО", FontSize = 10, Foreground = AppTheme.Token("Muted"),
             Margin = new(0, 16, 0, 0) });
         DockPanel.SetDock(top, Dock.Top);
         side.Children.Add(top);
@@ -39,7 +39,7 @@ sealed partial class CommunityChatsView : Grid
         side.Children.Add(rooms);
         var sideShell = Panel(side, "Card", new(0));
         sideShell.Margin = new(0);
-        sideShell.Background = (Brush)AppTheme.Token("ChatRail");
+        sideShell.Background = AppTheme.Token("ChatRail");
         sideShell.CornerRadius = new(0);
         sideShell.BorderThickness = new(0);
         Children.Add(sideShell);
@@ -49,9 +49,9 @@ sealed partial class CommunityChatsView : Grid
         right.RowDefinitions.Add(new());
         right.RowDefinitions.Add(new() { Height = GridLength.Auto });
         var shell = Panel(right, "Card", new(0));
-        shell.Background = (Brush)AppTheme.Token("ChatCanvas");
+        shell.Background = AppTheme.Token("ChatCanvas");
         shell.CornerRadius = new(0);
-        shell.BorderBrush = (Brush)AppTheme.Token("ChatLine");
+        shell.BorderBrush = AppTheme.Token("ChatLine");
         shell.BorderThickness = new(1, 0, 1, 0);
         Grid.SetColumn(shell, 1);
         Children.Add(shell);
@@ -61,10 +61,10 @@ sealed partial class CommunityChatsView : Grid
         var header = new StackPanel { Margin = new(16, 12, 16, 10) };
         heading.FontSize = 16;
         header.Children.Add(heading);
-        status.Foreground = (Brush)AppTheme.Token("Muted"); status.FontSize = 11;
+        status.Foreground = AppTheme.Token("Muted"); status.FontSize = 11;
         status.Margin = new(0, 4, 0, 0); header.Children.Add(status);
         rooms.ItemContainerStyle = ChannelStyle();
-        right.Children.Add(new Border { Child = header, BorderBrush = (Brush)AppTheme.Token("ChatLine"), BorderThickness = new(0, 0, 0, 1) });
+        right.Children.Add(new Border { Child = header, BorderBrush = AppTheme.Token("ChatLine"), BorderThickness = new(0, 0, 0, 1) });
         scroll.Content = history; scroll.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
         scroll.Padding = new(8, 12, 8, 12);
         Grid.SetRow(scroll, 1); right.Children.Add(scroll);
@@ -74,9 +74,9 @@ sealed partial class CommunityChatsView : Grid
         composer.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         composer.RowDefinitions.Add(new() { Height = GridLength.Auto });
         composer.RowDefinitions.Add(new() { Height = GridLength.Auto });
-        input.Background = (Brush)AppTheme.Token("ChatField");
-        input.Foreground = (Brush)AppTheme.Token("Text");
-        input.BorderBrush = (Brush)AppTheme.Token("ChatField");
+        input.Background = AppTheme.Token("ChatField");
+        input.Foreground = AppTheme.Token("Text");
+        input.BorderBrush = AppTheme.Token("ChatField");
         input.BorderThickness = new(1); input.Padding = new(13, 11, 13, 11);
         input.MinHeight = 44; input.MaxHeight = 120;
         input.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
@@ -94,14 +94,14 @@ sealed partial class CommunityChatsView : Grid
             input.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         composer.Children.Add(inputWithHint);
         send.Content = "Отправить  ↗";
-        send.Background = (Brush)AppTheme.Token("Accent");
-        send.Foreground = (Brush)AppTheme.Token("OnAccent");
+        send.Background = AppTheme.Token("Accent");
+        send.Foreground = AppTheme.Token("OnAccent");
         send.BorderThickness = new(0); send.Padding = new(16, 12, 16, 12);
         send.Margin = new(10, 0, 0, 0);
         send.VerticalAlignment = VerticalAlignment.Bottom;
         Grid.SetColumn(send, 1); composer.Children.Add(send);
         var composerShell = new Border { Child = composer,
-            BorderBrush = (Brush)AppTheme.Token("ChatLine"),
+            BorderBrush = AppTheme.Token("ChatLine"),
             BorderThickness = new(0, 1, 0, 0) };
         Grid.SetRow(composerShell, 2);
         right.Children.Add(composerShell);
@@ -137,8 +137,8 @@ sealed partial class CommunityChatsView : Grid
         if (!grouped && (role == "owner" || role == "support"))
         {
             var badge = Panel(Text(role == "owner" ? "Owner" : "Support", "Accent", 9), "Active", new(5, 2, 5, 2));
-            ((TextBlock)((Border)badge).Child).Foreground = RoleBrush(role);
-            badge.Background = (Brush)AppTheme.Token("ChatRail"); badge.CornerRadius = new(4);
+            ((TextBlock)badge.Child).Foreground = RoleBrush(role);
+            badge.Background = AppTheme.Token("ChatRail"); badge.CornerRadius = new(4);
             badge.BorderThickness = new(0);
             badge.Margin = new(8, 0, 0, 0); heading.Children.Add(badge);
         }
@@ -167,8 +167,8 @@ sealed partial class CommunityChatsView : Grid
         shell.BorderThickness = new(IsPersonalMention(message) ? 3 : 0, 0, 0, 0);
         if (IsPersonalMention(message))
         {
-            shell.Background = (Brush)AppTheme.Token("MentionSurface");
-            shell.BorderBrush = (Brush)AppTheme.Token("MentionMark");
+            shell.Background = AppTheme.Token("MentionSurface");
+            shell.BorderBrush = AppTheme.Token("MentionMark");
         }
         shell.CornerRadius = new(3);
         shell.Margin = new(0, grouped ? 0 : 8, 0, grouped ? 0 : 3);
@@ -186,7 +186,7 @@ sealed partial class CommunityChatsView : Grid
     {
         "owner" => BrushFromHex(AppTheme.Current.Name == "dark" ? "#F47782" : "#BC3148"),
         "support" => BrushFromHex(AppTheme.Current.Name == "dark" ? "#72A8FF" : "#285DB5"),
-        _ => (Brush)AppTheme.Token("Text")
+        _ => AppTheme.Token("Text")
     };
 
     private WrapPanel ReactionBar(System.Text.Json.JsonElement message, string? selected)
@@ -201,7 +201,7 @@ sealed partial class CommunityChatsView : Grid
                 var stack = new StackPanel { Orientation = global::System.Windows.Controls.Orientation.Horizontal };
                 stack.Children.Add(ChatEmoji.Image(emoji, 18));
                 var count = new TextBlock { Text = reaction.GetProperty("count").GetInt32().ToString(),
-                    Foreground = (Brush)AppTheme.Token("Text"), FontSize = 12, Margin = new(5, 0, 0, 0),
+                    Foreground = AppTheme.Token("Text"), FontSize = 12, Margin = new(5, 0, 0, 0),
                     VerticalAlignment = VerticalAlignment.Center, Cursor = Cursors.Hand,
                     ToolTip = "Кто поставил реакцию" };
                 // Handled stops the button's Click, so clicking the count opens the reactor list
@@ -211,8 +211,8 @@ sealed partial class CommunityChatsView : Grid
                 stack.Children.Add(count);
                 var button = new Button { Content = stack,
                     Padding = new(6, 3, 6, 3), MinHeight = 26, Margin = new(0, 0, 5, 0),
-                    Background = (Brush)AppTheme.Token(mine ? "Active" : "ChatRail"),
-                    BorderBrush = (Brush)AppTheme.Token(mine ? "Accent" : "ChatLine"),
+                    Background = AppTheme.Token(mine ? "Active" : "ChatRail"),
+                    BorderBrush = AppTheme.Token(mine ? "Accent" : "ChatLine"),
                     ToolTip = mine ? "Убрать реакцию" : "Поставить реакцию" };
                 button.PreviewMouseRightButtonUp += async (_, e) => { e.Handled = true;
                     await ShowReactors(button, selected!, id, emoji); };
@@ -227,13 +227,13 @@ sealed partial class CommunityChatsView : Grid
         return bar;
     }
     private void PickReaction(System.Windows.FrameworkElement target,
-        System.Text.Json.JsonElement message, string selected) => ChatEmoji.Open(target, async token =>
+        System.Text.Json.JsonElement message, string selected) => ChatEmoji.Open(target, async emoji =>
     {
         var id = message.GetProperty("id").GetString()!;
         // Picking an emoji the user already reacted with removes it, and any other pick adds it.
         var mine = message.TryGetProperty("reactions", out var items) && System.Linq.Enumerable.Any(items.EnumerateArray(),
-            reaction => reaction.GetProperty("emoji").GetString() == token && reaction.GetProperty("mine").GetBoolean());
-        await React(selected, id, token, !mine);
+            reaction => reaction.GetProperty("emoji").GetString() == emoji && reaction.GetProperty("mine").GetBoolean());
+        await React(selected, id, emoji, !mine);
     });
     private async Task React(string selected, string id, string emoji, bool active)
     {
@@ -274,7 +274,7 @@ sealed partial class CommunityChatsView : Grid
             AllowsTransparency = true, StaysOpen = false, VerticalOffset = 5,
             Child = Panel(panel, "Card", new(16)) };
         ((Border)popup.Child).Width = 290;
-        ((Border)popup.Child).Resources.MergedDictionaries.Add(new() { Source = new("/Zenravia.Next.Client;component/UI/Theme.xaml", UriKind.Relative) });
+        ((Border)popup.Child).Resources.MergedDictionaries.Add(new() { Source = new(ThemeSource, UriKind.Relative) });
         popup.IsOpen = true;
         long after = 0;
         bool running = false;
@@ -298,7 +298,7 @@ sealed partial class CommunityChatsView : Grid
                     row.Children.Add(Avatar(user.GetProperty("nickname").GetString() ?? "Пользователь",
                         user.GetProperty("userId").GetInt64(), true, user.GetProperty("role").GetString(), 24));
                     row.Children.Add(new TextBlock { Text = user.GetProperty("nickname").GetString(),
-                        Foreground = (Brush)AppTheme.Token("Text"), FontSize = 12,
+                        Foreground = AppTheme.Token("Text"), FontSize = 12,
                         VerticalAlignment = VerticalAlignment.Center, Margin = new(8, 0, 0, 0) });
                     list.Children.Add(row);
                 }

@@ -24,16 +24,16 @@ sealed partial class CommunityChatsView : Grid
   status.Text=selected.Description;
   if(!selected.Allowed){messages.Clear();history.Children.Clear();renderedSignature=null;memberList.Children.Clear();memberData.Clear();memberTitle.Text="Нет доступа к чату";return;}
   try{
-   using JsonDocument r=await session.ChatRequest("messages?room="+Uri.EscapeDataString(selected.Id)+"&limit=100"+SearchSuffix()+(before is null?"":"&before="+Uri.EscapeDataString(before)),null,cancellation);
+   using JsonDocument response=await session.ChatRequest("messages?room="+Uri.EscapeDataString(selected.Id)+"&limit=100"+SearchSuffix()+(before is null?"":"&before="+Uri.EscapeDataString(before)),null,cancellation);
    // After the await the user may have switched rooms or a newer load may have started; a stale
    // response is dropped rather than mixed in.
    if(room!=selected.Id||expected!=generation||cancellation.IsCancellationRequested)return;
    // Measured before rendering, so the view only jumps to the end if the user was already within
    // 30 px of the bottom.
    bool nearBottom=scroll.ScrollableHeight-scroll.VerticalOffset<30;
-   ChatRules.Merge(messages,r.RootElement);
+   ChatRules.Merge(messages,response.RootElement);
    await LoadMembers(selected,cancellation);if(room!=selected.Id||expected!=generation||cancellation.IsCancellationRequested)return;
-   olderAvailable=ChatRules.OlderAvailable(before,messages.Count,olderAvailable,r.RootElement);
+   olderAvailable=ChatRules.OlderAvailable(before,messages.Count,olderAvailable,response.RootElement);
    // Redrawing happens only when something visible changes: room generation, theme, the older-page
    // flag, messages or members. Ids sort numerically so "10" comes after "9".
    string signature=generation+":"+AppTheme.Current.Name+":"+olderAvailable+":"+string.Join("|",messages.OrderBy(x=>ulong.Parse(x.Key)).Select(x=>x.Value.GetRawText()))+":"+string.Join("|",memberData.OrderBy(x=>x.Key).Select(x=>x.Value.GetRawText()));
@@ -84,7 +84,7 @@ sealed partial class CommunityChatsView : Grid
      Grid row=new(){Margin=new Thickness(0,0,0,14)};
      row.ColumnDefinitions.Add(new(){Width=new GridLength(40)});row.ColumnDefinitions.Add(new());
      string name=member.GetProperty("name").GetString()??"";row.Children.Add(Avatar(name,member.GetProperty("id").GetInt64(),true,role,32));
-     var value=Text(name,"Text",12);value.Foreground=RoleBrush(role);value.TextWrapping=TextWrapping.NoWrap;value.TextTrimming=TextTrimming.CharacterEllipsis;value.VerticalAlignment=VerticalAlignment.Center;Grid.SetColumn(value,1);row.Children.Add(value);
+     var label=Text(name,"Text",12);label.Foreground=RoleBrush(role);label.TextWrapping=TextWrapping.NoWrap;label.TextTrimming=TextTrimming.CharacterEllipsis;label.VerticalAlignment=VerticalAlignment.Center;Grid.SetColumn(label,1);row.Children.Add(label);
      memberList.Children.Add(row);
     }
    }

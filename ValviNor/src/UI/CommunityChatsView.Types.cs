@@ -102,7 +102,7 @@ internal sealed partial class CommunityChatsView : Grid
         await React(selected, message.GetProperty("id").GetString(), emoji, add);
     }
 
-    private void OnLoaded(object sender, RoutedEventArgs e)
+    private void OnUnloaded(object sender, RoutedEventArgs e)
     {
         timer.Stop();
         lifetime?.Cancel();

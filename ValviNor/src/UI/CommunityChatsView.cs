@@ -7,7 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Path = System.Windows.Shapes.Path;
-using System.Windows; using System.Windows.Automation; using System.Windows.Controls; using System.Windows.Controls.Primitives; using System.Windows.Media; using System.Windows.Documents; using System.Windows.Input; using System.Windows.Shapes; using System.Windows.Threading; using NAudio.Wave; using Forms = System.Windows.Forms; using NativeInput = System.Windows.Forms.Keys;
+using System.Windows; using System.Windows.Automation; using System.Windows.Controls; using System.Windows.Controls.Primitives; using System.Windows.Media; using System.Windows.Documents; using System.Windows.Input; using System.Windows.Shapes; using System.Windows.Threading; using NAudio.Wave; using Forms = System.Windows.Forms;
 
 namespace ValviNor.UI;
 
@@ -185,7 +185,7 @@ sealed partial class CommunityChatsView : Grid
         return new Path
         {
             Data = Geometry.Parse(data),
-            Stroke = (Brush)AppTheme.Token("Muted"),
+            Stroke = AppTheme.Token("Muted"),
             StrokeThickness = 1.6,
             StrokeStartLineCap = PenLineCap.Round,
             StrokeEndLineCap = PenLineCap.Round,
@@ -200,7 +200,7 @@ sealed partial class CommunityChatsView : Grid
         var actions = new StackPanel { Orientation = Orientation.Horizontal };
         // Hidden with Opacity and hit testing rather than Visibility, so it keeps its layout slot.
         // The negative top margin lifts it above the bubble.
-        var toolbar = new Border { Child = actions, Background = (Brush)AppTheme.Token("ChatRail"), BorderBrush = (Brush)AppTheme.Token("ChatLine"), BorderThickness = new(1), CornerRadius = new(6), Padding = new(2), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new(0, -18, 0, 0), Opacity = 0, IsHitTestVisible = false };
+        var toolbar = new Border { Child = actions, Background = AppTheme.Token("ChatRail"), BorderBrush = AppTheme.Token("ChatLine"), BorderThickness = new(1), CornerRadius = new(6), Padding = new(2), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new(0, -18, 0, 0), Opacity = 0, IsHitTestVisible = false };
         Grid.SetColumnSpan(toolbar, 3);
         row.Children.Add(toolbar);
         // U+FE0F asks for emoji presentation of the heart.
