@@ -242,7 +242,7 @@ internal sealed class HarvestData
         foreach (var row in Rows(harvest, "prices"))
         {
             if (CropId(Text(row, "crop")) is not { } id || Number(row, "price") is not { } price || price <= 0) continue;
-            var at = Time(row, "at"); var reduced = ban(row, "reduced");
+            var at = Time(row, "at"); var reduced = Flag(row, "reduced");
             // Each price keeps the farmer level it was seen at: the row's, else the current one.
             Add("price", game.Server, game.Nickname, at, new { crop = id, price, reduced, remaining = (long?)Number(row, "remaining"), farmerLevel = Level(row) ?? p.FarmerLevel }, $"{id}:{at.ToUnixTimeMilliseconds()}:{price}:{reduced}");
         }
@@ -257,8 +257,8 @@ internal sealed class HarvestData
         if (harvest.TryGetProperty("inventory", out var inventory) && inventory.ValueKind == JsonValueKind.Object)
         {
             var at = Time(inventory, "at");
-            var ready = ban(inventory, "ready");
-            InventoryView = new(p.Id, at, ban(inventory, "menuOpen"), ban(inventory, "active"), ready, Text(inventory, "signature") ?? "");
+            var ready = Flag(inventory, "ready");
+            InventoryView = new(p.Id, at, Flag(inventory, "menuOpen"), Flag(inventory, "active"), ready, Text(inventory, "signature") ?? "");
             if (ready && inventory.TryGetProperty("crops", out var crops) && crops.ValueKind == JsonValueKind.Object)
             {
                 if (LastInventoryObservedAt < at) LastInventoryObservedAt = at;
@@ -314,5 +314,5 @@ internal sealed class HarvestData
         var rows = reply.GetProperty("rows").Deserialize<Entry[]>(WireOptions) ?? [];
         if (rows.Length > 0) Merge(rows);
     }
-    internal static bool ban(JsonElement e, string key) => e.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.True;
+    internal static bool Flag(JsonElement e, string key) => e.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.True;
 }

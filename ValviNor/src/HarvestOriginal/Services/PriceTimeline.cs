@@ -38,10 +38,10 @@ public static class PriceTimeline
         int period,
         DateTimeOffset now)
     {
-        var localDay = period == 0;
+        var hourly = period == 0;
         var localNow = now.LocalDateTime;
         DateTimeOffset end, first;
-        if (localDay)
+        if (hourly)
         {
             // Rounds down to the current UTC hour, then adds one hour so the unfinished hour is
             // the last slot.
@@ -73,7 +73,7 @@ public static class PriceTimeline
         }
         else
         {
-            first = localDay
+            first = hourly
                 ? end.AddHours(-count)
                 : new DateTimeOffset(localNow.Date.AddDays(1 - count));
         }
@@ -81,10 +81,10 @@ public static class PriceTimeline
         for (var i = 0; i < count; i++)
         {
             // Day slots are rebuilt from the local date, so each one starts at local midnight.
-            var start = localDay
+            var start = hourly
                 ? first.AddHours(i)
                 : new DateTimeOffset(first.LocalDateTime.Date.AddDays(i * slotDays));
-            var stop = localDay
+            var stop = hourly
                 ? start.AddHours(1)
                 : new DateTimeOffset(start.LocalDateTime.Date.AddDays(slotDays));
             // The range is half-open, so a sample on a boundary lands in one slot only.

@@ -71,8 +71,7 @@ public partial class CropWorkspace : UserControl {
    editors.Clear(); pending.Clear();
    var settings=store.Active.Settings;
    foreach(var definition in CropCatalog.All){
-    var value=settings.Crops.GetValueOrDefault(definition.Id)??new CropRule();
-    var editor=new CropEditor(definition,value);
+    var editor=new CropEditor(definition,settings.Crops.GetValueOrDefault(definition.Id)??new CropRule());
     // Stock is null when there is no snapshot at all, and 0 when the snapshot lacks this crop.
     editor.SetStock(inventory is null?null:inventory.Crops.FirstOrDefault(c=>c.Id==definition.Id)?.Quantity??0L);
     editor.Changed+=()=>{
@@ -176,8 +175,8 @@ public partial class CropWorkspace : UserControl {
     /// only until the first resize.
     /// </summary>
     private void Grid_SizeChanged(object sender, SizeChangedEventArgs e) => Columns = CropScroll.ActualWidth >= 820 ? 2 : 1;
- private void EnableAll_Click(object s,RoutedEventArgs e)=>SetAll(true);
- private void DisableAll_Click(object s,RoutedEventArgs e)=>SetAll(false);
+ private void EnableAll_Click(object sender,RoutedEventArgs e)=>SetAll(true);
+ private void DisableAll_Click(object sender,RoutedEventArgs e)=>SetAll(false);
  /// <summary>
  /// Per-editor saves are suppressed so that a single batched save runs afterwards.
  /// </summary>

@@ -139,19 +139,19 @@ public sealed class PriceTimelineChart : PriceChart
         }
 
         var pen = new Pen(Purple, 2.5) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
-        var first = -1;
+        var previous = -1;
         for (var i = 0; i < slots.Count; i++)
         {
             if (slots[i].Price is not { } current)
             {
                 continue;
             }
-            if (first < 0)
+            if (previous < 0)
             {
-                first = i;
+                previous = i;
                 continue;
             }
-            var p1 = new Point(X(first), Y(slots[first].Price!.Value));
+            var p1 = new Point(X(previous), Y(slots[previous].Price!.Value));
             var p2 = new Point(X(i), Y(current));
             var area = new StreamGeometry();
             using (var g = area.Open())
@@ -164,7 +164,7 @@ public sealed class PriceTimelineChart : PriceChart
 
             // Slots without a price between two observations are bridged by a dash-dot line with
             // no fill, so guessed spans look different from measured ones.
-            var interpolated = i - first > 1;
+            var interpolated = i - previous > 1;
             if (!interpolated)
             {
                 dc.DrawGeometry(new LinearGradientBrush(Color.FromArgb(45, 139, 92, 246), Color.FromArgb(0, 139, 92, 246), 90), null, area);
@@ -175,9 +175,9 @@ public sealed class PriceTimelineChart : PriceChart
             if (period != 0)
             {
                 dc.DrawLine(new Pen(minBrush, 2) { DashStyle = interpolated ? DashStyles.DashDot : DashStyles.Solid },
-                    new Point(X(first), Y(slots[first].Low!.Value)), new Point(X(i), Y(slots[i].Low!.Value)));
+                    new Point(X(previous), Y(slots[previous].Low!.Value)), new Point(X(i), Y(slots[i].Low!.Value)));
             }
-            first = i;
+            previous = i;
         }
 
         // Marks priced slots whose neighbours are both empty. Any line reaching such a slot is
@@ -216,9 +216,9 @@ public sealed class PriceTimelineChart : PriceChart
             var selected = slots[hover];
             var x = X(hover);
             dc.DrawLine(new Pen(Muted, 1) { DashStyle = DashStyles.Dot }, new Point(x, top), new Point(x, bottom));
-            if (selected.Price is { } y)
+            if (selected.Price is { } price)
             {
-                dc.DrawEllipse(Cyan, new Pen(Brushes.White, 1), new Point(x, Y(y)), 4.5, 4.5);
+                dc.DrawEllipse(Cyan, new Pen(Brushes.White, 1), new Point(x, Y(price)), 4.5, 4.5);
             }
             if (period != 0 && selected.Low is { } selectedLow)
             {
