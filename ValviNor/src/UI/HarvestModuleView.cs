@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Media;
 using System.Windows.Threading;
 namespace ValviNor.UI;
 sealed class HarvestModuleView : Grid
 {
-    readonly HarvestData data=HarvestData.Shared; readonly ContentControl host=new(){Margin=new(28,0,28,20)}; readonly TextBlock status=new(){FontSize=11,Margin=new(0,12,0,14),Foreground=(Brush)AppTheme.Token("Muted")}; readonly WrapPanel character=new(){VerticalAlignment=VerticalAlignment.Center,HorizontalAlignment=HorizontalAlignment.Right};
+    readonly HarvestData data=HarvestData.Shared; readonly ContentControl host=new(){Margin=new(28,0,28,20)}; readonly TextBlock status=new(){FontSize=11,Margin=new(0,12,0,14),Foreground=AppTheme.Token("Muted")}; readonly WrapPanel character=new(){VerticalAlignment=VerticalAlignment.Center,HorizontalAlignment=HorizontalAlignment.Right};
     /// <summary>
     /// Page 0 is the crops workspace, so the view opens on that tab even though it is not the first
     /// button.
@@ -27,7 +26,7 @@ sealed class HarvestModuleView : Grid
     readonly DispatcherTimer timer=new(){Interval=TimeSpan.FromSeconds(2)};
     internal HarvestModuleView()
     {
-        Background=(Brush)AppTheme.Token("Canvas"); TextElement.SetForeground(this,AppTheme.Brush("#F1F3F9"));
+        Background=AppTheme.Token("Canvas"); TextElement.SetForeground(this,AppTheme.Brush("#F1F3F9"));
         Resources.MergedDictionaries.Add(new(){Source=new("/Zenravia.Next.Client;component/HarvestOriginal/UI/Theme.xaml",UriKind.Relative)});
         Resources.MergedDictionaries.Add(new(){Source=new("/Zenravia.Next.Client;component/HarvestOriginal/UI/DateSliderTheme.xaml",UriKind.Relative)});
         RowDefinitions.Add(new(){Height=GridLength.Auto}); RowDefinitions.Add(new());
@@ -35,12 +34,12 @@ sealed class HarvestModuleView : Grid
         DockPanel title=new(); DockPanel.SetDock(character,Dock.Right); title.Children.Add(character);
         title.Children.Add(QuickMapIcons.Heading("harvest","Урожай"));
         header.Children.Add(title);
-        header.Children.Add(new TextBlock{Text="Управление культурами и ценами автоматической продажи",Foreground=(Brush)AppTheme.Token("Muted"),Margin=new(0,10,0,16)});
+        header.Children.Add(new TextBlock{Text="Управление культурами и ценами автоматической продажи",Foreground=AppTheme.Token("Muted"),Margin=new(0,10,0,16)});
         WrapPanel nav=new();
         // Page numbers do not follow button order. The home tab uses 7, which no branch in Refresh
         // matches, so it falls through to the home workspace.
         foreach(var(text,page)in new[]{("Главная",7),("Функции",1),("Инвентарь",2),("Урожай",0),("Статистика",3),("История продаж",4)})
-        {int index=page;var b=new Button{Content=text,Tag=page,Margin=new(0,0,8,8)};b.Click+=(_,_)=>Navigate(index);tabs.Add(b);nav.Children.Add(b);}
+        {var b=new Button{Content=text,Tag=page,Margin=new(0,0,8,8)};b.Click+=(_,_)=>Navigate(page);tabs.Add(b);nav.Children.Add(b);}
         header.Children.Add(nav);header.Children.Add(status);Children.Add(header);
         SetRow(host,1);Children.Add(host);home.Navigate+=Navigate;analytics.ApplyRequested+=(profile,id,value)=>
         {
@@ -74,11 +73,11 @@ sealed class HarvestModuleView : Grid
         // is also empty.
         if(identityKey==key&&character.Children.Count>0)return;
         identityKey=key; character.Children.Clear();
-        if(account==null){character.Children.Add(new TextBlock{Text="Персонаж ещё не определён",FontSize=12,Foreground=(Brush)AppTheme.Token("Muted")});return;}
+        if(account==null){character.Children.Add(new TextBlock{Text="Персонаж ещё не определён",FontSize=12,Foreground=AppTheme.Token("Muted")});return;}
         var server=HistoryStamp.ServerBadge(account.Server);server.Margin=new(0,0,12,0);server.VerticalAlignment=VerticalAlignment.Center;character.Children.Add(server);
-        character.Children.Add(new TextBlock{Text="Навык фермера",FontSize=11,Foreground=(Brush)AppTheme.Token("Muted"),VerticalAlignment=VerticalAlignment.Center,Margin=new(0,0,7,0)});
-        character.Children.Add(new Border{Background=(Brush)AppTheme.Token("Active"),CornerRadius=new(5),Padding=new(8,4,8,4),Margin=new(0,0,12,0),VerticalAlignment=VerticalAlignment.Center,ToolTip=profile.FarmerLevelAt is{} readAt?$"Последний известный навык · {readAt.ToLocalTime():dd.MM HH:mm}":"Навык ещё не считан. Откройте раздел навыков работ в игре.",Child=new TextBlock{Text=profile.FarmerLevel is{} level?$"{level} ур.":"—",FontSize=12,FontWeight=FontWeights.SemiBold,Foreground=(Brush)AppTheme.Token(profile.FarmerLevel is null?"Muted":"Accent")}});
-        character.Children.Add(new TextBlock{Text=account.Nickname,FontSize=13,FontWeight=FontWeights.SemiBold,Foreground=(Brush)AppTheme.Token("Text"),VerticalAlignment=VerticalAlignment.Center,MaxWidth=235,TextTrimming=TextTrimming.CharacterEllipsis,ToolTip=account.Nickname});
+        character.Children.Add(new TextBlock{Text="Навык фермера",FontSize=11,Foreground=AppTheme.Token("Muted"),VerticalAlignment=VerticalAlignment.Center,Margin=new(0,0,7,0)});
+        character.Children.Add(new Border{Background=AppTheme.Token("Active"),CornerRadius=new(5),Padding=new(8,4,8,4),Margin=new(0,0,12,0),VerticalAlignment=VerticalAlignment.Center,ToolTip=profile.FarmerLevelAt is{} readAt?$"Последний известный навык · {readAt.ToLocalTime():dd.MM HH:mm}":"Навык ещё не считан. Откройте раздел навыков работ в игре.",Child=new TextBlock{Text=profile.FarmerLevel is{} level?$"{level} ур.":"—",FontSize=12,FontWeight=FontWeights.SemiBold,Foreground=AppTheme.Token(profile.FarmerLevel is null?"Muted":"Accent")}});
+        character.Children.Add(new TextBlock{Text=account.Nickname,FontSize=13,FontWeight=FontWeights.SemiBold,Foreground=AppTheme.Token("Text"),VerticalAlignment=VerticalAlignment.Center,MaxWidth=235,TextTrimming=TextTrimming.CharacterEllipsis,ToolTip=account.Nickname});
     }
     internal void Navigate(int page)
     {
@@ -92,7 +91,7 @@ sealed class HarvestModuleView : Grid
     {
         // Recording the revision here stops the next tick from refreshing again.
         var profile=data.Current;bool profileChanged=scope!=profile.Id;scope=profile.Id;revision=data.Revision;status.Text=data.Status;UpdateIdentity();crops.IsEnabled=functions.IsEnabled=data.CharacterReady;reload|=profileChanged;
-        foreach(var b in tabs){bool active=(int)b.Tag==selected;b.Background=(Brush)AppTheme.Token(active?"Active":"Surface");b.Foreground=(Brush)AppTheme.Token(active?"Accent":"Text");b.FontWeight=active?FontWeights.SemiBold:FontWeights.Normal;}
+        foreach(var b in tabs){bool active=(int)b.Tag==selected;b.Background=AppTheme.Token(active?"Active":"Surface");b.Foreground=AppTheme.Token(active?"Accent":"Text");b.FontWeight=active?FontWeights.SemiBold:FontWeights.Normal;}
         // The crops editor reloads only on a forced reload or when switching to it. Other pages
         // reload on every refresh.
         if(selected==0){if(reload||host.Content!=crops)crops.LoadProfile(new ValviNor.HarvestOriginal.Services.ProfileStore());crops.SetInventory(ValviNor.HarvestOriginal.Services.BridgeData.Inventory());host.Content=crops;}

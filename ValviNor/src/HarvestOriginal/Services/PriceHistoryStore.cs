@@ -1,5 +1,3 @@
-using ValviNor.HarvestOriginal.Services;
-
 namespace ValviNor.HarvestOriginal.Services;
 
 public sealed record PriceObservation(

@@ -69,8 +69,7 @@ public sealed class ProfileStore
     {
         if (boundScope != HarvestData.Shared.Current.Id)
             throw new InvalidOperationException("Персонаж или сервер изменился. Настройки не применены.");
-        var active = Active;
-        var settings = active.Settings;
+        var settings = Active.Settings;
         update(settings);
         CropCatalog.Validate(settings.Crops);
         // Only Enabled, Cost and Minimum of each rule are written back, and other edited settings
