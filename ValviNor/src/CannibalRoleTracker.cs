@@ -49,7 +49,7 @@ internal static class CannibalRoleTracker
         if(!notice.TryGetProperty("id",out var id)||!notices.Add(session+id.GetRawText()))return;
         if(!notice.TryGetProperty("time",out var time)||!DateTimeOffset.TryParse(time.GetString(),out var observedAt)||Math.Abs((DateTimeOffset.Now-observedAt).TotalSeconds)>5||!notice.TryGetProperty("data",out var data)||data.ValueKind!=JsonValueKind.Object)return;
         if(data.TryGetProperty("role",out var role)&&role.ValueKind==JsonValueKind.Number&&role.TryGetInt32(out int value)&&value is>=0and<=2)localRole=value;
-        if(data.TryGetProperty("deaths",out var deaths)&&deaths.ValueKind==JsonValueKind.Number&&deaths.TryGetInt32(out int lives))ObserveLocalDeaths(lives);
+        if(data.TryGetProperty("deaths",out var deaths)&&deaths.ValueKind==JsonValueKind.Number&&deaths.TryGetInt32(out int count))ObserveLocalDeaths(count);
     }
     internal static void Observe(GameFrame frame,long now=0)
     {

@@ -27,7 +27,7 @@ static class FarmEstimates
     // Nothing missing gives 0 runs; no known candy gives null. Missing 250 at 40 per run gives
     // ceil(6.25) = 7.
     var estimate = missing > 0
-      ? candy > 0 ? (long)Math.Ceiling(missing / (double)candy) : (long?)null
+      ? candy > 0 ? (long)Math.Ceiling(missing / candy) : (long?)null
       : 0L;
 
     return new Estimate(

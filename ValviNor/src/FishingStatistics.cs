@@ -76,9 +76,9 @@ internal sealed class FishingStatistics
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { }
         try
         {
-            foreach (var id2 in JsonSerializer.Deserialize<string[]>(File.ReadAllText(AckPath))
+            foreach (var uploadedId in JsonSerializer.Deserialize<string[]>(File.ReadAllText(AckPath))
                                 ?? Array.Empty<string>())
-                uploaded.Add(id2);
+                uploaded.Add(uploadedId);
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { }
         Revision++;
@@ -226,10 +226,10 @@ internal sealed class FishingStatistics
     /// <summary>Задаёт и сохраняет груз для текущего игрока.</summary>
     internal bool SetCargoWeight(double kg)
     {
-        var id = GameAccounts.Current;
-        if (account <= 0 || id == null || !double.IsFinite(kg) || kg is < 0 or > 100000) return false;
+        var player = GameAccounts.Current;
+        if (account <= 0 || player == null || !double.IsFinite(kg) || kg is < 0 or > 100000) return false;
         // The key uses the resolved name, the same one Observe uses.
-        cargo[CargoKey(id.Server, GameIdentities.Resolve(id.Server, id.Nickname, DateTimeOffset.UtcNow))] = kg;
+        cargo[CargoKey(player.Server, GameIdentities.Resolve(player.Server, player.Nickname, DateTimeOffset.UtcNow))] = kg;
         SaveCargo();
         return true;
     }

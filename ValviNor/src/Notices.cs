@@ -40,9 +40,9 @@ static class CannibalLifeTracker{
  /// </summary>
  internal static void ObservePosition(Vector3? position,int processId=0){if(!position.HasValue)return;if(processId>0&&processId!=gamePid){Reset();arena=0;outsideAt=0;pendingGhost=null;gamePid=processId;}
   // Clears only after more than 1500 ms spent continuously outside any arena.
-  int now=CannibalZone.Map(position);long tick=Environment.TickCount64;if(now==0){if(outsideAt==0)outsideAt=tick;if(tick-outsideAt>1500){Reset();arena=0;}return;}
+  int zone=CannibalZone.Map(position);long tick=Environment.TickCount64;if(zone==0){if(outsideAt==0)outsideAt=tick;if(tick-outsideAt>1500){Reset();arena=0;}return;}
   // A queued ghost counts only if an in-arena position arrives within 120 s.
-  outsideAt=0;if(arena!=0 && arena!=now)Reset();arena=now;if(pendingGhost is int pending){if(tick-pendingAt<120000)losses[pending]=2;pendingGhost=null;}}
+  outsideAt=0;if(arena!=0 && arena!=zone)Reset();arena=zone;if(pendingGhost is int pending){if(tick-pendingAt<120000)losses[pending]=2;pendingGhost=null;}}
  /// <summary>
  /// Past 4096 keys the set is cleared, but the current key is kept so this record stays
  /// deduplicated.
