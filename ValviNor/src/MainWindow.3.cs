@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Forms.Form
     RunStatistics.Run[] StatisticsHistory()
     {
         // A preview list takes precedence. In demo mode without a preview the history is empty.
-        var source = statisticsPreview ?? (demoMode ? (IReadOnlyList<RunStatistics.Run>)Array.Empty<RunStatistics.Run>() : RunStatistics.Shared.History);
+        var source = statisticsPreview ?? (demoMode ? Array.Empty<RunStatistics.Run>() : RunStatistics.Shared.History);
         // Only the current user's runs are kept, compared without regard to case, newest first.
         return source.Where(r => r.OwnerName.Equals(RunStatistics.Shared.User, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(r => r.Finished).ToArray();

@@ -10,11 +10,11 @@ namespace ValviNor;
 
 public sealed partial class MainWindow : System.Windows.Forms.Form
 {
-    sealed partial class hd
+    sealed partial class CandyGoalTab
     {
     internal void RenderGoalTab()
             {
-                var history = cgf.StatisticsHistory();
+                var history = window.StatisticsHistory();
                 var target = progress.Value.Goal;
                 var balance = progress.Balance;
                 // Clamped so that a balance above the goal shows 0 remaining rather than a
@@ -24,7 +24,7 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
                 // Rendering is skipped when this key matches the last one, so every input that
                 // changes the output must be part of it. The time is cut to the minute, so the
                 // countdown refreshes at most once per minute.
-                var key = $"{target}:{balance}:{now:yyyyMMddHHmm}:{string.Join(';', history.Select(r => r.Id))}:{progress.Value.ObservedAt}:{cgf.statisticsSync?.Status}";
+                var key = $"{target}:{balance}:{now:yyyyMMddHHmm}:{string.Join(';', history.Select(r => r.Id))}:{progress.Value.ObservedAt}:{window.statisticsSync?.Status}";
                 if (key == this.key)
                     return;
                 this.key = key;

@@ -9,9 +9,9 @@ namespace ValviNor;
 
 public sealed partial class MainWindow : Form
 {
-    private sealed partial class he
+    private sealed partial class ScheduleRows
     {
-        internal void cgq(int row, Dictionary<string, object>? data)
+        internal void AddRow(int row, Dictionary<string, object>? data)
         {
             // Rows must be added in order 0, 1, 2…; row 0 is the header.
             schedule.RowDefinitions.Add(new RowDefinition { MinHeight = row == 0 ? 54 : 56 });
@@ -43,17 +43,17 @@ public sealed partial class MainWindow : Form
         }
     }
 
-    private sealed class hf
+    private sealed class PastDaysToggle
     {
         public bool view;
 
-        public he cgr = null!;
+        public ScheduleRows rows = null!;
 
-        internal void cgs(object sender, System.Windows.RoutedEventArgs e)
+        internal void Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            cgr.cgl.showPastDays = view;
-            cgr.cgl.key = "";
-            cgr.cgl.cgf.refreshGoal?.Invoke();
+            rows.tab.showPastDays = view;
+            rows.tab.key = "";
+            rows.tab.window.refreshGoal?.Invoke();
         }
     }
 

@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Form
     /// <summary>A summary card in column 0–2 of the grid: its value block, the card and its body.</summary>
     static (TextBlock Value, Border Card, StackPanel Body) Metric(Grid summary, int column, string title, string color)
     {
-        var value = new hd { summary = summary }.cgg(column, title, color);
+        var value = new CandyGoalTab { summary = summary }.SummaryCard(column, title, color);
         return (value, (Border)((StackPanel)value.Parent).Parent, (StackPanel)value.Parent);
     }
 
@@ -64,8 +64,8 @@ public sealed partial class MainWindow : Form
 
     static double CandyValue(IEnumerable<RunStatistics.Run> runs) => runs.Sum(RunStatistics.CandyValue);
 
-    /// <summary>A statistics table cell, drawn by the ff closure: the tables end with experience, candy and two time columns.</summary>
-    static void Cell(Grid grid, int row, int column, string text, bool header) => new ff { grid = grid, rewardColumn = grid.ColumnDefinitions.Count - 4, candyColumn = grid.ColumnDefinitions.Count - 3 }.RunHistory(row, column, text, header);
+    /// <summary>A statistics table cell, drawn by StatisticsCard: the tables end with experience, candy and two time columns.</summary>
+    static void Cell(Grid grid, int row, int column, string text, bool header) => new StatisticsCard { grid = grid, rewardColumn = grid.ColumnDefinitions.Count - 4, candyColumn = grid.ColumnDefinitions.Count - 3 }.RunHistory(row, column, text, header);
 
     static string FormatFractionalDays(double days) => $"· день {days + 1:0.#}";
 
@@ -104,15 +104,15 @@ public sealed partial class MainWindow : Form
     {
         var content = Stack();
         var find = new System.Windows.Controls.TextBox { Width = 280, HorizontalAlignment = HorizontalAlignment.Left, Margin = new(0, 0, 0, 10) };
-        var menu = new gu { cfh = this, input = find };
-        find.TextChanged += menu.cfj;
+        var menu = new MarkerMenu { window = this, input = find };
+        find.TextChanged += menu.SearchChanged;
         menuGrid.Columns.Clear();
         menuGrid.Columns.Add(new DataGridTextColumn { Header = "Объект", Binding = new Binding(nameof(MarkerMenuRow.Name)), IsReadOnly = true, Width = new(1, DataGridLengthUnitType.Star) });
         menuGrid.Columns.Add(new DataGridCheckBoxColumn { Header = "Показывать", Binding = new Binding(nameof(MarkerMenuRow.Enabled)) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged } });
         menuGrid.Columns.Add(new DataGridTextColumn { Header = "Цвет", Binding = new Binding(nameof(MarkerMenuRow.Color)), IsReadOnly = true });
-        menuGrid.MouseDoubleClick += menu.cfk;
+        menuGrid.MouseDoubleClick += menu.GridDoubleClick;
         var import = new Button { Content = "Импорт конфигурации Thelupa", HorizontalAlignment = HorizontalAlignment.Left, Margin = new(0, 10, 0, 0) };
-        import.Click += new gv { native = new System.Windows.Forms.Button { Tag = (Action)Import }, cfm = menu }.cfn;
+        import.Click += new MarkerMenuButton { native = new System.Windows.Forms.Button { Tag = (Action)Import }, menu = menu }.Click;
         content.Children.Add(find);
         content.Children.Add(menuGrid);
         content.Children.Add(import);
@@ -207,9 +207,9 @@ public sealed partial class MainWindow : Form
         Save();
     }
 
-    void SaveBackground(bool enabled) { var card = new gq { cdn = this }; if (enabled) card.cet(this, new()); else card.ceu(this, new()); }
+    void SaveBackground(bool enabled) { var card = new StreamerOptionsPage { window = this }; if (enabled) card.EnableBackgroundFocus(this, new()); else card.DisableBackgroundFocus(this, new()); }
 
-    void SaveBackgroundAudio(bool enabled) { var card = new gq { cdn = this }; if (enabled) card.cey(this, new()); else card.cez(this, new()); }
+    void SaveBackgroundAudio(bool enabled) { var card = new StreamerOptionsPage { window = this }; if (enabled) card.EnableBackgroundAudio(this, new()); else card.DisableBackgroundAudio(this, new()); }
 
     /// <summary>Hands the streamer settings to the bridge; outside demo mode the options file is written at once.</summary>
     void ApplyStreamerNow()

@@ -159,15 +159,15 @@ public sealed partial class MainWindow : Form
     }
 
     // The statistics closure shared by the per-day chart and the detail table.
-    private sealed class fd
+    private sealed class StatisticsContext
     {
-        public MainWindow bxi = null!;
-        internal double bxo(IEnumerable<RunStatistics.Run> runs) => CandyValue(runs);
+        public MainWindow window = null!;
+        internal double Candy(IEnumerable<RunStatistics.Run> runs) => CandyValue(runs);
     }
 
-    partial class ff
+    partial class StatisticsCard
     {
-        public GameScope byd = null!;
+        public GameScope gameScope = null!;
         public int candyColumn, rewardColumn;
         public Grid grid = null!;
         public StackPanel details = null!;
@@ -176,28 +176,28 @@ public sealed partial class MainWindow : Form
         public RunStatistics.Run[] runs = [];
     }
 
-    partial class gq
+    partial class StreamerOptionsPage
     {
-        public MainWindow cdn = null!;
+        public MainWindow window = null!;
         public System.Windows.Controls.TextBox balance = null!;
         public TextBlock error = null!, afkState = null!;
         public EventHandler afkRefresh = null!;
     }
 
-    partial class hd
+    partial class CandyGoalTab
     {
         public Grid schedule = null!;
         public string[] titles = [], fields = [];
-        void ScheduleRow(int row, Dictionary<string, object?>? data) => new he { cgl = this }.cgq(row, data!);
-        void RenderAnimations() => cgh();
+        void ScheduleRow(int row, Dictionary<string, object?>? data) => new ScheduleRows { tab = this }.AddRow(row, data!);
+        void RenderAnimations() => DrawTrack();
     }
 
-    partial class he
+    partial class ScheduleRows
     {
-        public hd cgl = null!;
-        Grid schedule => cgl.schedule;
-        string[] titles => cgl.titles;
-        string[] fields => cgl.fields;
+        public CandyGoalTab tab = null!;
+        Grid schedule => tab.schedule;
+        string[] titles => tab.titles;
+        string[] fields => tab.fields;
     }
 
     sealed class PinSoundCounter { internal long Errors, Successes; }

@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Form
 
     internal UIElement CreateAutoPasswordSettings()
     {
-        var field = new gj { window = this, password = new PasswordBox { Password = settings.AutoPasswordSecret, BorderThickness = new(0), Padding = new(10, 8, 10, 8) },
+        var field = new AutoPasswordControls { window = this, password = new PasswordBox { Password = settings.AutoPasswordSecret, BorderThickness = new(0), Padding = new(10, 8, 10, 8) },
             plain = new TextBox { Visibility = Visibility.Collapsed, BorderThickness = new(0), Padding = new(10, 8, 10, 8) },
             reveal = new CheckBox { Content = "Показать пароль", Margin = new(0, 10, 0, 0) }, state = new TextBlock { Margin = new(0, 10, 0, 0), Foreground = Brush("#9299AD") } };
         var fields = new Grid();
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Form
 
     internal UIElement CreateAutoReconnectSettings()
     {
-        var field = new gj { window = this };
+        var field = new AutoPasswordControls { window = this };
         var enabled = new CheckBox { IsChecked = settings.AutoReconnectEnabled };
         enabled.Checked += (_, _) => { settings.AutoReconnectEnabled = true; field.Save(); };
         enabled.Unchecked += (_, _) => { settings.AutoReconnectEnabled = false; field.Save(); };

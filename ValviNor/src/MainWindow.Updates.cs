@@ -151,8 +151,8 @@ public sealed partial class MainWindow : System.Windows.Forms.Form
                 panel.Children.Add(new TextBlock { Text = $"В среднем за день ({recordedDays} д.): {(double)runs.Sum(r => r.Experience) / recordedDays:N0} опыта · {(double)runs.Sum(RunStatistics.CandyValue) / recordedDays:N0} конфет · {FarmEstimates.Duration(runs.Sum(RunStatistics.Seconds) / recordedDays)}", Foreground = Brush("#74D99A"), TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(0, 14, 0, 0) });
                 var details = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(0, 12, 0, 0) };
                 var more = new Button { Content = "Подробнее по дням ▾", Tag = "demo-navigation", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Padding = new Thickness(14, 8, 14, 8), Margin = new Thickness(0, 8, 0, 0) };
-                // Opening fills the per-day table (the ff closure's RunDetail); closing hides it.
-                more.Click += new ff { byd = new GameScope { stats = new StatsScope { history = history, now = now, scope = new fd { bxi = this } } }, details = details, more = more, general = general, runs = runs }.RunDetail;
+                // Opening fills the per-day table (StatisticsCard.RunDetail); closing hides it.
+                more.Click += new StatisticsCard { gameScope = new GameScope { stats = new StatsScope { history = history, now = now, scope = new StatisticsContext { window = this } } }, details = details, more = more, general = general, runs = runs }.RunDetail;
                 if (general) { panel.Children.Add(more); panel.Children.Add(details); }
                 // Tag marks the general card, and ApplyStatisticsLayout reads it to keep that card
                 // full width in row 0.

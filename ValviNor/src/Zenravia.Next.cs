@@ -567,9 +567,9 @@ public sealed partial class MainWindow : Form
       };
 
     // The calendar refresh (run history estimates, daily plan) draws these controls.
-    var goalTab = new hd { cgf = this, summary = summary, track = track, fill = fill, milestoneLabels = milestones, input = input, hint = hint, progress = progress, balanceValue = balanceValue, targetValue = targetValue,
+    var goalTab = new CandyGoalTab { window = this, summary = summary, track = track, fill = fill, milestoneLabels = milestones, input = input, hint = hint, progress = progress, balanceValue = balanceValue, targetValue = targetValue,
       remainingValue = remainingValue, profile = profile, percentText = percentText, result = result, progressCaption = progressCaption, estimates = estimates, recommendation = recommendation, dailyPlan = dailyPlan };
-    track.SizeChanged += goalTab.cgi;
+    track.SizeChanged += goalTab.TrackSizeChanged;
     refreshGoal = goalTab.RenderGoalTab;
     // Fills the page once; later redraws come from saving the goal and the history toggle.
     refreshGoal();
