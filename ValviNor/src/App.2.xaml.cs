@@ -67,10 +67,10 @@ internal sealed class TvSignalSearch(bool saveMeasurements = true)
             return;
         // A reading at the same stage within 3 units horizontally of the last accepted one adds
         // nothing, so it is dropped. Only accepted readings update the previous position.
-        var horizontalOnly = previousPosition.HasValue && stage == previousStage &&
+        var nearPrevious = previousPosition.HasValue && stage == previousStage &&
                              System.Numerics.Vector2.Distance(new(previousPosition.Value.X, previousPosition.Value.Y),
                                  new(position.X, position.Y)) < 3;
-        if (horizontalOnly)
+        if (nearPrevious)
             return;
         // The grid is seeded only on the first reading after construction or Reset. Because
         // contradictory readings are skipped, the candidates never become empty again afterwards.
@@ -111,15 +111,15 @@ internal sealed class TvSignalSearch(bool saveMeasurements = true)
         var strips = new List<((float, float, float) Low, (float, float, float) High)>();
         foreach (var row in candidates.GroupBy(p => p.Y))
         {
-            var x = row.OrderBy(p => p.X).ToArray();
+            var cells = row.OrderBy(p => p.X).ToArray();
             var start = 0;
-            for (var i = 1; i <= x.Length; i++)
-                if (i == x.Length || x[i].X - x[i - 1].X > Cell + 0.2f)
+            for (var i = 1; i <= cells.Length; i++)
+                if (i == cells.Length || cells[i].X - cells[i - 1].X > Cell + 0.2f)
                 {
                     // Each cell covers ±1 (half of Cell) around its point, so a strip spans from
                     // the first cell's left edge to the last cell's right edge.
-                    strips.Add((new(x[start].X - 1, x[start].Y - 1, x[start].Z),
-                        new(x[i - 1].X + 1, x[i - 1].Y + 1, x[i - 1].Z)));
+                    strips.Add((new(cells[start].X - 1, cells[start].Y - 1, cells[start].Z),
+                        new(cells[i - 1].X + 1, cells[i - 1].Y + 1, cells[i - 1].Z)));
                     start = i;
                 }
         }
@@ -203,8 +203,7 @@ internal static class TvSoundSelfTest
     internal static void Run()
     {
         var t = new TvDeliveryTracker(false);
-        var objects = Array.Empty<GameObject>();
-        var frame = new GameFrame(0, objects, null, "", null, null, null, null, null, WellBoundary.Center,
+        var frame = new GameFrame(0, Array.Empty<GameObject>(), null, "", null, null, null, null, null, WellBoundary.Center,
             null, null, null, WellBoundary.Center, 0, 123, true, 0, false, false, false, false, false, false, false, 0, 0);
         t.ObserveCleanGround(frame, 4, 1000);
         t.ObserveCleanGround(frame, 4, 5000);

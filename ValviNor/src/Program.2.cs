@@ -29,7 +29,7 @@ static class Program
 			{
 				// 1200 ticks of about 100 ms run for roughly two minutes. Creating a file named
 				// args[1] plus ".stop" ends the check early.
-				for (var second = 0; second < 1200; second++)
+				for (var tick = 0; tick < 1200; tick++)
 				{
 					if (File.Exists(args[1] + ".stop")) return;
 					admin.Tick(true);
@@ -40,7 +40,7 @@ static class Program
 					accessories.Tick(process?.Id ?? 0, true);
 					// Every tenth tick, about once a second, overwrites the file with a new
 					// snapshot.
-					if (second % 10 == 0)
+					if (tick % 10 == 0)
 						File.WriteAllText(args[1], System.Text.Json.JsonSerializer.Serialize(new
 						{
 							esc = admin.Status,
@@ -63,10 +63,10 @@ static class Program
 			using var accessories = new StreamerAccessories();
 			// 600 ticks of about 100 ms run for about a minute against the given pid, writing
 			// status roughly each second.
-			for (var second = 0; second < 600; second++)
+			for (var tick = 0; tick < 600; tick++)
 			{
 				accessories.Tick(livePid, true);
-				if (second % 10 == 0) File.WriteAllText(args[2], accessories.Status);
+				if (tick % 10 == 0) File.WriteAllText(args[2], accessories.Status);
 				Thread.Sleep(100);
 			}
 		}
@@ -106,7 +106,7 @@ static class Program
 			File.WriteAllText(args[1], System.Text.Json.JsonSerializer.Serialize(new
 			{
 				totalMs = stopwatch.Elapsed.TotalMilliseconds,
-				stages = window.StartupTimings.Select(b => new { Stage = b.Item1, Milliseconds = b.Item2 })
+				stages = window.StartupTimings.Select(timing => new { Stage = timing.Item1, Milliseconds = timing.Item2 })
 			}));
 		}
 		else if (args.Length == 2 && args[0] == "--launcher-performance-check")
@@ -199,11 +199,11 @@ static class Program
 				using var context = new LicensedApplicationContext(client, settings);
 				Application.Run(context);
 			}
-			catch (InvalidOperationException outdated)
+			catch (InvalidOperationException failure)
 			{
 				// An exception of this type ends startup with its message shown to the user
 				// instead of an unhandled crash.
-				LicenseNotice.Show(outdated.Message, "Не удалось запустить программу");
+				LicenseNotice.Show(failure.Message, "Не удалось запустить программу");
 			}
 		}
 	}

@@ -126,7 +126,7 @@ public sealed partial class MainWindow : Form
             string? foreground = null;
             // The foreground process may have exited already. In that case no name is known.
             try { using var process = Process.GetProcessById(foregroundPid); foreground = process.ProcessName; } catch { }
-            var seenSessions = new HashSet<string>();
+            var restoredSessions = new HashSet<string>();
             using var enumerator = new MMDeviceEnumerator();
             foreach (var endpoint in enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
             using (endpoint)
@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Form
                     else if (audioMuteOriginal.TryGetValue(sessionId, out var original))
                     {
                         session.SimpleAudioVolume.Mute = original;
-                        seenSessions.Add(sessionId);
+                        restoredSessions.Add(sessionId);
                     }
                 }
                 catch { }
@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Form
             // Entries are removed only after the enumeration, and the file is saved once. Sessions
             // that are absent now, such as a closed game, keep their entry and are restored when
             // they next appear.
-            if (seenSessions.Count > 0) { foreach (var sessionId in seenSessions) audioMuteOriginal.Remove(sessionId); SaveAudioRecovery(); }
+            if (restoredSessions.Count > 0) { foreach (var sessionId in restoredSessions) audioMuteOriginal.Remove(sessionId); SaveAudioRecovery(); }
         }
         catch { }
     }
@@ -466,9 +466,8 @@ public sealed partial class MainWindow : Form
                 // without losing the stored value.
                 if (frame.Distance > 0)
                     lastDistanceMeters = Math.Round(frame.Distance, 1);
-                distanceValue.Text = (frame.Distance > 0 ? $"{lastDistanceMeters:0.0} м" : demoMode ? "--.- м" : "--.- м");
-                var changed = frame.GamepadOffset != fixedGamepadOffset;
-                if (changed)
+                distanceValue.Text = frame.Distance > 0 ? $"{lastDistanceMeters:0.0} м" : "--.- м";
+                if (frame.GamepadOffset != fixedGamepadOffset)
                 {
                     fixedGamepadOffset = frame.GamepadOffset;
                     WriteOverlayState();
@@ -528,8 +527,7 @@ public sealed partial class MainWindow : Form
         stack.Children.Add(new TextBlock { Text = description, TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = Brush("#9299AD"),
             Margin = new Thickness(0, 7, 0, 12) });
         stack.Children.Add(content);
-        var outer = stack;
-        var card = new Border { Style = (System.Windows.Style)harvestMenu!.FindResource("Panel"), Child = outer, Margin = new Thickness(0, 0, 0, 18) };
+        var card = new Border { Style = (System.Windows.Style)harvestMenu!.FindResource("Panel"), Child = stack, Margin = new Thickness(0, 0, 0, 18) };
         harvestMenu.PageContent.Children.Add(card);
     }
 
