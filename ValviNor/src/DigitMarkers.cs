@@ -80,8 +80,8 @@ internal sealed class DigitMarkers:IDisposable {
         string path = character ?? Path.Combine(skinDirectory,$"{SkinBase-id}.png");
         using FileStream file = File.OpenRead(path);
         using Bitmap source=new(file);
-        using Bitmap result2=new(192,192,PixelFormat.Format32bppPArgb);
-        using(Graphics graphics=Graphics.FromImage(result2)) {
+        using Bitmap large=new(192,192,PixelFormat.Format32bppPArgb);
+        using(Graphics graphics=Graphics.FromImage(large)) {
             graphics.SmoothingMode=SmoothingMode.AntiAlias;
             graphics.InterpolationMode=InterpolationMode.HighQualityBicubic;
             using GraphicsPath clip=new();
@@ -109,7 +109,7 @@ internal sealed class DigitMarkers:IDisposable {
         Bitmap avatar=new(96,96,PixelFormat.Format32bppPArgb);
         using(Graphics graphics=Graphics.FromImage(avatar)) {
             graphics.InterpolationMode=InterpolationMode.HighQualityBicubic;
-            graphics.DrawImage(result2,0,0,96,96);
+            graphics.DrawImage(large,0,0,96,96);
         }
         OverlayTransparency.Prepare(avatar);
         // Built on first draw and kept. If the file is unreadable, File.OpenRead throws to the
@@ -122,14 +122,14 @@ internal sealed class DigitMarkers:IDisposable {
         Enumerable.Range(18060,10)
             .Concat(TrapZone.Objects.Keys.Where(id=>id is not 18576 and not 18583 and not 18588))
             .Append(-300030)
-            .Concat([3227,13158,13157,13161,
+            .Concat([RotatingPumpkins.Model,13158,13157,13161,
                      10281,10282,10283,10284,10285,3148,3149,10287,10288,10289,
                      10290,2321,11670,3042,12510,12377,12376,12512,12423])
             .Concat(MonsterModels.Names.Keys)
             .Concat(BossModels.Models.Keys)
             .Append(-300001)
-            .Append(-300002)
-            .Append(-300062)
+            .Append(TvSignalSearch.MarkerId)
+            .Append(TvSignalSearch.AlternateMarkerId)
             .Append(-300020)
         ;
 
@@ -169,15 +169,15 @@ internal sealed class DigitMarkers:IDisposable {
             // marker_3.png.
             string name=id switch {
                 _ when CannibalMarkerIcons.Assets.TryGetValue(id,out string cannibal)
-                    => CannibalMarkerIcons.Assets[id],
-                -300062 or -300002 => "action_deliver_tv.png",
+                    => cannibal,
+                TvSignalSearch.AlternateMarkerId or TvSignalSearch.MarkerId => "action_deliver_tv.png",
                 -300030 => "marker_color_survivor.png",
                 -300020 => "marker_shed.png",
                 -300001 => "marker_ghost_ship.png",
                 2290 => "marker_color_generator.png",
                 2294 => "marker_color_pallet.png",
                 2295 => "marker_pallet_dropped_white.png",
-                3227 => "marker_pumpkin.png",
+                RotatingPumpkins.Model => "marker_pumpkin.png",
                 2041 or 5449 => "marker_crate_chest.png",
                 5065 => "marker_corpse_loot.png",
                 12730 => "marker_crate_ammo.png",
@@ -268,9 +268,9 @@ internal sealed class DigitMarkers:IDisposable {
     internal void Draw(Graphics graphics,int id,float distance,Rectangle bounds,bool transparent=false) {
         // Draws the -300002 marker offscreen, then greys it with the 0.299/0.587/0.114 luminance
         // weights.
-        if(id==-300062) {
+        if(id==TvSignalSearch.AlternateMarkerId) {
             using Bitmap rendered=new(MarkerSize.Width,MarkerSize.Height,PixelFormat.Format32bppPArgb);
-            using(Graphics blackGraphics=Graphics.FromImage(rendered)) Draw(blackGraphics,-300002,distance,new Rectangle(Point.Empty,MarkerSize),false);
+            using(Graphics blackGraphics=Graphics.FromImage(rendered)) Draw(blackGraphics,TvSignalSearch.MarkerId,distance,new Rectangle(Point.Empty,MarkerSize),false);
             using ImageAttributes black=new();
             black.SetColorMatrix(new ColorMatrix(new[]{
                 new[]{.299f,.299f,.299f,0f,0f},

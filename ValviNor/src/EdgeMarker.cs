@@ -54,8 +54,8 @@ static class EdgeMarker
 
       // Fully behind, the marker goes to the bottom edge at an x derived from the reversed
       // bearing.
-      var reverseSign = MathF.Atan2(relativeX, Math.Max(.001f, -cameraZ));
-      var reverseX = halfWidth * Math.Clamp(reverseSign / (MathF.PI / 2), -1, 1);
+      var reverseBearing = MathF.Atan2(relativeX, Math.Max(.001f, -cameraZ));
+      var reverseX = halfWidth * Math.Clamp(reverseBearing / (MathF.PI / 2), -1, 1);
       var reverseDistance = 2 * halfHeight + halfWidth - reverseX;
       // The sign of relativeX picks the direction of travel; the modulo keeps the arc within one
       // lap.

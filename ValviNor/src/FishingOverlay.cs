@@ -45,13 +45,13 @@ internal sealed class FishingOverlay : IDisposable
     static TextBlock Text(string text,double size,string color="#EAF5FF") => new(){Text=text,FontSize=size,Foreground=Brush(color),FontFamily=new System.Windows.Media.FontFamily("Segoe UI"),TextWrapping=TextWrapping.Wrap};
     static void Animate(DependencyObject target,DependencyProperty property,long elapsed,params (double At,double Value)[] frames)
     {
-        var clock=new DoubleAnimationUsingKeyFrames();
-        foreach(var frame in frames)clock.KeyFrames.Add(new EasingDoubleKeyFrame(frame.Value,KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(frame.At)),new CubicEase{EasingMode=EasingMode.EaseOut}));
-        var animation=clock.CreateClock();
-        if(target is UIElement element)element.ApplyAnimationClock(property,animation);else if(target is Transform transform)transform.ApplyAnimationClock(property,animation);
+        var animation=new DoubleAnimationUsingKeyFrames();
+        foreach(var frame in frames)animation.KeyFrames.Add(new EasingDoubleKeyFrame(frame.Value,KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(frame.At)),new CubicEase{EasingMode=EasingMode.EaseOut}));
+        var clock=animation.CreateClock();
+        if(target is UIElement element)element.ApplyAnimationClock(property,clock);else if(target is Transform transform)transform.ApplyAnimationClock(property,clock);
         // Seeking to the catch's age puts the card at the right point of its timeline even when it
         // is first built late. Negative ages start at zero.
-        animation.Controller?.Seek(TimeSpan.FromMilliseconds(Math.Max(0,elapsed)),TimeSeekOrigin.BeginTime);
+        clock.Controller?.Seek(TimeSpan.FromMilliseconds(Math.Max(0,elapsed)),TimeSeekOrigin.BeginTime);
     }
     private void OnCatch(FishingStatistics.Catch value) { caught=value; caughtAt=Environment.TickCount64; }
     /// <summary>
@@ -116,7 +116,7 @@ internal sealed class FishingOverlay : IDisposable
         {var box=new StackPanel();box.Children.Add(Text(value,23).With(v=>v.FontWeight=System.Windows.FontWeights.SemiBold));box.Children.Add(Text(caption,10,"#91A7BD"));Grid.SetColumn(box,column);metrics.Children.Add(box);}
         // A capacity of zero or none gives a fraction of 0. At 80 % the load turns yellow and at
         // 95 % red, e.g. 2400 of 3000 kg is yellow.
-        if(boatMode){var capacity=Card();var top=new DockPanel();var badge=new Border{Child=Text("С ЛОДКИ",9,"#7DDDC6"),Background=Brush("#227DDDC6"),CornerRadius=new CornerRadius(5),Padding=new Thickness(7,3,7,3),HorizontalAlignment=System.Windows.HorizontalAlignment.Right};DockPanel.SetDock(badge,Dock.Right);top.Children.Add(badge);top.Children.Add(Text("ГРУЗ ЛОДКИ",10,"#9CB4C4"));capacity.Children.Add(top);var fraction=state.BoatCapacity is > 0 and var max&&state.BoatKg is { } kg?kg/(double)max:0;var load=fraction>=.95?"#FF7F92":fraction>=.8?"#F6CB69":"#7DDDC6";capacity.Children.Add(Text(state.BoatKg is { } kg2&&state.BoatCapacity is { } max2?$"{kg2:N0}  /  {max2:N0} кг":"Поиск вашей лодки",23,load).With(v=>{v.FontWeight=System.Windows.FontWeights.SemiBold;v.Margin=new Thickness(0,6,0,0);}));if(state.BoatKg is { } loadNow&&state.BoatCapacity is { } maximum){capacity.Children.Add(Meter(fraction,load,266));FishingOverlay.Row(capacity,loadNow>=maximum?"Лодка заполнена":$"Свободно {maximum-loadNow:N0} кг",$"{fraction:P0}",load,11);}else capacity.Children.Add(Text("Сядьте за руль вашей лодки для привязки",11,"#91A7BD").With(v=>v.Margin=new Thickness(0,7,0,2)));
+        if(boatMode){var capacity=Card();var top=new DockPanel();var badge=new Border{Child=Text("С ЛОДКИ",9,"#7DDDC6"),Background=Brush("#227DDDC6"),CornerRadius=new CornerRadius(5),Padding=new Thickness(7,3,7,3),HorizontalAlignment=System.Windows.HorizontalAlignment.Right};DockPanel.SetDock(badge,Dock.Right);top.Children.Add(badge);top.Children.Add(Text("ГРУЗ ЛОДКИ",10,"#9CB4C4"));capacity.Children.Add(top);var fraction=state.BoatCapacity is > 0 and var max&&state.BoatKg is { } kg?kg/max:0;var load=fraction>=.95?"#FF7F92":fraction>=.8?"#F6CB69":"#7DDDC6";capacity.Children.Add(Text(state.BoatKg is { } shownKg&&state.BoatCapacity is { } shownCapacity?$"{shownKg:N0}  /  {shownCapacity:N0} кг":"Поиск вашей лодки",23,load).With(v=>{v.FontWeight=System.Windows.FontWeights.SemiBold;v.Margin=new Thickness(0,6,0,0);}));if(state.BoatKg is { } loadNow&&state.BoatCapacity is { } maximum){capacity.Children.Add(Meter(fraction,load,266));FishingOverlay.Row(capacity,loadNow>=maximum?"Лодка заполнена":$"Свободно {maximum-loadNow:N0} кг",$"{fraction:P0}",load,11);}else capacity.Children.Add(Text("Сядьте за руль вашей лодки для привязки",11,"#91A7BD").With(v=>v.Margin=new Thickness(0,7,0,2)));
         // Age is shown as minutes:seconds, e.g. 125 s gives "02:05".
         if(state.BoatStale)capacity.Children.Add(Text($"Нет свежих данных · {state.BoatAgeSeconds/60:00}:{state.BoatAgeSeconds%60:00} назад",10,"#F6CB69"));}
         var gear=Card();

@@ -19,12 +19,12 @@ static class OverlayRange
     /// Outside the main world no setting hides a marker.
     /// </summary>
     internal static bool WorldMarkerEnabled(int id,Vector3? player,Settings settings)=>
-        !RotatingPumpkins.MainWorld(player)||(IsPortal(id)?settings.ShowWuhanPortals:id!=3227||settings.ShowPumpkinAnomalies);
+        !RotatingPumpkins.MainWorld(player)||(IsPortal(id)?settings.ShowWuhanPortals:id!=RotatingPumpkins.Model||settings.ShowPumpkinAnomalies);
 
     /// <summary>
     /// Portals show within 3000 and 3227 only in the main world within the radius. Bosses show
     /// within the radius. Anything else shows only near the well, whatever its distance.
     /// </summary>
     internal static bool Visible(GameObject item,Vector3? player,int distance=600)=>
-        IsPortal(item.Id)?item.Distance<=3000:item.Id==3227?RotatingPumpkins.MainWorld(player)&&item.Distance<=distance:BossModels.Contains(item.Id)?item.Distance<=distance:NearWell(player);
+        IsPortal(item.Id)?item.Distance<=3000:item.Id==RotatingPumpkins.Model?RotatingPumpkins.MainWorld(player)&&item.Distance<=distance:BossModels.Contains(item.Id)?item.Distance<=distance:NearWell(player);
 }

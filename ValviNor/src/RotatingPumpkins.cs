@@ -14,7 +14,7 @@ internal sealed class RotatingPumpkins
         // A non-finite heading cannot be compared, so the entity's history is dropped.
         if(!float.IsFinite(heading)) {samples.Remove(entity); return false;}
         long movingAt = 0; if(samples.TryGetValue(entity, out Sample old) && now - old.At <= 1500 && System.Numerics.Vector3.DistanceSquared(position, old.Position) < 4f)
-        {movingAt = old.MovingAt; if(System.Math.Abs(System.MathF.IEEERemainder(heading - old.Heading, 6.28318548f)) >= 0.01f) movingAt = now;}
+        {movingAt = old.MovingAt; if(System.Math.Abs(System.MathF.IEEERemainder(heading - old.Heading, System.MathF.Tau)) >= 0.01f) movingAt = now;}
         samples[entity] = new(position, heading, now, movingAt);
         // Stays true for 1000 ms after the last heading change.
         return movingAt is not 0 && now - movingAt <= 1000;

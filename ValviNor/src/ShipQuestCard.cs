@@ -55,7 +55,7 @@ internal static class ShipQuestCard
         bool code = asset == "marker_code_lock.png";
         // Only the planks, portals and monsters cards get a progress bar. The code card, cards 03
         // and 04, and every custom-height card get none.
-        bool markerRows = customHeight is null && !code && number != "03" && number != "04";
+        bool hasProgress = customHeight is null && !code && number != "03" && number != "04";
         // The description is picked by asset file name. Any unlisted asset falls back to the
         // monsters text.
         string description = descriptionOverride ?? (asset switch
@@ -125,7 +125,7 @@ internal static class ShipQuestCard
                 g.DrawLine(filaments, x, y, x + dust.Next(4, 21), y - dust.Next(2, 11));
             }
         g.Restore(clip);
-        using var corner = new SolidBrush(accent);
+        using var accentBrush = new SolidBrush(accent);
         foreach (var p in new[] { new Point(13, 13), new Point(446, 13),
             new Point(13, height - 14), new Point(446, height - 14) })
         {
@@ -175,8 +175,8 @@ internal static class ShipQuestCard
         g.DrawString(description, descriptionFont, muted, new RectangleF(129, 43, 315, 60), format);
         // The compact monsters card moves the status and bar up by 18 px, because that card is
         // only 118 tall.
-        g.DrawString(status, statusFont, complete ? corner : cream, 129, row == 5 ? 65 : 83);
-        if (markerRows)
+        g.DrawString(status, statusFont, complete ? accentBrush : cream, 129, row == 5 ? 65 : 83);
+        if (hasProgress)
             BloodProgress(g, progress, asset == "marker_planks_resource.png" ? 8 : 5, row == 5 ? 97 : 115);
     }
 
@@ -341,14 +341,14 @@ internal static class ShipQuestCard
             new PointF(337, 30), new PointF(332, 24)]);
         using var shadow = new Pen(Color.FromArgb(170, 0, 0, 0), 4);
         g.DrawPath(shadow, badge);
-        using var purple = new LinearGradientBrush(new Rectangle(332, 10, 117, 32),
+        using var badgeFill = new LinearGradientBrush(new Rectangle(332, 10, 117, 32),
             Color.White, Color.Black, 90);
-        purple.InterpolationColors = new ColorBlend
+        badgeFill.InterpolationColors = new ColorBlend
         {
             Colors = [Color.FromArgb(175, 35, 44), Color.FromArgb(127, 12, 29), Color.FromArgb(83, 4, 19)],
             Positions = [0, .45f, 1]
         };
-        g.FillPath(purple, badge);
+        g.FillPath(badgeFill, badge);
         using var innerOutline = new Pen(Color.FromArgb(175, 215, 61, 65), .7f);
         g.DrawPath(innerOutline, badge);
         var badgeClip = g.Save();

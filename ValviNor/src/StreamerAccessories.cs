@@ -169,7 +169,7 @@ namespace ValviNor
                         if (effectChanges.TryGetValue(address, out var saved) && !SameEffect(saved)) effectChanges.Remove(address);
                         // If a still-valid record exists, the byte already equals its applied
                         // value, so no write happens and the original Before is kept.
-                        if (block[(int)offset] != applied && Write(address, applied)) effectChanges[address] = new(list, primitive, key, address, block[(int)offset], applied);
+                        if (block[offset] != applied && Write(address, applied)) effectChanges[address] = new(list, primitive, key, address, block[offset], applied);
                     }
                     uint geometryAddress = primitive + 61; var geometry = Read(geometryAddress, 1);
                     if (geometry != null && geometry[0] == 1 && Write(geometryAddress, 0)) effectChanges[geometryAddress] = new(list, primitive, key, geometryAddress, 1, 0);
@@ -195,9 +195,9 @@ namespace ValviNor
         /// Addresses below 0x10000 and partial reads count as unreadable. Pointer then yields 0,
         /// which the later 0x10000 checks reject.
         /// </summary>
-        private byte[]? Read(uint address, int size) { if (memoryRead != null) return memoryRead(address, size); var b = new byte[size]; return address >= 0x10000 && ReadProcessMemory(handle, (nint)(ulong)address, b, size, out var read) && read == size ? b : null; }
+        private byte[]? Read(uint address, int size) { if (memoryRead != null) return memoryRead(address, size); var b = new byte[size]; return address >= 0x10000 && ReadProcessMemory(handle, (nint)address, b, size, out var read) && read == size ? b : null; }
         private uint Pointer(uint address) { var b = Read(address, 4); return b == null ? 0 : BitConverter.ToUInt32(b); }
-        private bool Write(uint address, byte value) => memoryWrite != null ? memoryWrite(address, value) : WriteProcessMemory(handle, (nint)(ulong)address, new[] { value }, 1, out var written) && written == 1;
+        private bool Write(uint address, byte value) => memoryWrite != null ? memoryWrite(address, value) : WriteProcessMemory(handle, (nint)address, new[] { value }, 1, out var written) && written == 1;
         /// <summary>
         /// Checks that a recorded object is still the same one before its bytes are touched again.
         /// A pool entity (Slot != 0) must keep its slot generation byte, its model at +34 and its
@@ -212,7 +212,7 @@ namespace ValviNor
             if (Environment.TickCount64 < next) return; next = Environment.TickCount64 + 100;
             // With injected delegates there is no real handle, so a nonzero value is used to pass
             // the handle check.
-            if (memoryRead != null) { handle = (IntPtr)1; pid = gamePid; }
+            if (memoryRead != null) { handle = 1; pid = gamePid; }
             // A new pid first restores and closes everything from the old process. The rights
             // requested are query-limited information plus VM read, write and operation.
             if (pid != gamePid) { Dispose(); using var process = Process.GetProcessById(gamePid); if (process.ProcessName != "amazing") { Status = "Клиент не поддерживается"; return; } handle = OpenProcess(0x1000 | 0x0010 | 0x0020 | 0x0008, false, gamePid); pid = gamePid; }
@@ -222,10 +222,9 @@ namespace ValviNor
             var objectFields = Read(objectHeader, 12); if (objectFields == null) { Status = "Ожидание объектов персонажей"; return; }
             uint baseAddress = BitConverter.ToUInt32(objectFields);
             uint state = BitConverter.ToUInt32(objectFields, 4);
-            int capacityInt = BitConverter.ToInt32(objectFields, 8);
+            int capacity = BitConverter.ToInt32(objectFields, 8);
             // Each slot holds 412 bytes, so a capacity of 10000 reads 4,120,000 bytes in one call.
-            if (capacityInt is < 1 or > 10000) { Status = "Профиль объектов не поддерживается"; return; }
-            int capacity = capacityInt;
+            if (capacity is < 1 or > 10000) { Status = "Профиль объектов не поддерживается"; return; }
             var states = Read(state, capacity);
             var data = states == null ? null : Read(baseAddress, capacity * 412);
             if (states == null || data == null) { Status = "Профиль объектов не поддерживается"; return; }
@@ -249,22 +248,22 @@ namespace ValviNor
                 if (!Supported(model, data[offset + 316], flags)) continue;
                 uint entity = baseAddress + (uint)offset;
                 live.Add(entity);
-                uint model3 = BitConverter.ToUInt32(data, offset + 24);
+                uint render = BitConverter.ToUInt32(data, offset + 24);
                 // The low byte of the flags at +28 gets bit 0x80 cleared.
                 byte before = data[offset + 28], applied = (byte)(before & ~0x80);
                 uint transform = BitConverter.ToUInt32(data, offset + 20);
-                uint model3Matrix = Pointer(model3 + 4);
+                uint frame = Pointer(render + 4);
                 if (transform >= 0x10000) attachmentMatrices.Add(transform);
-                if (model3Matrix >= 0x10000) { attachmentMatrices.Add(model3Matrix + 16); attachmentMatrices.Add(model3Matrix + 80); }
+                if (frame >= 0x10000) { attachmentMatrices.Add(frame + 16); attachmentMatrices.Add(frame + 80); }
                 if (changes.TryGetValue(entity, out var saved) && !Same(saved)) changes.Remove(entity);
                 // The slot's state byte acts as its generation, so Same can tell when the slot has
                 // been reused.
-                var next = new Change(entity, model3, (ushort)model, state + (uint)slot, states[slot], before, applied);
-                HideRender(next);
+                var change = new Change(entity, render, (ushort)model, state + (uint)slot, states[slot], before, applied);
+                HideRender(change);
                 // The entity is only recorded after a successful write. If the bit was already
                 // clear, an existing record keeps its original Before.
                 if (before == applied || !Write(entity + 28, applied)) continue;
-                changes[entity] = next;
+                changes[entity] = change;
             }
             // Records for entities that are gone or replaced are restored, if still valid, and
             // then dropped.
