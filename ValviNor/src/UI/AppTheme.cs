@@ -88,7 +88,7 @@ namespace ValviNor.UI
                 _ => ["#0C0B10", "#111016", "#17151E", "#211D2B", "#40394D", "#F0EDF5", "#B1A8BE", "#B39AF5", "#292238", "#191323", "#91D4BC", "#F28296", "#1C1729", "#3E354C"]
             };
             string[] names = ["Canvas", "Sidebar", "Card", "Surface", "Line", "Text", "Muted", "Accent", "Active", "OnAccent", "Success", "Error", "Hero", "Scroll"];
-            for (int I = 0; I < names.Length; I++) colors[names[I]] = (Color)ColorConverter.ConvertFromString(values[I]);
+            for (int i = 0; i < names.Length; i++) colors[names[i]] = (Color)ColorConverter.ConvertFromString(values[i]);
             // Accent and Active replace their table values. Only the dark theme uses the lighter
             // accent variant, and "amazing" is always red.
             colors["Accent"] = AccentColor(Name == "amazing" ? "red" : Accent, Name == "dark");
@@ -107,7 +107,7 @@ namespace ValviNor.UI
             // Only "light" gets the darker set; "amazing" shares the dark-theme values. The dark
             // flag below is false for "amazing", so it takes the light variants.
             string[] componentValues = Name == "light" ? ["#22815B", "#7051AB", "#9A6E08", "#12789D"] : ["#80D6AA", "#B7A0F0", "#EAC865", "#56BBE9"];
-            for (int I = 0; I < componentNames.Length; I++) colors[componentNames[I]] = (Color)ColorConverter.ConvertFromString(componentValues[I]);
+            for (int i = 0; i < componentNames.Length; i++) colors[componentNames[i]] = (Color)ColorConverter.ConvertFromString(componentValues[i]);
             bool dark = Name == "dark";
             // This overrides the Scroll value from the base table.
             colors["Scroll"] = (Color)ColorConverter.ConvertFromString(dark ? "#202126" : "#B6BBC5");
@@ -128,7 +128,7 @@ namespace ValviNor.UI
                 ? ["#F47C85", "#E5C56C", "#80D6A0", "#74BDF5", "#CDD1DC", "#F49AC2", "#A9ACB7", "#86D8EF", "#C4A2F0", "#B48CFF", "#FAA16F", "#B8D979", "#9DABDF"]
                 : ["#B22E43", "#85600B", "#267342", "#1C6598", "#59606E", "#A72D69", "#444954", "#236B84", "#7048A0", "#6D38A5", "#AB4A13", "#586F18", "#4C5C9B"];
             // serverNames and both value arrays have 13 entries that are aligned by index.
-            for (int I = 0; I < serverNames.Length; I++) colors["Server" + serverNames[I]] = (Color)ColorConverter.ConvertFromString(serverValues[I]);
+            for (int i = 0; i < serverNames.Length; i++) colors["Server" + serverNames[i]] = (Color)ColorConverter.ConvertFromString(serverValues[i]);
         }
         public static SolidColorBrush Token(string key)
         {

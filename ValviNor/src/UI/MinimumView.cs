@@ -44,10 +44,10 @@ internal sealed class BasicMinimumView : Grid
             heading.Children.Add(QuickMapIcons.Heading("basic", "База"));
         }
         shell.SelectPage(1);
-        int basicCard = 0;
+        int cardIndex = 0;
         // The first card goes to page 1 and every later card to page 13. The page is selected
         // before adding because the card lands in the selected page's content.
-        foreach (UIElement card in cards) { if (card is FrameworkElement element) element.VerticalAlignment = VerticalAlignment.Top; shell.SelectPage(basicCard++ == 0 ? 1 : 13); shell.PageContent.Children.Add(card); }
+        foreach (UIElement card in cards) { if (card is FrameworkElement element) element.VerticalAlignment = VerticalAlignment.Top; shell.SelectPage(cardIndex++ == 0 ? 1 : 13); shell.PageContent.Children.Add(card); }
         BasicOverview.Build(shell);
         Children.Add(shell);
     }

@@ -23,7 +23,7 @@ internal static class BasicOverview
             }
         };
         shell.SelectPage(0);
-        var c = shell.PageContent;
+        var pageContent = shell.PageContent;
         var hero = new Grid { MinHeight = 190 };
         hero.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(310) });
         hero.ColumnDefinitions.Add(new ColumnDefinition());
@@ -49,18 +49,18 @@ internal static class BasicOverview
         // ClipToBounds only clips to a square rectangle. This rounded clip, matching CornerRadius
         // 12, keeps the banner image inside the card's corners, so it is rebuilt on every resize.
         heroCard.SizeChanged += (_, e) => heroCard.Clip = new RectangleGeometry(new Rect(e.NewSize), 12, 12);
-        c.Children.Add(heroCard);
+        pageContent.Children.Add(heroCard);
         // Below 670 px the artwork column drops to zero and the image collapses, leaving the text
         // full width. Otherwise the column takes 34% of the width, capped at 380. For example,
         // 1000 gives 340 and 1200 gives 380.
         hero.SizeChanged += (_, _) => { var narrow = hero.ActualWidth < 670; hero.ColumnDefinitions[0].Width = new GridLength(narrow ? 0 : Math.Min(380, hero.ActualWidth * .34)); artwork.Visibility = narrow ? Visibility.Collapsed : Visibility.Visible; };
         var head = new DockPanel { Margin = new Thickness(0, 24, 0, 13) };
         head.Children.Add(new TextBlock { Text = "Разделы модуля", FontSize = 17, FontWeight = FontWeights.SemiBold, Foreground = AppTheme.Token("Text") });
-        c.Children.Add(head);
+        pageContent.Children.Add(head);
         // The -12 right margin cancels each card's 12 px right margin, so the last column lines up
         // with the banner's edge.
         var cards = new UniformGrid { Columns = 3, Margin = new Thickness(0, 0, -12, 0) };
-        c.Children.Add(cards);
+        pageContent.Children.Add(cards);
         // Each entry holds the shell page index, title, description and path data. Stretch.Uniform
         // scales the path into the 21 px glyph box.
         foreach (var (page, title, copyText, icon) in new[] {

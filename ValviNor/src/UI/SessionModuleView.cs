@@ -23,7 +23,7 @@ internal sealed class SessionModuleView : Grid
             Content = new TextBlock { Text = "Рестарты", FontSize = 12 }
         });
         navigation.Items.Add(new ListBoxItem { Tag = 21, Content = new TextBlock { Text = "Релог", FontSize = 12 } });
-        ((TextBlock)((Grid)((ListBoxItem)navigation.Items[1]).Content).Children.OfType<TextBlock>().Single()).Text =
+        ((Grid)((ListBoxItem)navigation.Items[1]).Content).Children.OfType<TextBlock>().Single().Text =
             "Общие настройки";
         if (((Image)shell.FindName("BrandIcon")).Parent is Grid header)
         {
